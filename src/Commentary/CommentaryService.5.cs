@@ -4,7 +4,6 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using evneRix.Capture;
 using evneRix.Dashboard;
 using evneRix.Config;
 using evneRix.Events;

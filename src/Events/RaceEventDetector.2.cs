@@ -91,8 +91,8 @@ public sealed partial class RaceEventDetector : BackgroundService
             rk.StintLaps[c.CarIdx] = Math.Max(0, c.LapCompleted - _stintStart.GetValueOrDefault(c.CarIdx));
 
             if (!raceEvents) continue;
-            if (ch.TrackSurface != TrackSurfaces.OnTrack) continue;
-            if (c.TrackSurface != TrackSurfaces.OffTrack) continue;
+            if (ch.TrackSurface != TrackSurface.OnTrack) continue;
+            if (c.TrackSurface != TrackSurface.OffTrack) continue;
             // In qualifying, only an off on a pushing lap counts.
             if (IsQualifying && !_quali.WasPushing(c.CarIdx, t)) continue;
             if (!CanIncident(c.CarIdx, now, true)) continue;
@@ -306,7 +306,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                 // so the event time points at the slowdown.
                 var idx = FindMoment(c.CarIdx, rec.LastFast - 1, rec.At + 1, false);
                 var at = idx is { } ix ? ix.Time : t;
-                var stopPlace = c.TrackSurface == TrackSurfaces.OffTrack
+                var stopPlace = c.TrackSurface == TrackSurface.OffTrack
                     ? "has stopped off the track"
                     : "has stopped out on the circuit";
                 var score = rm.Incident(RaceEventType.CarStopped, [c.CarIdx],

@@ -39,3 +39,15 @@ public static class FlagBits
 /// A car's current state within a qualifying run.
 /// </summary>
 public enum QualiRunKind { InPits, OutLap, Flying, Slow, Done }
+
+/// <summary>The sim's session states (irsdk_SessionState).</summary>
+public static class SessionState
+{
+    public const int Invalid = 0, GetInCar = 1, Warmup = 2, ParadeLaps = 3, Racing = 4, Checkered = 5, CoolDown = 6;
+}
+
+/// <summary>Where a car is (irsdk_TrkLoc).</summary>
+public static class TrackSurface
+{
+    public const int NotInWorld = -1, OffTrack = 0, InPitStall = 1, ApproachingPits = 2, OnTrack = 3;
+}
