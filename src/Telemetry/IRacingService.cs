@@ -390,14 +390,14 @@ public sealed class IRacingService : IHostedService
                 : null;
 
             var conditions = new Conditions(
-                AirTempC: Try(() => data.GetFloat("AirTemp"), 0f),
-                TrackTempCrewC: Try(() => data.GetFloat("TrackTempCrew"), 0f),
+                AirTemp: Try(() => data.GetFloat("AirTemp"), 0f),
+                TrackTemp: Try(() => data.GetFloat("TrackTempCrew"), 0f),
                 TrackWetness: Try(() => data.GetInt("TrackWetness"), 0),
-                PrecipitationPct: Try(() => data.GetFloat("Precipitation"), 0f),
+                Precipitation: Try(() => data.GetFloat("Precipitation"), 0f),
                 Skies: Try(() => data.GetInt("Skies"), -1),
-                WindVelMs: Try(() => data.GetFloat("WindVel"), 0f),
+                WindSpeed: Try(() => data.GetFloat("WindVel"), 0f),
                 DeclaredWet: Try(() => data.GetBool("WeatherDeclaredWet"), false),
-                RelativeHumidityPct: Try(() => data.GetFloat("RelativeHumidity"), 0f));
+                Humidity: Try(() => data.GetFloat("RelativeHumidity"), 0f));
             var camGroup = data.GetInt("CamGroupNumber");
             var playerIdx = data.GetInt("PlayerCarIdx");
             var player = playerIdx >= 0 && playerIdx < MaxCars
@@ -406,26 +406,26 @@ public sealed class IRacingService : IHostedService
                 : null;
 
             _state.Publish(new RaceSnapshot(
-                CapturedUtc: DateTime.UtcNow,
+                CapturedAt: DateTime.UtcNow,
                 SessionTime: data.GetDouble("SessionTime"),
                 SessionNum: sessionNum,
                 SessionState: sessionState,
                 SessionFlags: data.GetBitField("SessionFlags"),
-                LapsRemain: data.GetInt("SessionLapsRemainEx"),
-                CamIdx: data.GetInt("CamCarIdx"),
+                LapsRemaining: data.GetInt("SessionLapsRemainEx"),
+                CamCarIdx: data.GetInt("CamCarIdx"),
                 Cars: cars,
-                CamGroup: camGroup,
-                SessionTimeRemainSeconds: data.GetDouble("SessionTimeRemain"),
+                CamGroupNumber: camGroup,
+                SessionTimeRemaining: data.GetDouble("SessionTimeRemain"),
                 Player: player,
-                Conditions: conditions,
+                Weather: conditions,
                 PaceCar: pace,
-                CameraFree: Try(() => (data.GetBitField("CamCameraState") & 0x04u) != 0, false)
+                ScenicActive: Try(() => (data.GetBitField("CamCameraState") & 0x04u) != 0, false)
                     || _state.CameraGroups.Any(g => g.IsScenic && g.GroupNum == camGroup),
                 // -1 when the replay values can't be read.
-                ReplaySessionTimeSeconds: Try(() => data.GetDouble("ReplaySessionTime"), -1d),
+                ReplayTime: Try(() => data.GetDouble("ReplaySessionTime"), -1d),
                 ReplaySessionNum: Try(() => data.GetInt("ReplaySessionNum"), -1),
-                ReplayForward: Try(() => data.GetInt("ReplayPlaySpeed"), 1) == 0,
-                SessionTimeOfDaySeconds: Try(() => (double)data.GetFloat("SessionTimeOfDay"), -1d)));
+                Paused: Try(() => data.GetInt("ReplayPlaySpeed"), 1) == 0,
+                TimeOfDay: Try(() => (double)data.GetFloat("SessionTimeOfDay"), -1d)));
         }
         catch (Exception ex)
         {
