@@ -16,12 +16,12 @@ public sealed partial class CommentaryService : BackgroundService
         _pending.RemoveAll(finishers.Contains);
         var drafting = new StringBuilder("Crossing the finish line:\n");
         foreach (var e in finishers)
-            drafting.AppendLine($"- P{abs.Finished.GetValueOrDefault(e.CarIdx)}: {abs.DriverName(e.CarIdx)}");
+            drafting.AppendLine($"- P{_state.Finished.GetValueOrDefault(e.CarIdx)}: {_state.DriverName(e.CarIdx)}");
         drafting.AppendLine("Read out every one of these finishing positions in order, naming each driver (e.g. 'Smith takes fourth, Jones home in fifth'). Only these drivers: the winner and earlier finishers have already been called, so don't mention them again. Don't skip anyone. Only add a few words of colour for a podium finish; otherwise about eight words per driver. You may name these drivers even if they aren't on screen.");
         var cars = finishers.Select(e => e.CarIdx).ToList();
         var podium = finishers.Any(e =>
         {
-            var pos = abs.Finished.GetValueOrDefault(e.CarIdx);
+            var pos = _state.Finished.GetValueOrDefault(e.CarIdx);
             // Any finisher in P1 to P3 marks the call as a podium, which is passed on as keepLine.
             return pos is > 0 and <= 3;
         });
@@ -39,19 +39,19 @@ public sealed partial class CommentaryService : BackgroundService
             // Logged only when the spoken call ran to the end; an interrupted call still falls
             // back to the plain read-out, just without the log line.
             if (completed)
-                acd.LogInformation("Finishers left out of the call, reading them out plainly: {Drivers}",
-                    string.Join(", ", missing.Select(e => abs.DriverName(e.CarIdx))));
+                _logger.LogInformation("Finishers left out of the call, reading them out plainly: {Drivers}",
+                    string.Join(", ", missing.Select(e => _state.DriverName(e.CarIdx))));
             var plain = string.Join(", ", missing.Select((e, i) =>
             {
-                var pos = abs.Finished.GetValueOrDefault(e.CarIdx);
+                var pos = _state.Finished.GetValueOrDefault(e.CarIdx);
                 // Positions from 1 to 59 are spoken as words; zero, negatives and anything larger
                 // fall back to the P-number form.
                 var p = pos > 0 && pos < 60 ? Ordinal(pos) : $"P{pos}";
                 // Only the first driver gets "takes", e.g. "Smith takes fourth, Jones fifth."
-                return i == 0 ? $"{abs.DriverName(e.CarIdx)} takes {p}" : $"{abs.DriverName(e.CarIdx)} {p}";
+                return i == 0 ? $"{_state.DriverName(e.CarIdx)} takes {p}" : $"{_state.DriverName(e.CarIdx)} {p}";
             })) + ".";
-            await AirAsync(plain, LeadVoice, missing.Select(e => e.CarIdx).ToList(), instant: false,
-                bypassGate: false);
+            await AirAsync(plain, LeadVoice, missing.Select(e => e.CarIdx).ToList(), excited: false,
+                interrupt: false);
         }
         // Called either way: the results pass doesn't name them again.
         foreach (var idx in cars) _resultsCalled.Add(idx);
@@ -88,7 +88,7 @@ public sealed partial class CommentaryService : BackgroundService
                 priority: false, cars: [], onScreen: [], force: true, keepLine: false, ct);
         }
 
-        acd.LogInformation("Booth signed off: no more commentary this session");
+        _logger.LogInformation("Booth signed off: no more commentary this session");
     }
     /// <summary>
     /// Awaits the first task before the second, so any fault from the first surfaces here and the
@@ -115,7 +115,7 @@ public sealed partial class CommentaryService : BackgroundService
     {
         get
         {
-            if (abs.Phase != RacePhase.Racing || abs.Latest is not { } latest)
+            if (_state.Phase != RacePhase.Racing || _state.Latest is not { } latest)
             {
                 // Reset whenever racing stops, so the next green flag starts a fresh minute.
                 _racingSince = double.NaN;
@@ -137,24 +137,24 @@ public sealed partial class CommentaryService : BackgroundService
 
     private void RecordOnScreen()
     {
-        if (abs.Latest is not { } latest || abs.InPast(latest) || abs.ReplaySeeking) return;
+        if (_state.Latest is not { } latest || _state.InPast(latest) || _state.ReplaySeeking) return;
         var now = latest.SessionTime;
         // Session time going backwards means a reset or a different session, so older snapshots no
         // longer apply.
-        if (_watched.Count > 0 && now < _watched[^1].Lap) _watched.Clear();
+        if (_watched.Count > 0 && now < _watched[^1].Time) _watched.Clear();
         // At most one snapshot every quarter second.
-        if (_watched.Count > 0 && now - _watched[^1].Lap < 0.25) return;
-        _watched.Add((now, abs.OnScreenCars(OnScreenRange)));
-        _watched.RemoveAll(w => now - w.Lap > WatchedKeepSeconds);
+        if (_watched.Count > 0 && now - _watched[^1].Time < 0.25) return;
+        _watched.Add((now, _state.OnScreenCars(OnScreenRange)));
+        _watched.RemoveAll(w => now - w.Time > WatchedKeepSeconds);
     }
 
     private bool WatchedLive(double at, HashSet<int> cars) =>
-        _watched.Any(w => w.Lap <= at && at - w.Lap <= 2 && w.Cars.Overlaps(cars));
+        _watched.Any(w => w.Time <= at && at - w.Time <= 2 && w.Cars.Overlaps(cars));
 
     private void QueueReplay(RaceEvent e)
     {
         if (!e.Replayable || e.CarIdx < 0) return;
-        if (!acb.Value.ReplayPasses && e.Type is RaceEventType.Overtake or RaceEventType.LeaderChange) return;
+        if (!_league.Value.ReplayPasses && e.Type is RaceEventType.Overtake or RaceEventType.LeaderChange) return;
 
         var cars = e.Cars.ToHashSet();
         var at = Impact(e);
@@ -167,7 +167,7 @@ public sealed partial class CommentaryService : BackgroundService
         // A recent clip window widened by eight seconds on each side blocks new clips of
         // overlapping cars.
         if (_shownReplays.Any(s => (DateTime.UtcNow - s.At).TotalSeconds <= HeavyContactExpirySeconds
-                && at >= s.Start - 8 && at <= s.End + 8 && s.Cars.Overlaps(cars)))
+                && at >= s.FirstTime - 8 && at <= s.LastTime + 8 && s.Cars.Overlaps(cars)))
             return;
         // Same cars passing again after a clip of them already ran or is queued.
         if (e.Type is RaceEventType.Overtake or RaceEventType.LeaderChange)
@@ -218,11 +218,11 @@ public sealed partial class CommentaryService : BackgroundService
     }
 
     private bool WorthReplaying(ReplayItem r) =>
-        r.MustShow || abz.WorthInterrupting(r.Interest, abs.OnCameraCarIdx, aca.Value.ReplayInterruptMargin, r.Events);
+        r.MustShow || _scorer.WorthInterrupting(r.Interest, _state.OnCameraCarIdx, _director.Value.ReplayInterruptMargin, r.Events);
 
     private List<ReplayItem>? ReplaysDue()
     {
-        var o = acb.Value;
+        var o = _league.Value;
         // Expired clips are dropped before the hold check, so a cleared queue never holds stale
         // items.
         _replays.RemoveAll(r => (DateTime.UtcNow - r.AgeFrom).TotalSeconds > r.ExpirySeconds);
@@ -249,16 +249,16 @@ public sealed partial class CommentaryService : BackgroundService
     // pinned camera or a finished race discard what is waiting; the rest only delay it.
     private (string? Reason, bool Clear) ReplayHold()
     {
-        var o = acb.Value;
+        var o = _league.Value;
         if (!o.InstantReplays) return ("instant replays are off", true);
-        if (abx.PinnedCarIdx >= 0) return ("camera pinned by operator", true);
+        if (_status.PinnedCarIdx >= 0) return ("camera pinned by operator", true);
         // Results being in also ends replays, even when the phase is not yet PostRace.
-        if (abs.Phase == RacePhase.PostRace || abs.ResultsIn) return ("race is over", true);
+        if (_state.Phase == RacePhase.PostRace || _state.ResultsIn) return ("race is over", true);
         var cooldown = o.ReplayCooldownSeconds - (DateTime.UtcNow - _lastReplay).TotalSeconds;
         if (cooldown > 0) return ($"cooldown {cooldown:0}s", false);
         if (InOpeningMinute) return ("held until the first minute is done", false);
-        if (aby.Busy) return ("replay in progress", false);
-        if (abu.IsBusy || abx.Drafting.Count > 0) return ("waiting for commentary to finish", false);
+        if (_replay.Busy) return ("replay in progress", false);
+        if (_speech.IsBusy || _status.Drafting.Count > 0) return ("waiting for commentary to finish", false);
         return (null, false);
     }
 
@@ -273,22 +273,22 @@ public sealed partial class CommentaryService : BackgroundService
     private void PublishReplayQueue()
     {
         var now = DateTime.UtcNow;
-        var onCam = abs.OnCameraCarIdx;
-        abx.ReplayQueue = _replays
+        var onCam = _state.OnCameraCarIdx;
+        _status.ReplayQueue = _replays
             .Where(r => (now - r.AgeFrom).TotalSeconds <= r.ExpirySeconds)
             .OrderByDescending(r => r.Interest)
             .Select(r => new ReplayQueueInfo(r.First.CarIdx, r.Cars.ToList(), r.First.Type.ToString(), r.First.Description,
                 Math.Round(r.Interest, 1),
-                Math.Round(abz.InterruptThreshold(onCam, aca.Value.ReplayInterruptMargin, r.Events), 1),
+                Math.Round(_scorer.InterruptThreshold(onCam, _director.Value.ReplayInterruptMargin, r.Events), 1),
                 (now - r.CreatedAt).TotalSeconds,
                 r.ExpirySeconds - (now - r.AgeFrom).TotalSeconds,
                 ReplayWait(r)))
             .ToList();
         // Seeking and pause are reported only here, for display; ReplayHold itself does not check
         // them.
-        abx.ReplayHold = _replays.Count == 0 ? null
-            : abs.ReplaySeeking ? "replay seeking"
-            : abs.Paused ? "iRacing paused"
+        _status.ReplayHold = _replays.Count == 0 ? null
+            : _state.ReplaySeeking ? "replay seeking"
+            : _state.Paused ? "iRacing paused"
             : ReplayHold().Reason;
     }
 
@@ -299,9 +299,9 @@ public sealed partial class CommentaryService : BackgroundService
         if (reel is null) return null;
         // Replays turning off, a pinned camera or results not being in drops the reel for good
         // rather than delaying it.
-        if (!abs.ResultsIn || !acb.Value.InstantReplays || abx.PinnedCarIdx >= 0)
+        if (!_state.ResultsIn || !_league.Value.InstantReplays || _status.PinnedCarIdx >= 0)
         { _highlightReel = null; return null; }
-        if (abu.IsBusy || abx.Drafting.Count > 0 || aby.Busy) return null;
+        if (_speech.IsBusy || _status.Drafting.Count > 0 || _replay.Busy) return null;
 
         // The reel is taken only once, and any queued instant replays are discarded in favour of
         // it.
@@ -332,6 +332,6 @@ public sealed partial class CommentaryService : BackgroundService
     /// name, e.g. "#7 Jones".
     /// </summary>
     private string CarLabel(int idx) =>
-        !abs.Drivers.TryGetValue(idx, out var d) ? ""
+        !_state.Drivers.TryGetValue(idx, out var d) ? ""
         : $"#{d.CarNumber} {d.Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).LastOrDefault()}";
 }

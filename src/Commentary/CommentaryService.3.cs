@@ -44,14 +44,14 @@ public sealed partial class CommentaryService : BackgroundService
         // Only a two-voice booth prefixes the speaker, so solo logs and the dashboard show the
         // bare line.
         var logged = IsDuo ? speaker.Name + ": " + line : line;
-        abs.AddLine(logged);
-        acd.LogInformation("ON AIR: {Line}", logged);
-        await abw.WriteAsync(logged);
+        _state.AddLine(logged);
+        _logger.LogInformation("ON AIR: {Line}", logged);
+        await _transcript.WriteAsync(logged);
 
         // Speaker is null on a solo booth so the speech side falls back to its single voice.
         var entry = new CommentaryLine(line, subjects, excited, IsDuo ? speaker.Name : null);
-        abx.AddLine(entry);
-        abu.Enqueue(entry, interrupt);
+        _status.AddLine(entry);
+        _speech.Enqueue(entry, interrupt);
         // Stamped after the line is queued, so the time marks when it went on air rather than when
         // it was written.
         _lastSpoke = DateTime.UtcNow;
@@ -60,21 +60,21 @@ public sealed partial class CommentaryService : BackgroundService
 
     private string DescribeRace(HashSet<int> onScreen, IReadOnlyCollection<int> featured, bool anyNamed)
     {
-        var snap = abs.Latest;
+        var snap = _state.Latest;
         if (snap is null) return "No data yet.\n";
 
         var sb = new StringBuilder();
         var running = snap.Running.ToList();
-        var phase = abs.PhaseOf(snap);
-        var qualifying = abs.IsQualifying;
+        var phase = _state.PhaseOf(snap);
+        var qualifying = _state.IsQualifying;
         // A phase equal to the enum default is treated as racing, so gaps and lap numbers still
         // show when the phase is unset.
         var racing = !qualifying && (phase == default(RacePhase) || phase == RacePhase.Racing);
-        var track = string.Join(" ", new[] { abs.TrackName, abs.TrackConfig }.Where(s => !string.IsNullOrWhiteSpace(s)));
+        var track = string.Join(" ", new[] { _state.TrackName, _state.TrackConfig }.Where(s => !string.IsNullOrWhiteSpace(s)));
 
-        sb.AppendLine($"Track: {track}. Session: {abs.SessionType}. Cars: {snap.Cars.Count}.");
+        sb.AppendLine($"Track: {track}. Session: {_state.SessionType}. Cars: {snap.Cars.Count}.");
 
-        if (qualifying && abs.QualiSession is { } quali)
+        if (qualifying && _state.QualiSession is { } quali)
         {
             sb.AppendLine($"Qualifying rules: {quali.Rules}");
             sb.AppendLine(quali.FlagOut
@@ -94,16 +94,16 @@ public sealed partial class CommentaryService : BackgroundService
                 RacePhase.PreRace =>
                     "Phase: BEFORE THE START (on the grid, formation/parade laps). No gaps or running order - talk drivers, cars, conditions and anticipation (grid slots only on the grid walk).",
                 RacePhase.PostRace => string.Concat(
-                    $"Phase: AFTER THE CHEQUERED FLAG. {abs.Finished.Count} of {running.Count} cars have finished. ",
-                    abs.ResultsIn
+                    $"Phase: AFTER THE CHEQUERED FLAG. {_state.Finished.Count} of {running.Count} cars have finished. ",
+                    _state.ResultsIn
                         ? "The results have already been read out: don't list or restate finishing positions or who won. "
                         : "No running-order commentary; just call the finishers as they come in. ",
-                    (acb.Value.PostRaceNotes ?? "").TrimEnd()),
-                _ => abs.Remaining(snap) switch
+                    (_league.Value.PostRaceNotes ?? "").TrimEnd()),
+                _ => _state.Remaining(snap) switch
                 {
                     ({ } laps, _) => $"Laps remaining: {laps}.",
                     (null, <= 0d) => "Time remaining: none - the clock has run out and they are racing to the chequered flag.",
-                    (null, { }) => abs.TimeLeftWorthMentioning(snap) is { } timeLeft
+                    (null, { }) => _state.TimeLeftWorthMentioning(snap) is { } timeLeft
                         ? $"Time remaining: {(int)(timeLeft / 60d)} minutes {(int)(timeLeft % 60d)} seconds."
                         : "Time remaining: plenty - it's not the final quarter yet, so don't mention how many minutes are left.",
                     _ => "Laps remaining: unknown.",
@@ -112,14 +112,14 @@ public sealed partial class CommentaryService : BackgroundService
         }
 
         if (snap.Weather is { } weather)
-            sb.AppendLine($"Conditions: {weather.Describe()}{(abs.RubberState.Length > 0 ? ", rubber: " + abs.RubberState : "")}.");
-        if (abs.WeatherTrend.Length > 0)
-            sb.AppendLine($"Conditions trend: {abs.WeatherTrend}.");
+            sb.AppendLine($"Conditions: {weather.Describe()}{(_state.RubberState.Length > 0 ? ", rubber: " + _state.RubberState : "")}.");
+        if (_state.WeatherTrend.Length > 0)
+            sb.AppendLine($"Conditions trend: {_state.WeatherTrend}.");
         var flags = DescribeFlags(snap.SessionFlags);
         if (flags.Length > 0)
             sb.AppendLine($"Flags: {flags}.");
 
-        var cam = abs.OnCameraCarIdx;
+        var cam = _state.OnCameraCarIdx;
         var shownIds = onScreen.Concat(featured).ToHashSet();
         // Camera car first, then by position, with unclassified cars (position zero or below)
         // pushed to the end.
@@ -141,7 +141,7 @@ public sealed partial class CommentaryService : BackgroundService
 
         foreach (var c in shown)
         {
-            var driver = abs.Drivers.GetValueOrDefault(c.CarIdx);
+            var driver = _state.Drivers.GetValueOrDefault(c.CarIdx);
             var notes = new List<string>();
 
             if (racing)
@@ -158,31 +158,31 @@ public sealed partial class CommentaryService : BackgroundService
                     notes.Add($"{c.GapToLeader:0.0}s behind the leader");
 
                 if (ahead is not null)
-                    notes.Add($"{c.GapToLeader - ahead.GapToLeader:0.0}s{GapNote(ahead, c)} to {abs.DriverName(ahead.CarIdx)} ahead{(onScreen.Contains(ahead.CarIdx) ? "" : " (off screen)")}");
+                    notes.Add($"{c.GapToLeader - ahead.GapToLeader:0.0}s{GapNote(ahead, c)} to {_state.DriverName(ahead.CarIdx)} ahead{(onScreen.Contains(ahead.CarIdx) ? "" : " (off screen)")}");
                 if (behind is not null)
-                    notes.Add($"{behind.GapToLeader - c.GapToLeader:0.0}s{GapNote(c, behind)} ahead of {abs.DriverName(behind.CarIdx)} behind{(onScreen.Contains(behind.CarIdx) ? "" : " (off screen)")}");
+                    notes.Add($"{behind.GapToLeader - c.GapToLeader:0.0}s{GapNote(c, behind)} ahead of {_state.DriverName(behind.CarIdx)} behind{(onScreen.Contains(behind.CarIdx) ? "" : " (off screen)")}");
 
-                var gaps = abs.Gaps;
+                var gaps = _state.Gaps;
                 if (gaps.GetValueOrDefault(c.CarIdx) is { } own)
                     notes.Add(own.Describe(true));
                 // Describes the car chasing this one, found as the gap whose AheadIdx points here;
                 // only the first match is used.
                 if (gaps.Values.FirstOrDefault(g => g.AheadIdx == c.CarIdx) is { } chaser)
                     notes.Add(chaser.Describe(false));
-                if (abs.RaceSoFar.TryGetValue(c.CarIdx, out var soFar))
+                if (_state.RaceSoFar.TryGetValue(c.CarIdx, out var soFar))
                     notes.Add("race so far: " + soFar);
             }
 
             // A finishing place is named only for the winner, after results are read out, or once
             // this car's result has been called, so the model cannot announce a place early.
             if (phase == RacePhase.PostRace)
-                notes.Add(!abs.Finished.TryGetValue(c.CarIdx, out var place)
+                notes.Add(!_state.Finished.TryGetValue(c.CarIdx, out var place)
                     ? "yet to take the flag"
-                    : place == 1 || abs.ResultsIn || _resultsCalled.Contains(c.CarIdx)
+                    : place == 1 || _state.ResultsIn || _resultsCalled.Contains(c.CarIdx)
                         ? $"finished P{place}"
                         : "has taken the flag, result not announced yet (don't say where they finished)");
 
-            if (qualifying && abs.Quali.TryGetValue(c.CarIdx, out var qualiStatus))
+            if (qualifying && _state.Quali.TryGetValue(c.CarIdx, out var qualiStatus))
                 notes.Add(qualiStatus.Describe());
 
             if (phase != RacePhase.PreRace)
@@ -233,7 +233,7 @@ public sealed partial class CommentaryService : BackgroundService
         // Notes younger than a minute are excluded because they were just called live; the top six
         // are chosen by camera, weight and recency, then re-sorted by session time so they read in
         // race order.
-        var notes = abs.Story
+        var notes = _state.Story
             .Where(n => (now - n.At).TotalSeconds >= 60d && n.Cars.Any(shown.Contains))
             .OrderByDescending(n => n.Cars.Contains(cam))
             .ThenByDescending(n => n.Weight)
@@ -252,10 +252,25 @@ public sealed partial class CommentaryService : BackgroundService
     {
         if (c.OnPitRoad) return "in the pits";
         if (c.TrackSurface == 0) return "off the track right now";
-        if (!abs.Speeds.TryGetValue(c.CarIdx, out var speed)) return "";
+        if (!_state.Speeds.TryGetValue(c.CarIdx, out var speed)) return "";
         // Below 3 m/s the car counts as stationary; speed is multiplied by 3.6 to give km/h, so 50
         // m/s reads as 180 km/h.
         return speed < 3f ? "stationary right now" : $"doing {speed * 3.6:0} km/h right now";
+    }
+
+    /// <summary>How close the two cars are on track, for after a gap: " (about 8m, right on the
+    /// tail)"; empty when the distance is unknown.</summary>
+    private string GapNote(CarState ahead, CarState behind) =>
+        _state.Closeness(ahead, behind) is { Length: > 0 } c ? $" ({c})" : "";
+
+    /// <summary>A lap time to a tenth, rated against the other times shown: the quickest of
+    /// them, or how far off it.</summary>
+    private static string LapTimeNote(float time, List<float> times)
+    {
+        var quickest = times.DefaultIfEmpty(time).Min();
+        return LapTime.Format(time) + (times.Distinct().Count() < 2 ? ""
+            : time - quickest < 0.05f ? " (the quickest shown)"
+            : $" ({time - quickest:0.0}s off the quickest shown)");
     }
 
     private static string DescribeFlags(uint flags)
@@ -373,7 +388,7 @@ public sealed partial class CommentaryService : BackgroundService
     private List<int> FindSubjects(string line, IEnumerable<int> eventCars)
     {
         var subjects = new List<int>(eventCars.Distinct());
-        foreach (var driver in abs.Drivers.Values)
+        foreach (var driver in _state.Drivers.Values)
         {
             // Pace car and spectators are never subjects even if their names appear in the line.
             if (!driver.IsPaceCar && !driver.IsSpectator && !subjects.Contains(driver.CarIdx) && Mentions(line, driver))
@@ -383,5 +398,5 @@ public sealed partial class CommentaryService : BackgroundService
     }
 
     private bool Mentions(string line, int carIdx) =>
-        abs.Drivers.TryGetValue(carIdx, out var driver) && Mentions(line, driver);
+        _state.Drivers.TryGetValue(carIdx, out var driver) && Mentions(line, driver);
 }

@@ -118,16 +118,16 @@ public sealed partial class CommentaryService : BackgroundService
     /// Cars that have not finished get int.MaxValue, so they sort after every finisher.
     /// </summary>
     private int FinishOrder(RaceEvent e)
-        => abs.Finished.GetValueOrDefault(e.CarIdx, int.MaxValue);
+        => _state.Finished.GetValueOrDefault(e.CarIdx, int.MaxValue);
 
     /// <summary>
     /// These event types describe a state that persists rather than a single moment.
     /// </summary>
     internal static bool IsOngoing(RaceEvent e)
-        => e.Type is RaceEventType.Dog or RaceEventType.Battle or RaceEventType.Stopped or RaceEventType.Crash;
+        => e.Type is RaceEventType.OffTrack or RaceEventType.Battle or RaceEventType.Stopped or RaceEventType.Crash;
 
     private void MarkGridWalkDone(CommentaryLine line)
-        => abs.GridWalkDone = line.Done;
+        => _state.GridWalkDone = line.Done;
 
     private bool MayCallOffScreen(RaceEvent e)
         => e.AllowOffScreen || Notable(e);

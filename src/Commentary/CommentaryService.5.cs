@@ -135,7 +135,7 @@ public sealed partial class CommentaryService : BackgroundService
                 // Audio is prepared for every line before waiting, so it can play straight away
                 // once the hold resolves; a false result discards the batch.
                 foreach (var line in lines)
-                    _queue.Prepare(line.text, IsDuo ? line.speaker.Name : null, line.expensive);
+                    _speech.Prepare(line.text, IsDuo ? line.speaker.Name : null, line.expensive);
 
                 if (!await holdUntil)
                     return;
@@ -170,4 +170,33 @@ public sealed partial class CommentaryService : BackgroundService
             }
         }
     }
+
+    /// <summary>The scene for the welcome: where we are, the time of day at the track, the
+    /// weather and what we're racing today.</summary>
+    private string DescribeScene()
+    {
+        var snap = _state.Latest;
+        var place = string.Join(", ", new[] { _state.TrackName, _state.TrackConfig, _state.TrackCity, _state.TrackCountry }
+            .Where(s => !string.IsNullOrWhiteSpace(s)));
+        var entrants = _state.Drivers.Values.Where(d => !d.IsPaceCar && !d.IsSpectator).ToList();
+        var cars = string.Join(", ", entrants.Select(d => d.CarName).Where(n => !string.IsNullOrWhiteSpace(n)).Distinct());
+        var session = snap is null ? null : _state.SessionOf(snap);
+        var today = string.Join(" - ", new[] { _league.Value.Season, _league.Value.SessionTitle, _state.SessionType }
+            .Where(s => !string.IsNullOrWhiteSpace(s)));
+
+        var scene = new StringBuilder("THE SCENE:\n");
+        scene.AppendLine($"Where: {(place.Length > 0 ? place : "unknown")}.");
+        if (snap is { TimeOfDay: >= 0 })
+            scene.AppendLine($"Time of day at the track: {TimeSpan.FromSeconds(snap.TimeOfDay):hh\\:mm}.");
+        if (snap?.Weather is { } weather)
+            scene.AppendLine($"Weather: {weather.Describe()}.");
+        scene.AppendLine($"Today: {today}" +
+            (session?.Laps is > 0 ? $", {session.Laps} laps" : session?.TimeSeconds is > 0 ? $", {session.TimeSeconds / 60:0} minutes" : "") +
+            $", {entrants.Count} cars{(cars.Length > 0 ? ": " + cars : "")}.");
+        return scene.ToString();
+    }
+
+    /// <summary>Everyone in the booth by name and role, lead first.</summary>
+    private string Introductions() => string.Join(", ",
+        Booth.Select((c, i) => $"{c.Name} ({c.Role ?? (i == 0 ? "lead commentator" : "co-commentator")})"));
 }

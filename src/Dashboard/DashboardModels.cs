@@ -92,7 +92,7 @@ public sealed class BroadcastStatus
     }
 
     /// <summary>The latest RaceUpdate (headline, snippet) and when it was sent.</summary>
-    public (RaceUpdateInfo Summary, DateTime At)? RaceUpdate { get; set; }
+    public (RaceUpdateInfo Info, DateTime At)? RaceUpdate { get; set; }
 }
 
 /// <summary>
