@@ -43,7 +43,7 @@ public sealed class GapTracker
     public void Reset()
     {
         _trails.Clear();
-        _state.Gaps = new();
+        _state.Gaps = new Dictionary<int, GapTrend>();
     }
 
     /// <summary>One update per telemetry snapshot; outside racing the record is dropped.</summary>

@@ -211,13 +211,13 @@ internal sealed class QualifyingTracker(RaceState state) {
 
         pq.QualiSession = new QualiSessionStatus(
             Rules: rules,
-            TimeRemainingSeconds: timed && racing && !flagOut ? Math.Max(0, cur.SessionTimeRemaining) : null,
+            TimeLeft: timed && racing && !flagOut ? Math.Max(0, cur.SessionTimeRemaining) : null,
             FlagOut: flagOut,
             PoleCarIdx: timedPole?.CarIdx ?? -1,
-            PoleTimeSeconds: timedPole?.BestLapTime ?? 0,
-            CarsImprovable: board.Count(s => s.CanImprove),
-            CarsUnranked: board.Count(s => s.ProvisionalPos == 0),
-            PoleTimeFlowSeconds: racing ? poleTime : null);
+            PoleTime: timedPole?.BestLapTime ?? 0,
+            CanImprove: board.Count(s => s.CanImprove),
+            NoTimeYet: board.Count(s => s.ProvisionalPos == 0),
+            FinishCountdown: racing ? poleTime : null);
 
         // Everything below only means something once cars are actually out
         // there.
@@ -234,7 +234,7 @@ internal sealed class QualifyingTracker(RaceState state) {
             var who = pq.DriverName(c.CarIdx);
             var lap = session?.IsLoneQualifying == true || (session?.Laps != null && !timed) ? "starts their final timed lap" : "starts their final flying lap before the clock runs out";
             var where = st.ProvisionalPos > 0 ? $"last chance to improve on provisional P{st.ProvisionalPos} ({LapTime.Format(c.BestLapTime, 3)})" : "last chance to set a time at all";
-            events.Add(new(RaceEventType.QualifyingLastChance, st.ProvisionalPos > 0 && st.ProvisionalPos <= 3 ? 8 : 7, $"{who} {lap} - {where}", CarIdx: c.CarIdx, At: t, Approved: false, ExpiresInSeconds: 20));
+            events.Add(new(RaceEventType.QualifyingLastChance, st.ProvisionalPos > 0 && st.ProvisionalPos <= 3 ? 8 : 7, $"{who} {lap} - {where}", CarIdx: c.CarIdx, SessionTime: t, AllowOffScreen: false, MaxAgeSeconds: 20));
         }
 
         // ---- the clock, at the marks that are worth a call ----
@@ -247,7 +247,7 @@ internal sealed class QualifyingTracker(RaceState state) {
                     && total > mark * 60 + 30  // a session long enough that this mark means something
                     && _clockCalled.Add(mark))
                     events.Add(new(RaceEventType.QualifyingClock, 8,
-                                   ClockCall(MinuteWords[mark] + " left in qualifying.", cur, board, timedPole), At: t, Approved: true, ExpiresInSeconds: 30));
+                                   ClockCall(MinuteWords[mark] + " left in qualifying.", cur, board, timedPole), SessionTime: t, AllowOffScreen: true, MaxAgeSeconds: 30));
             }
         }
 
@@ -258,7 +258,7 @@ internal sealed class QualifyingTracker(RaceState state) {
                     + (on.Count > 0
                         ? "Still on a final flying lap and able to improve: " + Names(on.Take(6)) + (on.Count > 6 ? $" and {on.Count - 6} more" : "") + ". Everyone else's time stands."
                         : "Nobody is on a flying lap, so the provisional grid is the final grid" + (timedPole == null ? "." : $": pole for {pq.DriverName(timedPole.CarIdx)} with a {LapTime.Format(timedPole.BestLapTime, 3)}."));
-            events.Add(new(RaceEventType.QualifyingClock, 9, msg, At: t, Approved: true, ExpiresInSeconds: 30));
+            events.Add(new(RaceEventType.QualifyingClock, 9, msg, SessionTime: t, AllowOffScreen: true, MaxAgeSeconds: 30));
         }
 
         // ---- the result, once nobody can improve or the dust has settled ----
@@ -268,7 +268,7 @@ internal sealed class QualifyingTracker(RaceState state) {
             if (board.All(s => !s.CanImprove) || t - _flagAt >= 180) {
                 _resultCalled = true;
                 events.Add(new(RaceEventType.QualifyingResult, 9, ResultCall(timedCars, cur),
-                               CarIdx: timedPole.CarIdx, At: t, Approved: true, ExpiresInSeconds: 60));
+                               CarIdx: timedPole.CarIdx, SessionTime: t, AllowOffScreen: true, MaxAgeSeconds: 60));
             }
         }
 
@@ -290,7 +290,7 @@ internal sealed class QualifyingTracker(RaceState state) {
                  : c.OnPitRoad || c.TrackSurface < 0 ? QualiRunKind.InPits
                  : run.OutLap ? QualiRunKind.OutLap
                  : push > 0 && frac > 0.25 && elapsed > push * frac * 1.12 + 4 ? QualiRunKind.Flying
-                 : QualiRunKind.OnTrack;
+                 : QualiRunKind.Slow;
 
         int left;
         if (kind == QualiRunKind.Done)

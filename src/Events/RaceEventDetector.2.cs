@@ -13,7 +13,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     {
         var now = DateTime.UtcNow;
         var t = cur.SessionTime;
-        var phase = rk.PhaseOf(cur);
+        var phase = _state.PhaseOf(cur);
 
         var prevById = prev.Cars.ToDictionary(c => c.CarIdx);
         foreach (var c in cur.Cars)
@@ -23,7 +23,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         {
             _raceStartedAt = t;
             _lastUpdateAt = t;
-            if (rk.IsRaceSession)
+            if (_state.IsRaceSession)
             {
                 // Leader at the flag: the first running car, or else the car furthest
                 // along among those out on track.
@@ -34,7 +34,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                 Emit(new RaceEvent(RaceEventType.RaceStart, 10,
                     first == null
                         ? "Green flag! They cross the start line and the race is underway!"
-                        : $"Green flag! {rk.DriverName(first.CarIdx)} leads the field across the start line and the race is underway!",
+                        : $"Green flag! {_state.DriverName(first.CarIdx)} leads the field across the start line and the race is underway!",
                     first?.CarIdx ?? -1, -1, t, true, SpeedProfileSamples));
             }
             else
@@ -47,11 +47,11 @@ public sealed partial class RaceEventDetector : BackgroundService
 
         DetectFlags(prev.SessionFlags, cur.SessionFlags, t);
         DetectPaceCar(prev, cur, t);
-        _gaps.Update(cur, rk.IsRaceSession && phase == RacePhase.Racing &&
+        _gaps.Update(cur, _state.IsRaceSession && phase == RacePhase.Racing &&
                           cur.SessionState == SessionState.Racing);
-        _storylines.Update(cur, rk.IsRaceSession && phase == RacePhase.Racing &&
+        _storylines.Update(cur, _state.IsRaceSession && phase == RacePhase.Racing &&
                                 cur.SessionState == SessionState.Racing);
-        RescoreCost(cur, t, rk.IsRaceSession && phase == RacePhase.Racing);
+        RescoreCost(cur, t, _state.IsRaceSession && phase == RacePhase.Racing);
 
         DetectSpeedsAndCrashes(prev, cur, prevById, phase, now);
         DetectIncidents(cur, phase, t, now);
@@ -59,7 +59,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         DetectPreRace(cur, t);
 
         foreach (var e in _weather.Update(cur,
-                     IsQualifying && rk.QualiSession is not { FlagOut: true }))
+                     IsQualifying && _state.QualiSession is not { FlagOut: true }))
             Emit(e);
 
         if (IsQualifying)
@@ -88,7 +88,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             if (ch.OnPitRoad && !c.OnPitRoad) _stintStart[c.CarIdx] = c.LapCompleted;
             // Stint laps are written for every car that has a previous entry, even outside racing
             // phases, so the value stays current through practice and pre-race.
-            rk.StintLaps[c.CarIdx] = Math.Max(0, c.LapCompleted - _stintStart.GetValueOrDefault(c.CarIdx));
+            _state.StintLaps[c.CarIdx] = Math.Max(0, c.LapCompleted - _stintStart.GetValueOrDefault(c.CarIdx));
 
             if (!raceEvents) continue;
             if (ch.TrackSurface != TrackSurface.OnTrack) continue;
@@ -100,7 +100,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             var involvement = Involvement(c, cur, t);
             if (involvement is not { } inv) continue;
             var (near, hit) = inv;
-            var car = rk.DriverName(c.CarIdx);
+            var car = _state.DriverName(c.CarIdx);
 
             var carPhase = CarPhase(phase, c.CarIdx, t);
             var alongside = carPhase == RacePhase.PostRace || IsQualifying || hit.Count > 0 || near.Count > 0
@@ -109,7 +109,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             var text = alongside is { } rival
                 ? $"{car} goes off track" +
                   $"{Pos(c.CarIdx, " running P{0}")} in a tight scrap with" +
-                  $" {rk.DriverName(rival)} - it looks as though the two touched!"
+                  $" {_state.DriverName(rival)} - it looks as though the two touched!"
                 : hit.Count > 0
                     ? $"{car} goes off as well, at the same spot as {Names(hit)}!"
                     : near.Count > 0
@@ -142,22 +142,22 @@ public sealed partial class RaceEventDetector : BackgroundService
             return;
 
         var order = cur.Running.ToList();
-        if (rk.IsRaceSession && phase == RacePhase.Racing)
-            foreach (var c in order) rk.RacePositions[c.CarIdx] = c.Position;
-        if (rk.IsRaceSession)
+        if (_state.IsRaceSession && phase == RacePhase.Racing)
+            foreach (var c in order) _state.RacePositions[c.CarIdx] = c.Position;
+        if (_state.IsRaceSession)
             DetectRaceUpdate(cur, order, t);
 
         var movingPv = cur.Cars.Where(c => !c.OnPitRoad && c.TrackSurface >= 0).ToList();
         // Stops are only reported while at least half of the cars on track (and at least two) are
         // above 5, so a stationary field under a slow phase raises no stop calls.
         var fastOverall = movingPv.Count >= 2 &&
-                          movingPv.Count(c => rk.Speeds.GetValueOrDefault(c.CarIdx) > 5) * 2
+                          movingPv.Count(c => _state.Speeds.GetValueOrDefault(c.CarIdx) > 5) * 2
                           >= movingPv.Count;
         // stepPv is 10 metres as a fraction of a lap. For a 5000 m track that is 0.002, which also
         // serves as the fallback when the length is unknown.
-        var stepPv = rk.TrackLengthMeters > 0 ? 10.0 / rk.TrackLengthMeters : 0.002;
+        var stepPv = _state.TrackLengthMeters > 0 ? 10.0 / _state.TrackLengthMeters : 0.002;
 
-        if (rk.IsRaceSession) TrackPhysicalPasses(prevById, cur, t);
+        if (_state.IsRaceSession) TrackPhysicalPasses(prevById, cur, t);
 
         var lapsRemaining = cur.LapsRemaining;
         var finalStretch = lapsRemaining is >= 0 and <= 1;
@@ -168,7 +168,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         // Leader change - reported only once the new leader has held the top for a few
         // seconds, so a brief flicker doesn't read as "takes the lead" and then
         // "gets it back" a moment later.
-        if (rk.IsRaceSession && leader != null)
+        if (_state.IsRaceSession && leader != null)
         {
             // A backwards session time (a replay or session reset) drops any pending candidate and
             // adopts the current leader without announcing a change.
@@ -197,16 +197,16 @@ public sealed partial class RaceEventDetector : BackgroundService
                 var briefAim = PassTime(leader.CarIdx, beatenIdx, t);
                 _tookPlaceAt[(leader.CarIdx, beatenIdx)] = t;
                     Emit(new RaceEvent(RaceEventType.LeaderChange, 9,
-                        $"{rk.DriverName(leader.CarIdx)} takes the lead from {rk.DriverName(beatenIdx)}" +
+                        $"{_state.DriverName(leader.CarIdx)} takes the lead from {_state.DriverName(beatenIdx)}" +
                         $"{(beatenCar != null ? PassedTrouble(beatenCar, t) : "")}" +
                         $"{(briefAim is { } ba ? Spot(PctAt(leader.CarIdx, ba)) : "")}",
                         leader.CarIdx, beatenIdx, briefAim ?? t, false, null, null, null,
                         briefAim.HasValue, false,
-                        rm.Incident(RaceEventType.LeaderChange, [leader.CarIdx, beatenIdx])));
+                        _scorer.Incident(RaceEventType.LeaderChange, [leader.CarIdx, beatenIdx])));
             }
         }
 
-        var changeAtPodium = rk.IsRaceSession && prevLeader != null && leader != null &&
+        var changeAtPodium = _state.IsRaceSession && prevLeader != null && leader != null &&
                              prevLeader.CarIdx != leader.CarIdx;
 
 
@@ -214,11 +214,11 @@ public sealed partial class RaceEventDetector : BackgroundService
         foreach (var c in cur.Cars)
         {
             if (!prevById.TryGetValue(c.CarIdx, out var p)) continue;
-            var name = rk.DriverName(c.CarIdx);
+            var name = _state.DriverName(c.CarIdx);
 
             // P1 is excluded here because gaining the lead is reported by the delayed
             // leader-change logic above.
-            if (rk.IsRaceSession && p.Position > 0 && c.Position > 1 &&
+            if (_state.IsRaceSession && p.Position > 0 && c.Position > 1 &&
                 c.Position < p.Position && !c.OnPitRoad)
             {
                 // The passed car is the one that held this car's old... no, its new position in
@@ -241,7 +241,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                     if (changeAt3) changeAtPodium = true;
                     Emit(new RaceEvent(RaceEventType.Overtake,
                         topMargin ? 8 : 6,
-                        $"{name} passes {rk.DriverName(passedCar.CarIdx)}" +
+                        $"{name} passes {_state.DriverName(passedCar.CarIdx)}" +
                         $"{PassedTrouble(passedCar, t)}" +
                         $" for P{c.Position}" +
                         $"{(finalStretch ? " on the final laps" : "")}" +
@@ -251,7 +251,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                         changeAt3 ? 20 : null,
                         null, null,
                         topMargin && atPct != null, false,
-                        rm.Incident(RaceEventType.Overtake, [c.CarIdx, passedCar.CarIdx])));
+                        _scorer.Incident(RaceEventType.Overtake, [c.CarIdx, passedCar.CarIdx])));
                 }
             }
 
@@ -283,37 +283,37 @@ public sealed partial class RaceEventDetector : BackgroundService
 
             // A car whose distance hasn't changed by more than a small step is stopped;
             // it is reported once it has stayed put for a few seconds after being fast.
-            var speed = rk.Speeds.GetValueOrDefault(c.CarIdx);
+            var speed = _state.Speeds.GetValueOrDefault(c.CarIdx);
             // The record holds where the car was, when it got there, when it was last fast, and
             // whether it was reported. Moving more than stepPv restarts the position and time but
             // keeps LastFast.
             if (!_stops.TryGetValue(c.CarIdx, out var rec))
-                rec = (c.TotalDistance, t, double.NegativeInfinity, false);
-            if (Math.Abs(c.TotalDistance - rec.Dist) > stepPv)
-                rec = (c.TotalDistance, t, rec.LastFast, false);
+                rec = (double.NegativeInfinity, t, c.TotalDistance, false);
+            if (Math.Abs(c.TotalDistance - rec.Position) > stepPv)
+                rec = (rec.LastFastAt, t, c.TotalDistance, false);
             if (speed > StopFastSpeed)
-                rec.LastFast = t;
+                rec.LastFastAt = t;
 
             // The car must have been still for 6 s, and it must have been fast no more than 8 s
             // before stopping. That reports a car that halts abruptly, not one that crawled to a
             // stop, and it reports it once per standstill.
-            if (!rec.Reported && fastOverall && c.TotalDistance > 0.05 &&
-                t - rec.At >= 6 && rec.At - rec.LastFast <= 8 &&
+            if (!rec.IncidentSeen && fastOverall && c.TotalDistance > 0.05 &&
+                t - rec.StopAt >= 6 && rec.StopAt - rec.LastFastAt <= 8 &&
                 CanIncident(c.CarIdx, now, false))
             {
-                rec.Reported = true;
+                rec.IncidentSeen = true;
                 // The moment is searched from 1 s before it was last fast to 1 s after it stopped,
                 // so the event time points at the slowdown.
-                var idx = FindMoment(c.CarIdx, rec.LastFast - 1, rec.At + 1, false);
-                var at = idx is { } ix ? ix.Time : t;
+                var idx = FindMoment(c.CarIdx, rec.LastFastAt - 1, rec.StopAt + 1, false);
+                var at = idx is { } ix ? ix.T : t;
                 var stopPlace = c.TrackSurface == TrackSurface.OffTrack
                     ? "has stopped off the track"
                     : "has stopped out on the circuit";
-                var score = rm.Incident(RaceEventType.CarStopped, [c.CarIdx],
+                var score = _scorer.Incident(RaceEventType.Stopped, [c.CarIdx],
                     idx is { } stopIx
-                        ? NearbyAt(stopIx.I, _frames[stopIx.I].Cars[c.CarIdx].Pct, [c.CarIdx])
+                        ? NearbyAt(stopIx.Frame, _frames[stopIx.Frame].Cars[c.CarIdx].Pct, [c.CarIdx])
                         : NearbyNow(cur, c.LapDistPct, [c.CarIdx]));
-                Emit(new RaceEvent(RaceEventType.CarStopped, 9,
+                Emit(new RaceEvent(RaceEventType.Stopped, 9,
                     $"{name} {stopPlace}!{Pos(c.CarIdx, " Running P{0}")}{Spot(c.LapDistPct)}",
                     c.CarIdx, -1, at, false, null, null, null,
                     true, idx.HasValue, score));
@@ -323,13 +323,13 @@ public sealed partial class RaceEventDetector : BackgroundService
             _stops[c.CarIdx] = rec;
         }
 
-        if (rk.IsRaceSession) DetectPodiumChange(order, changeAtPodium, t);
+        if (_state.IsRaceSession) DetectPodiumChange(order, changeAtPodium, t);
 
-        if (!rk.IsRaceSession) return;
+        if (!_state.IsRaceSession) return;
 
         DetectClosing(order, t);
 
-        var battleGap = rn.Value.BattleGapSeconds;
+        var battleGap = _options.Value.BattleGapSeconds;
 
         var close = new HashSet<(int, int)>();
         for (var i = 1; i < order.Count; i++)
@@ -341,7 +341,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             // never counts.
             if (ahead.Lap != behind.Lap) continue;
 
-            var interval = rk.Interval(ahead, behind);
+            var interval = _state.Interval(ahead, behind);
             if (interval <= 0 || interval > battleGap) continue;
 
             var key = (ahead.CarIdx, behind.CarIdx);
@@ -360,12 +360,12 @@ public sealed partial class RaceEventDetector : BackgroundService
             var used = _tookPlaceAt.TryGetValue((ahead.CarIdx, behind.CarIdx), out var at) &&
                        t >= at && t - at <= JustPassedSeconds;
             var aroundTag = used ? $", having lost the place to them {t - at:0} seconds ago (hanging on, not catching them)" : "";
-            Emit(new RaceEvent(RaceEventType.BattleUnderway, ahead.Position <= 3 ? 7 : 5,
-                $"{rk.DriverName(behind.CarIdx)} is {interval:0.0}s" +
-                (rk.Closeness(ahead, behind) is { Length: > 0 } c
+            Emit(new RaceEvent(RaceEventType.Battle, ahead.Position <= 3 ? 7 : 5,
+                $"{_state.DriverName(behind.CarIdx)} is {interval:0.0}s" +
+                (_state.Closeness(ahead, behind) is { Length: > 0 } c
                     ? $" ({c})"
                     : "") +
-                $" behind {rk.DriverName(ahead.CarIdx)} fighting for P{ahead.Position}" +
+                $" behind {_state.DriverName(ahead.CarIdx)} fighting for P{ahead.Position}" +
                 aroundTag,
                 behind.CarIdx, ahead.CarIdx, t));
         }

@@ -18,7 +18,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     private void DetectSpeedsAndCrashes(RaceSnapshot prev, RaceSnapshot cur, Dictionary<int, CarState> prevById, RacePhase phase, DateTime now)
     {
         var dt = cur.SessionTime - prev.SessionTime;
-        var len = rk.TrackLengthMeters;
+        var len = _state.TrackLengthMeters;
         // Gaps of 50 ms or less make speed too noisy, gaps over 2 s span too much to trust, and an
         // unknown track length makes metres meaningless, so such snapshot pairs are skipped
         // entirely.
@@ -42,7 +42,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             if (c.TrackSurface < IRacingSdkEnum.TrkLoc.OffTrack || !prevById.TryGetValue(c.CarIdx, out var was) || was.TrackSurface < IRacingSdkEnum.TrkLoc.OffTrack)
             {
                 _speedHistory.Remove(c.CarIdx);
-                rk.Speeds.TryRemove(c.CarIdx, out _);
+                _state.Speeds.TryRemove(c.CarIdx, out _);
                 continue;
             }
 
@@ -54,7 +54,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             // Distance is in laps, so laps times metres per lap over seconds gives m/s; e.g. 0.01
             // laps of a 5000 m track in 1 s is 50 m/s. Negative movement is clamped to 0.
             var speed = (float)Math.Max(0, moved * len / dt);
-            rk.Speeds[c.CarIdx] = speed;
+            _state.Speeds[c.CarIdx] = speed;
             samples[c.CarIdx] = new Sample(speed, c.LapDistPct, c.TrackSurface, c.OnPitRoad);
             var usual = NormalSpeed(c.LapDistPct);
             RecordTrackSpeed(c, speed);
@@ -94,8 +94,8 @@ public sealed partial class RaceEventDetector : BackgroundService
             // A slow drop to a speed cars normally do here is just a braking zone.
             if (!sharp && usual is { } normal && speed >= normal * NormalSpeedFraction)
             {
-                rp.LogInformation("Ignoring speed drop on {Driver}: {Peak:0} -> {Speed:0} m/s at {T:0.0}s, but cars usually do {Usual:0} m/s here (braking zone)",
-                    rk.DriverName(c.CarIdx), peak, speed, t, normal);
+                _logger.LogInformation("Ignoring speed drop on {Driver}: {Peak:0} -> {Speed:0} m/s at {T:0.0}s, but cars usually do {Usual:0} m/s here (braking zone)",
+                    _state.DriverName(c.CarIdx), peak, speed, t, normal);
                 history.Clear();
                 continue;
             }
@@ -107,10 +107,10 @@ public sealed partial class RaceEventDetector : BackgroundService
             // Clearing history before emitting stops the same drop from producing a second crash
             // on the next snapshot.
             history.Clear();
-            rp.LogInformation("Speed-drop crash on {Driver} ({Kind}): {Peak:0} -> {Speed:0} m/s at {T:0.0}s",
-                rk.DriverName(c.CarIdx), sharp ? "sharp" : "slow", sharp ? recentPeak : peak, speed, t);
+            _logger.LogInformation("Speed-drop crash on {Driver} ({Kind}): {Peak:0} -> {Speed:0} m/s at {T:0.0}s",
+                _state.DriverName(c.CarIdx), sharp ? "sharp" : "slow", sharp ? recentPeak : peak, speed, t);
             if (inv.Item1.Count + inv.Item2.Count > 0)
-                rp.LogInformation("  with {Fresh} (lost speed too) and {Earlier} (from a recent incident nearby)", Names(inv.Item1), Names(inv.Item2));
+                _logger.LogInformation("  with {Fresh} (lost speed too) and {Earlier} (from a recent incident nearby)", Names(inv.Item1), Names(inv.Item2));
             EmitMishap(RaceEventType.Crash, 10, CrashDescription(c, inv, CarPhase(phase, c.CarIdx, t), false), c.CarIdx, c.LapDistPct, inv, t, now, 10, false,
                 cars => NearbyNow(cur, c.LapDistPct, cars), false);
         }
@@ -126,7 +126,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     // Buckets are 20m apart. Lets the detector tell "braking" from "crashed".
     private void RecordTrackSpeed(CarState c, float speed)
     {
-        var len = rk.TrackLengthMeters;
+        var len = _state.TrackLengthMeters;
         // A changed track length invalidates every bucket, so the whole profile and per-car bucket
         // tracking are reset.
         if (len != _trackSpeedsLength) { _trackSpeeds.Clear(); _trackSpeedBucket.Clear(); _trackSpeedsLength = len; }
@@ -143,7 +143,7 @@ public sealed partial class RaceEventDetector : BackgroundService
 
     private float? NormalSpeed(double pct)
     {
-        var len = rk.TrackLengthMeters;
+        var len = _state.TrackLengthMeters;
         if (len <= 0 || len != _trackSpeedsLength || pct < 0) return null;
         // The bucket count rounds up, so a final partial bucket still exists and the neighbour
         // lookup wraps across the start/finish line.
@@ -168,7 +168,7 @@ public sealed partial class RaceEventDetector : BackgroundService
 
     private string CrashDescription(CarState c, (List<int>, List<int>) inv, RacePhase phase, bool damaged)
     {
-        var name = rk.DriverName(c.CarIdx);
+        var name = _state.DriverName(c.CarIdx);
         if (inv.Item2.Count > 0)
             return phase == RacePhase.PostRace
                 ? name + " is caught up with " + Names(inv.Item2) + " after the flag!"
@@ -207,8 +207,8 @@ public sealed partial class RaceEventDetector : BackgroundService
             .Where(m => m.Cars.Contains(c.CarIdx) && !m.Minor && t - m.T is >= 0 and <= 15)
             .Select(m => (double?)(t - m.T))
             .FirstOrDefault();
-        rp.LogInformation("Meatball up on {Driver} at {T:0.0}s: {Speed:0} m/s now, peaked at {Peak:0} m/s {Ago:0.0}s earlier; crash already called {Called}",
-            rk.DriverName(c.CarIdx), t, speed, peak, t - peakAt, calledAgo is { } ago ? $"{ago:0.0}s ago" : "no");
+        _logger.LogInformation("Meatball up on {Driver} at {T:0.0}s: {Speed:0} m/s now, peaked at {Peak:0} m/s {Ago:0.0}s earlier; crash already called {Called}",
+            _state.DriverName(c.CarIdx), t, speed, peak, t - peakAt, calledAgo is { } ago ? $"{ago:0.0}s ago" : "no");
     }
 
     private void CallMeatballCrash(CarState c, RaceSnapshot cur, RacePhase phase, double t, DateTime now)
@@ -233,10 +233,10 @@ public sealed partial class RaceEventDetector : BackgroundService
         }
         if (involved is not { } inv) return;
 
-        rp.LogInformation("Meatball crash on {Driver}: impact {Seconds:0.0}s back ({How})",
-            rk.DriverName(c.CarIdx), t - at, moment is null ? "not found in trail" : "pinned in trail");
+        _logger.LogInformation("Meatball crash on {Driver}: impact {Seconds:0.0}s back ({How})",
+            _state.DriverName(c.CarIdx), t - at, moment is null ? "not found in trail" : "pinned in trail");
         if (inv.Item1.Count + inv.Item2.Count > 0)
-            rp.LogInformation("  with {Fresh} (lost speed too) and {Earlier} (from a recent incident nearby)", Names(inv.Item1), Names(inv.Item2));
+            _logger.LogInformation("  with {Fresh} (lost speed too) and {Earlier} (from a recent incident nearby)", Names(inv.Item1), Names(inv.Item2));
         EmitMishap(RaceEventType.Crash, 10, CrashDescription(c, inv, CarPhase(phase, c.CarIdx, at), true), c.CarIdx, pct, inv, at, now, 10, moment.HasValue,
             cars => moment is { } hit ? NearbyAt(hit.Item1, pct, cars) : NearbyNow(cur, pct, cars), false);
     }
@@ -244,7 +244,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     // Incident points of 2x or more, pinned back to the moment in the trail where they happened.
     private void DetectIncidents(RaceSnapshot cur, RacePhase phase, double t, DateTime now)
     {
-        foreach (var d in rk.Drivers.Values)
+        foreach (var d in _state.Drivers.Values)
         {
             if (d.IsPaceCar || d.IsSpectator || d.Incidents < 0) continue;
             // The first reading for a driver only sets a baseline, so points already held when
@@ -310,9 +310,9 @@ public sealed partial class RaceEventDetector : BackgroundService
             if (heavy && fresh.Count == 0 && earlier.Count == 0 && nearest is { } near) fresh.Add(near);
 
             if (moment is { } pinned)
-                rp.LogInformation("{Driver}'s {Delta}x pinned to {Seconds:0.0}s before it was reported", d.Name, delta, t - pinned.Item2);
+                _logger.LogInformation("{Driver}'s {Delta}x pinned to {Seconds:0.0}s before it was reported", d.Name, delta, t - pinned.Item2);
             else
-                rp.LogInformation("Couldn't pin down when {Driver}'s {Delta}x happened", d.Name, delta);
+                _logger.LogInformation("Couldn't pin down when {Driver}'s {Delta}x happened", d.Name, delta);
 
             var who = Names(earlier.Concat(fresh));
             var what = heavy
@@ -329,7 +329,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             // of through mishap handling.
             if (pct is null)
                 Emit(new RaceEvent(RaceEventType.Incident, 10, text, d.CarIdx, -1, t, false, 12, null, null, false, false,
-                    rm.Incident(RaceEventType.Incident, [d.CarIdx], 0, PointsAround(at, [d.CarIdx]), null, 0), null, 0) { HeavyContact = heavy });
+                    _scorer.Incident(RaceEventType.Incident, [d.CarIdx], 0, PointsAround(at, [d.CarIdx]), null, 0), null, 0) { HeavyContact = heavy });
             else
                 EmitMishap(RaceEventType.Incident, 10, text, d.CarIdx, pct.Value, (fresh, earlier), at, now, 12, moment.HasValue,
                     cars => moment is { } hit ? NearbyAt(hit.Item1, pct.Value, cars) : NearbyNow(cur, pct.Value, cars), false);

@@ -36,7 +36,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             // This is the peak speed over the last second. With no samples in that window it is 0,
             // which always fails the 12 check below.
             var peak = hist.Where(x => x.T >= t - 1).Select(x => x.Speed).DefaultIfEmpty(0f).Max();
-            var now = rk.Speeds.GetValueOrDefault(o.CarIdx);
+            var now = _state.Speeds.GetValueOrDefault(o.CarIdx);
             // All three tests must hold: the car was doing at least 12, it shed at least
             // BrakingLossPerSecond, and it is now at no more than 60% of that peak. For example,
             // peak 30 and now 15 is a loss of 15 with 15 <= 18, so it counts if
@@ -62,12 +62,12 @@ public sealed partial class RaceEventDetector : BackgroundService
         // A pass is a cause when its slower car is among these cars and it happened in the 4 s up
         // to t. The most recent such pass wins.
         var cause = _tookPlaceAt
-            .Where(p => cars.Contains(p.Key.Slower) && t >= p.Value && t - p.Value <= 4)
+            .Where(p => cars.Contains(p.Key.OvertakenIdx) && t >= p.Value && t - p.Value <= 4)
             .Select(p => (p.Key, p.Value)).OrderByDescending(p => p.Value).FirstOrDefault();
         // With no match, FirstOrDefault gives a default tuple whose time is 0, so this test means
         // a pass was found.
         if (cause.Value > 0)
-            desc += $" (just after {rk.DriverName(cause.Key.Slower)} was passed by {rk.DriverName(cause.Key.Faster)}, so that pass was no clean one)";
+            desc += $" (just after {_state.DriverName(cause.Key.OvertakenIdx)} was passed by {_state.DriverName(cause.Key.OvertakerIdx)}, so that pass was no clean one)";
         var down = TroubleSpot(cars, pct, t);
         // A repeat-trouble note replaces the plain place note and is not added alongside it.
         desc += down.Length > 0 ? down : Spot(pct);
@@ -79,9 +79,9 @@ public sealed partial class RaceEventDetector : BackgroundService
         var nearbyNow = nearby is not null ? nearby(cars) : 0;
         var lost = TimeLost(cars, t);
         var ev = new RaceEvent(type, priority, desc, carIdx, others.FirstOrDefault(-1), t, false, maxAge,
-            involved: others.Count > 0 ? cars : null,
-            heavyContact: type != RaceEventType.Incident || pinpointed, pinpointed: pinpointed,
-            interest: rm.Incident(type, cars, nearbyNow, PointsAround(t, cars), lost, 0))
+            Cars: others.Count > 0 ? cars : null,
+            Replayable: type != RaceEventType.Incident || pinpointed, Pinpointed: pinpointed,
+            Interest: _scorer.Incident(type, cars, nearbyNow, PointsAround(t, cars), lost, 0))
         { HeavyContact = HasHeavyContact(t, cars), TimeLost = lost, SuspectedContact = unconfirmed };
         // Only an off-track with no other cars, or an unconfirmed one, is minor. Was holds the
         // positions known before the mishap so places lost can be measured later.
@@ -98,13 +98,13 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// </summary>
     private string TroubleSpot(int[] cars, double pct, double t)
     {
-        if (pct < 0 || pct > 1 || rk.TrackLengthMeters <= 0) return ""; // no usable place: say nothing about where
+        if (pct < 0 || pct > 1 || _state.TrackLengthMeters <= 0) return ""; // no usable place: say nothing about where
         // This is taken before the current trouble is added, so it holds only earlier trouble at
         // least 10 s old within SameCornerMeters.
-        var before = _trouble.Where(x => x.T < t - 10 && Metres(x.Pct, pct) <= SameCornerMeters).ToList();
+        var before = _trouble.Where(x => x.Time < t - 10 && Metres(x.X, pct) <= SameCornerMeters).ToList();
         // The same cars at the same spot within 10 s are recorded once, so a crash reported
         // several ways does not count as repeat trouble.
-        if (!_trouble.Any(x => Math.Abs(x.T - t) <= 10 && x.Cars.Intersect(cars).Any() && Metres(x.Pct, pct) <= SameCornerMeters))
+        if (!_trouble.Any(x => Math.Abs(x.Time - t) <= 10 && x.Cars.Intersect(cars).Any() && Metres(x.X, pct) <= SameCornerMeters))
             _trouble.Add((t, pct, cars));
         if (before.Count == 0) return "";
         var faces = cars.Where(c => before.Any(x => x.Cars.Contains(c))).ToList();
@@ -119,16 +119,16 @@ public sealed partial class RaceEventDetector : BackgroundService
         {
             // Each count includes this time. On a tie the first such car in cars order is named.
             var (car, reps) = faces.Select(c => (c, 1 + before.Count(x => x.Cars.Contains(c)))).OrderByDescending(x => x.Item2).First();
-            d += $", and the {Nth(reps)} time here for {rk.DriverName(car)}";
+            d += $", and the {Nth(reps)} time here for {_state.DriverName(car)}";
         }
         return d;
     }
 
     /// <summary>Describes a point on the lap (0..1) as metres past the start/finish line, along with the lap length.</summary>
-    private string LapPlace(double pct) => $"about {pct * rk.TrackLengthMeters:0} m past the start/finish line on this {rk.TrackLengthMeters / 1000:0.00} km lap";
+    private string LapPlace(double pct) => $"about {pct * _state.TrackLengthMeters:0} m past the start/finish line on this {_state.TrackLengthMeters / 1000:0.00} km lap";
 
     /// <summary>Where on the lap something happened, as a note for the commentary. Nothing if the place or the track length isn't known.</summary>
-    private string Spot(double? pct) => pct is >= 0 and <= 1 && rk.TrackLengthMeters > 0
+    private string Spot(double? pct) => pct is >= 0 and <= 1 && _state.TrackLengthMeters > 0
         ? $" ({LapPlace(pct.Value)}: if you're sure which corner or part of the track that is here, you can name it; otherwise don't say where)"
         : "";
 
@@ -166,8 +166,8 @@ public sealed partial class RaceEventDetector : BackgroundService
             m.Lost = lost; m.Places = places;
             ev.TimeLost = lost; ev.PlacesLost = places;
             var was = ev.Interest;
-            ev.Interest = rm.Incident(ev.Type, m.Cars, m.Nearby, PointsAround(m.T, m.Cars), m.Lost, m.Places);
-            if (ev.Interest != was) rp.LogInformation("[{Type}] {Description}: interest {Was:0} -> {Now:0}, it has cost {Lost:0.0}s and {Places} place(s)", ev.Type, ev.Description, was, ev.Interest, lost ?? 0, places);
+            ev.Interest = _scorer.Incident(ev.Type, m.Cars, m.Nearby, PointsAround(m.T, m.Cars), m.Lost, m.Places);
+            if (ev.Interest != was) _logger.LogInformation("[{Type}] {Description}: interest {Was:0} -> {Now:0}, it has cost {Lost:0.0}s and {Places} place(s)", ev.Type, ev.Description, was, ev.Interest, lost ?? 0, places);
         }
     }
 
@@ -186,13 +186,13 @@ public sealed partial class RaceEventDetector : BackgroundService
     {
         // Each chaser/ahead pair is repeated at most once per 120 s, or once per BigCutSeconds of
         // the slowest lap if that is longer.
-        var recent = Math.Max(120, rk.SlowestLapSeconds * BigCutSeconds);
-        foreach (var trend in rk.Gaps.Values)
+        var recent = Math.Max(120, _state.SlowestLapSeconds * BigCutSeconds);
+        foreach (var trend in _state.Gaps.Values)
         {
             var cut = trend.LastLap >= BigCutSeconds && trend.Gap <= 5;
             // A steady catch is only called while the gap is still wider than a battle, so cars
             // already fighting are left to other calls.
-            var catching = trend.Streak >= 3 && trend.PerLap >= 0.25 && trend.LapsToCatch is <= 5 && trend.Gap > rn.Value.BattleGapSeconds;
+            var catching = trend.Streak >= 3 && trend.PerLap >= 0.25 && trend.LapsToCatch is <= 5 && trend.Gap > _options.Value.BattleGapSeconds;
             if (!cut && !catching) continue;
             if (_closingAt.TryGetValue((trend.CarIdx, trend.AheadIdx), out var last) && t - last < recent) continue;
             var ahead = running.FirstOrDefault(c => c.CarIdx == trend.AheadIdx);
@@ -200,14 +200,14 @@ public sealed partial class RaceEventDetector : BackgroundService
             // the next pass.
             if (ahead is null) continue;
             _closingAt[(trend.CarIdx, trend.AheadIdx)] = t;
-            var chaser = rk.DriverName(trend.CarIdx);
-            var target = rk.DriverName(trend.AheadIdx);
+            var chaser = _state.DriverName(trend.CarIdx);
+            var target = _state.DriverName(trend.AheadIdx);
             var desc = cut
                 ? $"{chaser} has taken {trend.LastLap:0.0}s out of {target} in a single lap and is now {trend.Gap:0.0}s behind in the fight for P{ahead.Position}"
                 : $"{chaser} is reeling in {target} for P{ahead.Position}: {trend.Gap:0.0}s behind and closing by about {trend.PerLap:0.0}s a lap over the last {trend.Laps} laps";
             // A fight for the top three gets priority 7, others get 6.
             Emit(new RaceEvent(RaceEventType.Closing, ahead.Position <= 3 ? 7 : 6, desc,
-                trend.CarIdx, trend.AheadIdx, t, interest: rm.Closing(trend)));
+                trend.CarIdx, trend.AheadIdx, t, Interest: _scorer.Closing(trend)));
         }
     }
 
@@ -215,7 +215,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// Incident points given to each of the given cars within ten seconds of the given moment, summed per car.
     /// </summary>
     private Dictionary<int, int> PointsAround(double t, IReadOnlyCollection<int> cars) => _points
-        .Where(p => cars.Contains(p.Car) && Math.Abs(p.T - t) <= 10)
+        .Where(p => cars.Contains(p.Car) && Math.Abs(p.Time - t) <= 10)
         .GroupBy(p => p.Car).ToDictionary(g => g.Key, g => g.Sum(p => p.Points));
 
     /// <summary>
@@ -223,7 +223,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// seconds of the given moment.
     /// </summary>
     private bool HasHeavyContact(double t, IReadOnlyCollection<int> cars) =>
-        _points.Any(p => p.Points >= 4 && cars.Contains(p.Car) && Math.Abs(p.T - t) <= 10);
+        _points.Any(p => p.Points >= 4 && cars.Contains(p.Car) && Math.Abs(p.Time - t) <= 10);
 
     /// <summary>
     /// When this car and at least one of the given others got heavy incident points around
@@ -232,7 +232,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     private List<int> MultiCarContact(int carIdx, double at, IEnumerable<int> with)
     {
         // These are all cars with a heavy award (4+ points) within 10 s of the moment.
-        var multi = _points.Where(p => p.Points >= 4 && Math.Abs(p.T - at) <= 10).Select(p => p.Car).ToHashSet();
+        var multi = _points.Where(p => p.Points >= 4 && Math.Abs(p.Time - at) <= 10).Select(p => p.Car).ToHashSet();
         if (!multi.Contains(carIdx)) return null;
         var all = with.Prepend(carIdx).Distinct().Where(multi.Contains).ToList();
         // If any of these cars was already reported within 10 s, nothing is returned. This keeps
@@ -254,9 +254,9 @@ public sealed partial class RaceEventDetector : BackgroundService
         {
             var ev = m.Event;
             var was = ev.Interest;
-            ev.Interest = rm.Incident(ev.Type, m.Cars, m.Nearby, PointsAround(m.T, m.Cars), m.Lost, m.Places);
+            ev.Interest = _scorer.Incident(ev.Type, m.Cars, m.Nearby, PointsAround(m.T, m.Cars), m.Lost, m.Places);
             ev.HeavyContact |= HasHeavyContact(m.T, m.Cars);
-            if (ev.Interest != was) rp.LogInformation("[{Type}] {Description}: interest {Was:0} -> {Now:0} with incident points in", ev.Type, ev.Description, was, ev.Interest);
+            if (ev.Interest != was) _logger.LogInformation("[{Type}] {Description}: interest {Was:0} -> {Now:0} with incident points in", ev.Type, ev.Description, was, ev.Interest);
         }
     }
 
@@ -276,12 +276,12 @@ public sealed partial class RaceEventDetector : BackgroundService
             // share.
             var dt = Math.Min(1.0, _frames[i].T - _frames[i - 1].T);
             foreach (var (other, s) in _frames[i].Cars)
-                if (other != carIdx && other != rk.PaceCarIdx && !s.OnPit && s.Surface >= 0 && Metres(s.Pct, p.Pct) <= 6)
+                if (other != carIdx && other != _state.PaceCarIdx && !s.OnPit && s.Surface >= 0 && Metres(s.Pct, p.Pct) <= 6)
                     back[other] = back.GetValueOrDefault(other) + dt;
         }
         if (back.Count == 0) return null;
         var pick = back.OrderByDescending(kv => kv.Value).First();
-        rp.LogInformation("{Driver} went off with cars on top of them: {Cars} -> {Pick}", rk.DriverName(carIdx), string.Join(", ", back.Select(kv => $"{rk.DriverName(kv.Key)} {kv.Value:0}s")), rk.DriverName(pick.Key));
+        _logger.LogInformation("{Driver} went off with cars on top of them: {Cars} -> {Pick}", _state.DriverName(carIdx), string.Join(", ", back.Select(kv => $"{_state.DriverName(kv.Key)} {kv.Value:0}s")), _state.DriverName(pick.Key));
         return pick.Key;
     }
 
@@ -289,8 +289,8 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// How many other cars on track (not the pace car, not in the pits) are within 100 m of
     /// the given point on the lap right now.
     /// </summary>
-    private int NearbyNow(RaceSnapshot cur, double pct, ICollection<int> involved) => cur.Cars.Count(o => !involved.Contains(o.CarIdx) && o.CarIdx != rk.PaceCarIdx && !o.OnPitRoad && o.TrackSurface >= 0 && Metres(o.LapDistPct, pct) <= 100);
+    private int NearbyNow(RaceSnapshot cur, double pct, ICollection<int> involved) => cur.Cars.Count(o => !involved.Contains(o.CarIdx) && o.CarIdx != _state.PaceCarIdx && !o.OnPitRoad && o.TrackSurface >= 0 && Metres(o.LapDistPct, pct) <= 100);
 
     /// <summary>As <see cref="NearbyNow"/>, but at a recorded frame.</summary>
-    private int NearbyAt(int frame, double pct, ICollection<int> involved) => _frames[frame].Cars.Count(o => !involved.Contains(o.Key) && o.Key != rk.PaceCarIdx && !o.Value.OnPit && Metres(o.Value.Pct, pct) <= 100);
+    private int NearbyAt(int frame, double pct, ICollection<int> involved) => _frames[frame].Cars.Count(o => !involved.Contains(o.Key) && o.Key != _state.PaceCarIdx && !o.Value.OnPit && Metres(o.Value.Pct, pct) <= 100);
 }

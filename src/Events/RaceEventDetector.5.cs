@@ -150,14 +150,14 @@ public sealed partial class RaceEventDetector : BackgroundService
         // Lap fractions wrap, so the shorter way round is taken. 0.98 and 0.02 are 0.04 of a lap
         // apart, which is 160 m on the 4000 m fallback.
         double diff = Math.Abs(pctA - pctB) % 1;
-        return Math.Min(diff, 1 - diff) * (rk.TrackLengthMeters > 0 ? rk.TrackLengthMeters : 4000);
+        return Math.Min(diff, 1 - diff) * (_state.TrackLengthMeters > 0 ? _state.TrackLengthMeters : 4000);
     }
 
     private string Names(IEnumerable<int> cars)
     {
         // A single name comes back unchanged, and an empty list gives an empty string. For three
         // names, "A, B and C".
-        var names = cars.Distinct().Select(rk.DriverName).ToList();
+        var names = cars.Distinct().Select(_state.DriverName).ToList();
         if (names.Count > 1)
             return string.Join(", ", names[..^1]) + " and " + names[^1];
         return string.Concat(names);
@@ -215,7 +215,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                 .Select(x => x.Item2)
                 .DefaultIfEmpty(0f)
                 .Max();
-            float now = rk.Speeds.GetValueOrDefault(passed.CarIdx);
+            float now = _state.Speeds.GetValueOrDefault(passed.CarIdx);
             // Trouble needs a peak of at least 12 within the last second, a loss of at least the
             // braking threshold, and a current speed at or below 60% of that peak. For example, a
             // peak of 50 and a current speed of 20 qualifies.
@@ -227,8 +227,8 @@ public sealed partial class RaceEventDetector : BackgroundService
         {
             // Cars at 1 or below are left out so stopped cars don't drag the median down. The
             // median needs at least 4 moving cars.
-            var speeds = rk.Speeds.Values.Where(v => v > 1).OrderBy(v => v).ToList();
-            if (speeds.Count >= 4 && rk.Speeds.TryGetValue(passed.CarIdx, out var speed))
+            var speeds = _state.Speeds.Values.Where(v => v > 1).OrderBy(v => v).ToList();
+            if (speeds.Count >= 4 && _state.Speeds.TryGetValue(passed.CarIdx, out var speed))
             {
                 float median = speeds[speeds.Count / 2];
                 // Half the median or less counts as stricken. With a median of 40, that means 20
@@ -253,12 +253,12 @@ public sealed partial class RaceEventDetector : BackgroundService
     // When the passer physically got by, if that happened within about a lap.
     private double? PassTime(int passer, int passed, double t)
     {
-        var car = rk.Latest?.Cars.FirstOrDefault(c => c.CarIdx == passer);
+        var car = _state.Latest?.Cars.FirstOrDefault(c => c.CarIdx == passer);
         // The lap-time guess tries the best lap, then the last lap, then the estimate, each only
         // if above 5 s, and finally falls back to 150 s.
         float lapTime = car is not null && car.BestLapTime > 5 ? car.BestLapTime
             : car is not null && car.LastLapTime > 5 ? car.LastLapTime
-            : rk.Drivers.TryGetValue(passer, out var driver) && driver.EstLapTime > 5 ? driver.EstLapTime
+            : _state.Drivers.TryGetValue(passer, out var driver) && driver.EstLapTime > 5 ? driver.EstLapTime
             : 150f;
         // The physical pass must lie within 1.2 laps before t. The negated comparison also rejects
         // a NaN difference.
@@ -267,7 +267,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         return at;
     }
 
-    private bool IsQualifying => rk.SessionType.Contains("qual", StringComparison.OrdinalIgnoreCase);
+    private bool IsQualifying => _state.SessionType.Contains("qual", StringComparison.OrdinalIgnoreCase);
 
     private void DetectQualifying(RaceSnapshot prev, RaceSnapshot cur, Dictionary<int, CarState> prevById, double t)
     {
@@ -295,7 +295,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             int pos = timed.FindIndex(x => x.CarIdx == c.CarIdx) + 1;
             int prevIndex = before.FindIndex(x => x.CarIdx == c.CarIdx);
             int? prevPos = prevIndex < 0 ? null : prevIndex + 1;
-            string name = rk.DriverName(c.CarIdx);
+            string name = _state.DriverName(c.CarIdx);
             string time = LapTime.Format(c.BestLapTime, 3);
 
             // An improvement that keeps or loses position is only reported when the new time is
@@ -325,7 +325,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                 var oldPole = before[0];
                 float margin = oldPole.BestLapTime - c.BestLapTime;
                 Emit(new RaceEvent(RaceEventType.QualifyingChange, 9,
-                    $"{name} goes fastest with a {time}, taking provisional pole from {rk.DriverName(oldPole.CarIdx)} by {margin:0.000}s"
+                    $"{name} goes fastest with a {time}, taking provisional pole from {_state.DriverName(oldPole.CarIdx)} by {margin:0.000}s"
                         + (margin <= CloseQualiGap ? " - less than a tenth in it, really close" : ""),
                     c.CarIdx, oldPole.CarIdx, t, true, 30, null, null, false, false, 0, null, pos));
             }
@@ -338,9 +338,9 @@ public sealed partial class RaceEventDetector : BackgroundService
                 int demoted = pos <= podiumBefore.Count && podiumBefore[pos - 1] != c.CarIdx ? podiumBefore[pos - 1] : -1;
                 string text = prevPos is null or > 3
                     ? $"{name} jumps onto the provisional podium in P{pos} with a {time}"
-                        + (knockedOut >= 0 ? ", knocking " + rk.DriverName(knockedOut) + " out of the top three" : "")
+                        + (knockedOut >= 0 ? ", knocking " + _state.DriverName(knockedOut) + " out of the top three" : "")
                     : $"{name} improves to a {time} and moves up to P{pos}"
-                        + (demoted >= 0 ? ", demoting " + rk.DriverName(demoted) : "")
+                        + (demoted >= 0 ? ", demoting " + _state.DriverName(demoted) : "")
                         + " - a change on the provisional podium";
                 text += closeness;
                 Emit(new RaceEvent(RaceEventType.QualifyingChange, 8, text,
@@ -350,7 +350,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             {
                 Emit(new RaceEvent(RaceEventType.QualifyingChange, pos <= 10 ? 6 : 5,
                     $"{name} gets a first time on the board, a {time}, good for provisional P{pos}"
-                        + (behindCar >= 0 ? " ahead of " + rk.DriverName(behindCar) : "") + closeness,
+                        + (behindCar >= 0 ? " ahead of " + _state.DriverName(behindCar) : "") + closeness,
                     c.CarIdx, behindCar, t, true, 20, null, null, false, false, 0, null, pos));
             }
             else
@@ -359,7 +359,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                 int gained = fromPos - pos;
                 Emit(new RaceEvent(RaceEventType.QualifyingChange, gained >= 3 || pos <= 10 ? 6 : 5,
                     $"{name} improves to a {time}, up {(gained == 1 ? "one place" : $"{gained} places")} from P{fromPos} to P{pos}"
-                        + (gained == 1 && behindCar >= 0 ? ", ahead of " + rk.DriverName(behindCar) : "") + closeness,
+                        + (gained == 1 && behindCar >= 0 ? ", ahead of " + _state.DriverName(behindCar) : "") + closeness,
                     c.CarIdx, behindCar, t, true, 20, null, null, false, false, 0, null, pos));
             }
         }
@@ -376,16 +376,16 @@ public sealed partial class RaceEventDetector : BackgroundService
             float gapAhead = car.BestLapTime - timed[pos - 2].BestLapTime;
             if (gapAhead <= CloseQualiGap)
                 parts.Add(gapAhead < 0.0005f
-                    ? $"identical to the thousandth with {rk.DriverName(timed[pos - 2].CarIdx)}'s time in P{pos - 1}"
-                    : $"just {gapAhead:0.000}s off {rk.DriverName(timed[pos - 2].CarIdx)} in P{pos - 1}");
+                    ? $"identical to the thousandth with {_state.DriverName(timed[pos - 2].CarIdx)}'s time in P{pos - 1}"
+                    : $"just {gapAhead:0.000}s off {_state.DriverName(timed[pos - 2].CarIdx)} in P{pos - 1}");
         }
         if (behind && pos < timed.Count)
         {
             float gapBehind = timed[pos].BestLapTime - car.BestLapTime;
             if (gapBehind <= CloseQualiGap)
                 parts.Add(gapBehind < 0.0005f
-                    ? $"identical to the thousandth with {rk.DriverName(timed[pos].CarIdx)} in P{pos + 1}"
-                    : $"only {gapBehind:0.000}s clear of {rk.DriverName(timed[pos].CarIdx)} in P{pos + 1}");
+                    ? $"identical to the thousandth with {_state.DriverName(timed[pos].CarIdx)} in P{pos + 1}"
+                    : $"only {gapBehind:0.000}s clear of {_state.DriverName(timed[pos].CarIdx)} in P{pos + 1}");
         }
         return parts.Count != 0 ? " - really close: " + string.Join(", and ", parts) : "";
     }

@@ -6,12 +6,12 @@ public sealed partial class RaceEventDetector : BackgroundService
 {
     private void DetectPreRace(RaceSnapshot cur, double t)
     {
-        if (!rk.IsRaceSession || cur.SessionState is < 1 or > 3) // not a race session, or the race is already under way
-        { rk.GridWalk = null; return; }
+        if (!_state.IsRaceSession || cur.SessionState is < 1 or > 3) // not a race session, or the race is already under way
+        { _state.GridWalk = null; return; }
         var onTrack = cur.Cars.Where(c => !c.OnPitRoad && c.TrackSurface is 0 or 3).ToList();
         // Warm-up needs at least two cars on track and at least half of them above 5 in the speed
         // table, so one car moving off alone does not start the parade call.
-        bool warmup = onTrack.Count >= 2 && onTrack.Count(c => rk.Speeds.GetValueOrDefault(c.CarIdx) > 5f) * 2 >= onTrack.Count;
+        bool warmup = onTrack.Count >= 2 && onTrack.Count(c => _state.Speeds.GetValueOrDefault(c.CarIdx) > 5f) * 2 >= onTrack.Count;
         static string Q(GridSlot s) => s.QualifyTime > 0 ? $" (qualified {LapTime.Format(s.QualifyTime, 1)})" : "";
 
         var order = GridOrder(cur, onTrack);
@@ -20,17 +20,17 @@ public sealed partial class RaceEventDetector : BackgroundService
             // The parade lap is under way: name whoever starts from the front of the grid.
             _paradeCalled = true;
             int leader = order.Count > 0 ? order[0].CarIdx : -1;
-            Emit(new RaceEvent(RaceEventType.ParadeLap, 9, leader >= 0 ? $"The field rolls away behind the pace car to begin the parade lap, {rk.DriverName(leader)} leading them away from pole!" : "The field rolls away behind the pace car to begin the parade lap!", leader, -1, t, true, SpeedProfileSamples));
+            Emit(new RaceEvent(RaceEventType.ParadeLap, 9, leader >= 0 ? $"The field rolls away behind the pace car to begin the parade lap, {_state.DriverName(leader)} leading them away from pole!" : "The field rolls away behind the pace car to begin the parade lap!", leader, -1, t, true, SpeedProfileSamples));
         }
         // After the parade call, or with fewer than two cars, there is no grid to walk.
-        if (_paradeCalled || order.Count < 2) { rk.GridWalk = null; return; }
+        if (_paradeCalled || order.Count < 2) { _state.GridWalk = null; return; }
 
         // Shows the row last called while waiting; it is -1 before the first row.
-        rk.GridWalk = new GridWalk(order, _nextGridRow - 1);
+        _state.GridWalk = new GridWalk(order, _nextGridRow - 1);
         double sinceCall = t - _lastGridRowAt;
         // Rows are spaced by the configured interval, squeezed when the session clock runs short so the
         // walk ends a few seconds before the session does; rows that could not be fitted are not called.
-        double spacing = ro.Value.GridRowSeconds;
+        double spacing = _league.Value.GridRowSeconds;
         // Rows still to call, at least 1 so the spacing division never divides by zero. Nine cars
         // make (9 + 1) / 2 = 5 rows, the last holding one car.
         int remainingRows = Math.Max(1, (order.Count + 1) / 2 - _nextGridRow);
@@ -42,11 +42,11 @@ public sealed partial class RaceEventDetector : BackgroundService
         // Stops once every row is called, since row r holds grid slots 2r and 2r+1.
         if (_nextGridRow * 2 >= order.Count || sinceCall < spacing) return;
         // Don't start another row while the last one is still being said.
-        if (_nextGridRow > 0 && rk.GridRowOnAir < _nextGridRow - 1 && sinceCall < spacing * 2.5) return;
+        if (_nextGridRow > 0 && _state.GridRowOnAir < _nextGridRow - 1 && sinceCall < spacing * 2.5) return;
 
         int row = _nextGridRow++;
         _lastGridRowAt = t;
-        rk.GridWalk = new GridWalk(order, row);
+        _state.GridWalk = new GridWalk(order, row);
         int rows = (order.Count + 1) / 2;
         var first = order[row * 2];
         var second = row * 2 + 1 < order.Count ? order[row * 2 + 1] : null;
@@ -54,12 +54,12 @@ public sealed partial class RaceEventDetector : BackgroundService
             : row == rows - 1 ? $"Row {row + 1}, the back row of the grid"
             : $"Row {row + 1} of the grid";
         string letter = row == 0
-            ? $"{rk.DriverName(first.CarIdx)} on pole{Q(first)}" + (second is null ? "" : $", alongside {rk.DriverName(second.CarIdx)} in P2{Q(second)}")
-            : $"{rk.DriverName(first.CarIdx)} starts P{first.Position}{Q(first)}" + (second is null ? "" : $" alongside {rk.DriverName(second.CarIdx)} in P{second.Position}{Q(second)}");
+            ? $"{_state.DriverName(first.CarIdx)} on pole{Q(first)}" + (second is null ? "" : $", alongside {_state.DriverName(second.CarIdx)} in P2{Q(second)}")
+            : $"{_state.DriverName(first.CarIdx)} starts P{first.Position}{Q(first)}" + (second is null ? "" : $" alongside {_state.DriverName(second.CarIdx)} in P{second.Position}{Q(second)}");
 
         // Row 0 and the last row are always coloured; middle rows only when GridRowWorthComment
         // finds something in them.
-        Emit(new RaceEvent(RaceEventType.GridRow, 8, $"Grid walk, row {row + 1} of {rows}. {rowName}: {letter}.", first.CarIdx, second?.CarIdx ?? -1, t, true, ro.Value.GridRowSeconds * 3) { NoColour = !GridRowWorthComment(order, row, rows) });
+        Emit(new RaceEvent(RaceEventType.GridRow, 8, $"Grid walk, row {row + 1} of {rows}. {rowName}: {letter}.", first.CarIdx, second?.CarIdx ?? -1, t, true, _league.Value.GridRowSeconds * 3) { NoColour = !GridRowWorthComment(order, row, rows) });
     }
 
     private bool GridRowWorthComment(System.Collections.Generic.List<GridSlot> grid, int row, int rows)
@@ -73,7 +73,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         if (prev > 0 && cur > 0 && cur / prev > 1.01f) return true; // they qualified over 1% slower than the row ahead
         // A driver starting far from where their iRating ranks them in the field is worth a word.
         var rated = grid
-            .Select((s, i) => (s.CarIdx, Pos: i, Rating: rk.Drivers.GetValueOrDefault(s.CarIdx)?.IRating ?? 0))
+            .Select((s, i) => (s.CarIdx, Pos: i, Rating: _state.Drivers.GetValueOrDefault(s.CarIdx)?.IRating ?? 0))
             .Where(x => x.Rating > 0).OrderByDescending(x => x.Rating).Select((x, rank) => (x.CarIdx, x.Pos, Rank: rank)).ToDictionary(x => x.CarIdx);
         // A car counts as out of place when its grid slot and its iRating rank differ by at least
         // 6 places, or a third of the grid when that is larger; on 30 cars that is 10 places.
@@ -85,7 +85,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     private System.Collections.Generic.List<GridSlot> GridOrder(RaceSnapshot cur, System.Collections.Generic.List<CarState> onTrack)
     {
         var present = cur.Cars.Select(c => c.CarIdx).ToHashSet();
-        var order = rk.Grid.Where(g => present.Contains(g.CarIdx)).ToList();
+        var order = _state.Grid.Where(g => present.Contains(g.CarIdx)).ToList();
         if (order.Count == 0) // not yet confirmed - the live running order is the next best thing
             order = cur.Running.Select(c => new GridSlot(c.CarIdx, c.Position, 0)).ToList();
         if (order.Count == 0)
@@ -116,17 +116,17 @@ public sealed partial class RaceEventDetector : BackgroundService
             var leader = cur.Running.FirstOrDefault();
             if (leader is null) return;                // empty lobby, nobody to call it for
             _winner = leader.CarIdx;
-            rk.Finished[leader.CarIdx] = 1;
+            _state.Finished[leader.CarIdx] = 1;
             _finishedAt[leader.CarIdx] = t;
             _finishLaps[leader.CarIdx] = int.MaxValue;
             // The winner gets int.MaxValue laps so it always counts as ahead of every later
             // finisher, whatever lap they cross on.
-            Emit(new RaceEvent(RaceEventType.Finish, 10, $"Checkered flag! {rk.DriverName(leader.CarIdx)} crosses the line to win the race!", leader.CarIdx, -1, t, true, 20));
+            Emit(new RaceEvent(RaceEventType.Finish, 10, $"Checkered flag! {_state.DriverName(leader.CarIdx)} crosses the line to win the race!", leader.CarIdx, -1, t, true, 20));
         }
 
         // Cars that crossed the line since the last reading, most laps and furthest round first.
         var crossed = cur.Cars
-            .Where(c => !rk.Finished.ContainsKey(c.CarIdx) && prevById.TryGetValue(c.CarIdx, out var o) && c.LapCompleted > o.LapCompleted && c.LapCompleted > 0)
+            .Where(c => !_state.Finished.ContainsKey(c.CarIdx) && prevById.TryGetValue(c.CarIdx, out var o) && c.LapCompleted > o.LapCompleted && c.LapCompleted > 0)
             .OrderByDescending(c => c.LapCompleted).ThenByDescending(c => c.TotalDistance).ToList();
         var crossingIds = crossed.Select(c => c.CarIdx).ToHashSet();
         foreach (var car in crossed)
@@ -135,36 +135,36 @@ public sealed partial class RaceEventDetector : BackgroundService
             // Finishing position is one more than the cars still running on at least as many laps,
             // plus those already in on at least as many laps. Cars crossing in this same reading
             // are left out, so their order comes only from the sort above.
-            var ahead = cur.Cars.Where(o => !rk.Finished.ContainsKey(o.CarIdx) && !crossingIds.Contains(o.CarIdx)
-                                            && (o.Position > 0 || rk.RacePositions.ContainsKey(o.CarIdx)) && o.LapCompleted >= lap)
+            var ahead = cur.Cars.Where(o => !_state.Finished.ContainsKey(o.CarIdx) && !crossingIds.Contains(o.CarIdx)
+                                            && (o.Position > 0 || _state.RacePositions.ContainsKey(o.CarIdx)) && o.LapCompleted >= lap)
                 .Select(o => o.CarIdx).Concat(_finishLaps.Where(kv => kv.Value >= lap).Select(kv => kv.Key)).ToHashSet();
             int pos = ahead.Count + 1;
             // A car in earlier on fewer laps is pushed back one place per car finishing ahead of
             // it; _countedAhead stops the same car pushing it twice.
             foreach (var (started, orders) in _finishLaps.ToList())
-                if (orders < lap && rk.Finished.TryGetValue(started, out int p) && p >= pos && !(_countedAhead.TryGetValue(started, out var seen) && seen.Contains(car.CarIdx)))
+                if (orders < lap && _state.Finished.TryGetValue(started, out int p) && p >= pos && !(_countedAhead.TryGetValue(started, out var seen) && seen.Contains(car.CarIdx)))
                 {
                     // A car already in on fewer laps and placed at or behind this one drops a place,
                     // once for each car that finishes ahead of it.
-                    rk.Finished[started] = p + 1;
+                    _state.Finished[started] = p + 1;
                     (_countedAhead.TryGetValue(started, out var set) ? set : (_countedAhead[started] = new())).Add(car.CarIdx);
                 }
             // Kept so that a car already counted ahead at this finish is not counted again if this
             // car is later pushed back.
             _countedAhead[car.CarIdx] = ahead;
-            rk.Finished[car.CarIdx] = pos;
+            _state.Finished[car.CarIdx] = pos;
             _finishedAt[car.CarIdx] = t;
             _finishLaps[car.CarIdx] = lap;
-            Emit(new RaceEvent(RaceEventType.Finish, pos <= 3 ? 8 : 7, $"{rk.DriverName(car.CarIdx)} crosses the finish line to take P{pos}{(pos <= 3 ? " - a podium finish!" : "")}", car.CarIdx, -1, t, true, 600));
+            Emit(new RaceEvent(RaceEventType.FinishLine, pos <= 3 ? 8 : 7, $"{_state.DriverName(car.CarIdx)} crosses the finish line to take P{pos}{(pos <= 3 ? " - a podium finish!" : "")}", car.CarIdx, -1, t, true, 600));
         }
 
         if (_summaryDone) return;
 
         // Wait until every car still to finish has been stopped for good.
-        if (rk.YetToFinish(cur).Count(c => !_stops.TryGetValue(c.CarIdx, out var st) || t - st.Item2 < StoppedForGoodSeconds) > 0) return;
+        if (_state.YetToFinish(cur).Count(c => !_stops.TryGetValue(c.CarIdx, out var st) || t - st.Item2 < StoppedForGoodSeconds) > 0) return;
 
         _summaryDone = true;
-        rk.ResultsIn = true;
+        _state.ResultsIn = true;
         var highlights = Highlights();
         string summary = Summarize(cur);
         if (highlights.Count > 0)

@@ -40,7 +40,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         // TryAdd keeps the first position seen for each car as its start, so movers are measured
         // against the grid or against where a late joiner first showed up.
         foreach (var c in running) _startPos.TryAdd(c.CarIdx, (c.Position, c.ClassPosition));
-        var interval = options.Value.RaceUpdateMinutes * 60d;
+        var interval = _league.Value.RaceUpdateMinutes * 60d;
         if (interval <= 0 || running.Count < 2) return;
         // the clock for the first update starts on the first call
         if (double.IsNaN(_lastUpdateAt)) _lastUpdateAt = t;
@@ -59,7 +59,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         }
         _lastUpdateAt = t;
         _updatesSent++;
-        var classes = state.Drivers.Values.Where(d => !d.IsPaceCar && !d.IsSpectator).Select(d => d.CarClass).Distinct().Count();
+        var classes = _state.Drivers.Values.Where(d => !d.IsPaceCar && !d.IsSpectator).Select(d => d.CarClass).Distinct().Count();
         // Class positions are used only when there is more than one class and every running car
         // has one. Otherwise a zero class position would count as a move.
         var byClass = classes > 1 && running.All(c => c.ClassPosition > 0);
@@ -71,7 +71,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         var slippers = moved.Where(m => m.To > m.From).OrderByDescending(m => m.To - m.From).ThenBy(m => m.To).Take(3).ToList();
         var leader = running[0];
         var fastest = running.Where(c => c.BestLapTime > 0).OrderBy(c => c.BestLapTime).FirstOrDefault();
-        var mostIncidents = state.Drivers.Values.Where(d => !d.IsPaceCar && !d.IsSpectator && d.Incidents > 0).MaxBy(d => d.Incidents);
+        var mostIncidents = _state.Drivers.Values.Where(d => !d.IsPaceCar && !d.IsSpectator && d.Incidents > 0).MaxBy(d => d.Incidents);
         var parts = new List<string>();
         var rem = Remaining(cur);
         parts.Add(rem is not null ? $"Race update: {rem} to go" : "Race update");
@@ -81,7 +81,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         // same leader lap after lap and nothing close at the front = nothing to say about it
         if (leader.CarIdx != _updateLeader || gap < 2 || _updatesSinceLeader >= 2)
         {
-            parts.Add($"{state.DriverName(leader.CarIdx)} leads, {gap:0.0}s ahead of {state.DriverName(p2.CarIdx)}");
+            parts.Add($"{_state.DriverName(leader.CarIdx)} leads, {gap:0.0}s ahead of {_state.DriverName(p2.CarIdx)}");
             _updateLeader = leader.CarIdx;
             _updatesSinceLeader = 0;
         }
@@ -92,13 +92,13 @@ public sealed partial class RaceEventDetector : BackgroundService
             parts.Add("Same leader as last time and nothing close at the front, so don't mention who's leading - talk about the rest of the field");
             _updatesSinceLeader++;
         }
-        if (climbers.Count > 0) parts.Add("On the move: " + string.Join(", ", climbers.Select(m => $"{state.DriverName(m.CarIdx)} up to P{m.To}")));
-        if (slippers.Count > 0) parts.Add("Having a tough time: " + string.Join(", ", slippers.Select(m => $"{state.DriverName(m.CarIdx)} down to P{m.To}")));
-        if (fastest is not null) parts.Add($"Fastest lap so far: {state.DriverName(fastest.CarIdx)}, {LapTime.Format(fastest.BestLapTime, 1)}");
+        if (climbers.Count > 0) parts.Add("On the move: " + string.Join(", ", climbers.Select(m => $"{_state.DriverName(m.CarIdx)} up to P{m.To}")));
+        if (slippers.Count > 0) parts.Add("Having a tough time: " + string.Join(", ", slippers.Select(m => $"{_state.DriverName(m.CarIdx)} down to P{m.To}")));
+        if (fastest is not null) parts.Add($"Fastest lap so far: {_state.DriverName(fastest.CarIdx)}, {LapTime.Format(fastest.BestLapTime, 1)}");
         if (mostIncidents is not null) parts.Add($"Most incidents: {mostIncidents.Name} with {mostIncidents.Incidents}x");
         // -1 stands for no fastest lap or no incidents.
         var info = new RaceUpdateInfo(leader.CarIdx, climbers, slippers, fastest?.CarIdx ?? -1, mostIncidents?.CarIdx ?? -1, byClass);
-        Emit(new RaceEvent(RaceEventType.RaceUpdate, 6, string.Join(". ", parts) + ".", SimTime: t,
+        Emit(new RaceEvent(RaceEventType.RaceUpdate, 6, string.Join(". ", parts) + ".", SessionTime: t,
             Update: info, ReportChanges: true, Within: 90));
     }
 
@@ -107,9 +107,9 @@ public sealed partial class RaceEventDetector : BackgroundService
         // Infinity marks a race start that hasn't been seen yet, so no length can be derived.
         if (double.IsInfinity(_raceStartedAt)) return null;
         var s = t - _raceStartedAt;
-        var (laps, time) = state.Remaining(cur);
+        var (laps, time) = _state.Remaining(cur);
         if (time is { } sec) return s + sec;
-        if (laps is { } l && (state.SessionOf(cur)?.Laps ?? 0) is > 0 and var total)
+        if (laps is { } l && (_state.SessionOf(cur)?.Laps ?? 0) is > 0 and var total)
         {
             // extrapolate from the share of laps done so far
             var frac = (double)(total - l) / total;
@@ -122,14 +122,14 @@ public sealed partial class RaceEventDetector : BackgroundService
 
     private string? Remaining(RaceSnapshot s)
     {
-        var (laps, time) = state.Remaining(s);
+        var (laps, time) = _state.Remaining(s);
         // A lap count takes priority over time. With 1 lap left it reads "1 lap", with 3 laps "3
         // laps".
         if (laps is > 0) return $"{laps} lap{(laps == 1 ? "" : "s")}";
         // Zero or negative time left means the clock has run out and only the finish remains.
         if (time is <= 0) return "only the run to the flag";
         if (time is null) return "plenty of racing";
-        if (state.TimeLeftWorthMentioning(s) is not { } secs) return null;
+        if (_state.TimeLeftWorthMentioning(s) is not { } secs) return null;
         var left = TimeSpan.FromSeconds(secs);
         // For example, 3900 s reads "1 hour 5 minutes".
         return left.TotalHours >= 1
@@ -142,14 +142,14 @@ public sealed partial class RaceEventDetector : BackgroundService
     {
         // Ordered by finishing position. Only the top ten are named, and the total count is added
         // when more cars finished.
-        var finishingOrder = state.Finished.OrderBy(kv => kv.Value).ToList();
+        var finishingOrder = _state.Finished.OrderBy(kv => kv.Value).ToList();
         var parts = new List<string> {
-            $"Everyone is home - final results: {string.Join(", ", finishingOrder.Take(10).Select(kv => $"P{kv.Value} {state.DriverName(kv.Key)}"))}"
+            $"Everyone is home - final results: {string.Join(", ", finishingOrder.Take(10).Select(kv => $"P{kv.Value} {_state.DriverName(kv.Key)}"))}"
             + (finishingOrder.Count > 10 ? $" ({finishingOrder.Count} finishers)" : "")
         };
         var fastest = cur.Cars.Where(c => c.BestLapTime > 0).OrderBy(c => c.BestLapTime).FirstOrDefault();
-        if (fastest is not null) parts.Add($"Fastest lap: {state.DriverName(fastest.CarIdx)}, {LapTime.Format(fastest.BestLapTime, 1)}");
-        var mostIncidents = state.Drivers.Values.Where(d => !d.IsPaceCar && !d.IsSpectator && d.Incidents > 0).MaxBy(d => d.Incidents);
+        if (fastest is not null) parts.Add($"Fastest lap: {_state.DriverName(fastest.CarIdx)}, {LapTime.Format(fastest.BestLapTime, 1)}");
+        var mostIncidents = _state.Drivers.Values.Where(d => !d.IsPaceCar && !d.IsSpectator && d.Incidents > 0).MaxBy(d => d.Incidents);
         if (mostIncidents is not null) parts.Add($"Most incidents: {mostIncidents.Name} with {mostIncidents.Incidents}x");
         return string.Join(". ", parts) + ".";
     }
@@ -175,21 +175,21 @@ public sealed partial class RaceEventDetector : BackgroundService
         bool Rising(uint flag) => (prev & flag) == 0 && (cur & flag) != 0;
         // A green flag within 5 s of the race start isn't announced.
         if (Rising(FlagGreen) && t - _raceStartedAt > 5)
-            Emit(new RaceEvent(RaceEventType.Flag, 8, "Green flag!", SimTime: t));
+            Emit(new RaceEvent(RaceEventType.Flag, 8, "Green flag!", SessionTime: t));
         if (Rising(FlagOneLapToGreen))
-            Emit(new RaceEvent(RaceEventType.Flag, 7, "One lap to green!", SimTime: t));
+            Emit(new RaceEvent(RaceEventType.Flag, 7, "One lap to green!", SessionTime: t));
         // Full course caution outranks a local yellow, so at most one of the two is announced per
         // change.
         if (Rising(FlagCaution) || Rising(FlagCautionWaving))
-            Emit(new RaceEvent(RaceEventType.Flag, 9, "Full course caution is out!", SimTime: t));
+            Emit(new RaceEvent(RaceEventType.Flag, 9, "Full course caution is out!", SessionTime: t));
         else if (Rising(FlagYellow) || Rising(FlagYellowWaving))
-            Emit(new RaceEvent(RaceEventType.Flag, 6, "Local yellow flag.", SimTime: t));
+            Emit(new RaceEvent(RaceEventType.Flag, 6, "Local yellow flag.", SessionTime: t));
         if (Rising(FlagRed))
-            Emit(new RaceEvent(RaceEventType.Flag, 9, "Red flag! The session is stopped.", SimTime: t));
+            Emit(new RaceEvent(RaceEventType.Flag, 9, "Red flag! The session is stopped.", SessionTime: t));
         if (Rising(FlagWhite))
-            Emit(new RaceEvent(RaceEventType.FinalLap, 9, "White flag - final lap!", SimTime: t));
+            Emit(new RaceEvent(RaceEventType.FinalLap, 9, "White flag - final lap!", SessionTime: t));
         // In a race session the chequered flag is announced elsewhere through the results summary.
-        if (Rising(FlagCheckered) && !state.IsRaceSession)
-            Emit(new RaceEvent(RaceEventType.Finish, 7, "Checkered flag - the session is over.", SimTime: t));
+        if (Rising(FlagCheckered) && !_state.IsRaceSession)
+            Emit(new RaceEvent(RaceEventType.Finish, 7, "Checkered flag - the session is over.", SessionTime: t));
     }
 }

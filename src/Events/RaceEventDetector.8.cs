@@ -12,15 +12,15 @@ public sealed partial class RaceEventDetector : BackgroundService {
         // loop without throwing.
         using var stop = stoppingToken.Register(timer.Dispose);
         while (await timer.WaitForNextTickAsync(default)) {
-            var cur = rk.Latest;
+            var cur = _state.Latest;
             if (cur is null || cur == _prev) continue;
-            if (rk.InPast(cur)) { _prev = null; _speedHistory.Clear(); _stops.Clear(); continue; }
-            if (rk.Paused) continue;
-            if (rk.ReplaySeeking) { _prev = null; Reset(); continue; }
+            if (_state.InPast(cur)) { _prev = null; _speedHistory.Clear(); _stops.Clear(); continue; }
+            if (_state.Paused) continue;
+            if (_state.ReplaySeeking) { _prev = null; Reset(); continue; }
             // A session change clears per-session sets instead of detecting across sessions;
             // exceptions are logged and _prev still advances.
             try { if (_prev is not null && _prev.SessionNum != cur.SessionNum) { Reset(); _beenOut.Clear(); _trouble.Clear(); } else if (_prev is not null) Detect(_prev, cur); }
-            catch (Exception e) { rp.LogError(e, "Event detection failed"); }
+            catch (Exception e) { _logger.LogError(e, "Event detection failed"); }
             _prev = cur;
         }
     }

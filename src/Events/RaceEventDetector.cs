@@ -96,7 +96,7 @@ public sealed partial class RaceEventDetector : BackgroundService
 
     // Lap at start of current stint, per driver. Reset after pit stop.
     private readonly Dictionary<int, int> _stintStart = new();
-    private readonly Dictionary<int, (int Position, int Lap)> _startPos = new();
+    private readonly Dictionary<int, (int Position, int ClassPosition)> _startPos = new();
 
     private double _lastUpdateAt = double.NaN;
     private int _updatesSent;
@@ -106,7 +106,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     private readonly List<Mishap> _mishaps = new();
     private readonly List<(double Time, double X, int[] Cars)> _trouble = new();
     private const double SameCornerMeters = 80;
-    private readonly List<(double Time, int Leader, int Travelled)> _points = new();
+    private readonly List<(double Time, int Car, int Points)> _points = new();
 
     private readonly Dictionary<int, double> _multiCarAt = new();
     private const double MishapWindowSeconds = 10;
@@ -166,10 +166,8 @@ public sealed partial class RaceEventDetector : BackgroundService
     public RaceEventDetector(RaceState state, RaceEventBus bus, InterestScorer scorer,
         IOptions<DirectorOptions> options, IOptions<LeagueOptions> league, ILogger<RaceEventDetector> logger)
     {
-        // _quali is built before _gaps is assigned, so the NearUntil lambda must stay lazy; it
-        // reads _gaps only when called, after the constructor has finished.
         _state = state; _bus = bus; _scorer = scorer; _options = options; _league = league; _logger = logger;
-        _quali = new QualifyingTracker(_state, () => _gaps.NearUntil);
+        _quali = new QualifyingTracker(_state);
         _weather = new WeatherWatcher(_state);
         _gaps = new GapTracker(_state);
         _storylines = new StorylineTracker(_state);

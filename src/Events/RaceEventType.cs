@@ -27,6 +27,7 @@ public enum RaceEventType
     GridRow,
     QualifyingChange,
     QualifyingClock,
+    QualifyingLastChance,
     QualifyingResult,
     Weather,
     Closing,
