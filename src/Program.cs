@@ -91,6 +91,8 @@ public static class Program
         app.MapHub<DashboardHub>("/hub");
 
         var logger = app.Services.GetRequiredService<ILogger<WebApplication>>();
+        app.Lifetime.ApplicationStarted.Register(() => logger.LogInformation("Dashboard on {Url}, overlay on {Url}/overlay.html; running {Services}",
+            dashboard.Url, dashboard.Url.TrimEnd('/'), string.Join(", ", app.Services.GetServices<IHostedService>().Select(s => s.GetType().Name))));
         if (dashboard.OpenBrowser)
             app.Lifetime.ApplicationStarted.Register(() => Process.Start(new ProcessStartInfo(dashboard.Url) { UseShellExecute = true }));
         var updateUrl = app.Services.GetRequiredService<IOptions<ServiceOptions>>().Value.UpdateUrl;
