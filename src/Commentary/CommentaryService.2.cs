@@ -66,7 +66,7 @@ public sealed partial class CommentaryService : BackgroundService
         // One line for EACH commentator, in booth order: thank the viewers and
         // say goodbye, with the site plug on the last voice's line.
         var drafting = !IsDuo
-            ? "That's the end of the broadcast. SIGN OFF: thank the viewers, mention evnerix.example (write it exactly as \"evnerix.example\") and say goodbye. One or two sentences (max 30 words). No more race analysis."
+            ? $"That's the end of the broadcast. SIGN OFF: thank the viewers, mention {Site} (write it exactly as \"{Site}\") and say goodbye. One or two sentences (max 30 words). No more race analysis."
             : "That's the end of the broadcast. SIGN OFF: write one line for EACH commentator, in this order: "
               + string.Join(", then ", Booth.Select(c => c.Name))
               + ". Put each on its own line, starting with the speaker's name and a colon. Each thanks the viewers and says goodbye in their own style (one sentence each, max 20 words); they may say goodbye to each other too. "
@@ -84,7 +84,7 @@ public sealed partial class CommentaryService : BackgroundService
         {
             // Only the last voice in the booth gets the site mention, matching the shared sign-off
             // prompt.
-            await SpeakAsync($"That's the end of the broadcast. Write {voice.Name}'s sign-off line ONLY, starting \"{voice.Name}:\": thank the viewers{(ReferenceEquals(voice, Booth[^1]) ? ", mention evnerix.example (write it exactly as \"evnerix.example\")" : "")} and say goodbye. One sentence (max 20 words).",
+            await SpeakAsync($"That's the end of the broadcast. Write {voice.Name}'s sign-off line ONLY, starting \"{voice.Name}:\": thank the viewers{(ReferenceEquals(voice, Booth[^1]) ? $", mention {Site} (write it exactly as \"{Site}\")" : "")} and say goodbye. One sentence (max 20 words).",
                 priority: false, cars: [], onScreen: [], force: true, keepLine: false, ct);
         }
 

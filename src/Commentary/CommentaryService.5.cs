@@ -62,8 +62,8 @@ public sealed partial class CommentaryService : BackgroundService
                 ? $"This is the FIRST line of the broadcast. {LeadVoice.Name} opens it with a welcome to the viewers that mentions {Site} (write it exactly as \"{Site}\"), sets the scene (where we are, the time of day, the weather and what we're " +
                 $"racing today, from the scene above) and introduces everyone in the booth by name and role: {Introductions()}. " +
                 "Up to 50 extra words, in their own style. The others don't introduce themselves. Then go straight into the above."
-                : "This is the FIRST line of the broadcast: open with a welcome to the viewers that introduces yourself by name and mentions raceradio.example (write it exactly as " +
-                "\"raceradio.example\"), sets the scene (where we are, the time of day, the weather and what we're racing today, from the scene above), then go straight into the above. Up to 40 extra words for the welcome.");
+                : $"This is the FIRST line of the broadcast: open with a welcome to the viewers that introduces yourself by name and mentions {Site} (write it exactly as " +
+                $"\"{Site}\"), sets the scene (where we are, the time of day, the weather and what we're racing today, from the scene above), then go straight into the above. Up to 40 extra words for the welcome.");
         }
 
         var completion = new StringBuilder();

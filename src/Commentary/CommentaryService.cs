@@ -145,7 +145,7 @@ public sealed partial class CommentaryService : BackgroundService
     private const double StoryShotSeconds = 20;
     private readonly List<string> _storyTexts = [];
     private const int MaxStoryTexts = 10;
-    private readonly Queue<(string Text, int Priority)> _talk = new();
+    private readonly Queue<(string Speaker, int Words)> _talk = new();
     private const int TalkWindowLines = 12;
     private const int TalkMinLines = 4;
     private const int MaxStoryNotes = 6;
@@ -475,8 +475,8 @@ Events may be a few seconds old by the time you speak: if one says it happened a
             _outOfOrderLogged.Clear();
         }
 
-        // Finish-line events leave in Priority order, never in the order they arrived.
-        List<RaceEvent> finishers = [.. _pending.Where(e => e.Type == RaceEventType.FinishLine).OrderBy(e => e.Priority)];
+        // Finish-line events leave in finishing order, never in the order they arrived.
+        List<RaceEvent> finishers = [.. _pending.Where(e => e.Type == RaceEventType.FinishLine).OrderBy(FinishOrder)];
         // Once results are in, the classification is settled, so everything pending goes out
         // without holding back.
         if (finishers.Count == 0 || _state.ResultsIn)
