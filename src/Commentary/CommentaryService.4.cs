@@ -102,16 +102,16 @@ public sealed partial class CommentaryService : BackgroundService
     /// </summary>
     static readonly string[] Tens    = ["", "", "twenty", "thirty", "forty", "fifty"];
 
-    private bool IsTooOld(RaceEvent e)
+    internal bool IsTooOld(RaceEvent e)
         => (DateTime.UtcNow - e.CreatedAt).TotalSeconds > MaxAge(e);
 
-    private bool IsBattleOver(RaceEvent e)
+    internal bool IsBattleOver(RaceEvent e)
         => e.Type == RaceEventType.Battle && !StillFighting(e);
 
     /// <summary>
     /// Events of priority 9 or more, notable events and finish-line events are never minor.
     /// </summary>
-    private bool IsMinor(RaceEvent e)
+    internal bool IsMinor(RaceEvent e)
         => e.Priority < 9 && !Notable(e) && !(e.Type == RaceEventType.FinishLine);
 
     /// <summary>
@@ -129,7 +129,7 @@ public sealed partial class CommentaryService : BackgroundService
     private void MarkGridWalkDone(CommentaryLine line)
         => _state.GridWalkDone = line.Done;
 
-    private bool MayCallOffScreen(RaceEvent e)
+    internal bool MayCallOffScreen(RaceEvent e)
         => e.AllowOffScreen || Notable(e);
 
     private bool MayCallOffScreenToo(RaceEvent e)

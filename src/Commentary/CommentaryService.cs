@@ -35,7 +35,7 @@ public sealed partial class CommentaryService : BackgroundService
     private readonly IOptions<LeagueOptions> _league;
     private readonly IOptions<SpeechOptions> _speechOptions;
     private readonly ILogger<CommentaryService> _logger;
-    private readonly List<RaceEvent> _pending = [];
+    internal readonly List<RaceEvent> _pending = [];
     /// <summary>
     /// Starting the clock at construction means the first cooldown is measured from start-up, not
     /// from the earliest possible time.
@@ -462,7 +462,7 @@ Events may be a few seconds old by the time you speak: if one says it happened a
     #region Finish order
 
     /// <summary>The finishers due, ordered as the field classified them, held back from a final classification until the cars ahead are known.</summary>
-    private List<RaceEvent> FinishersInOrder()
+    internal List<RaceEvent> FinishersInOrder()
     {
         // A fresh attempt (the grid's back at a start) wipes what the last one called and may call again:
         // events leave the pending list on their own schedule, so the sets can hold a car that will never
