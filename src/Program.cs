@@ -90,7 +90,7 @@ public static class Program
         app.UseStaticFiles();
         app.MapHub<DashboardHub>("/hub");
 
-        var logger = app.Services.GetRequiredService<ILogger<WebApplication>>();
+        var logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("evneRix");
         app.Lifetime.ApplicationStarted.Register(() => logger.LogInformation("Dashboard on {Url}, overlay on {Url}/overlay.html; running {Services}",
             dashboard.Url, dashboard.Url.TrimEnd('/'), string.Join(", ", app.Services.GetServices<IHostedService>().Select(s => s.GetType().Name))));
         if (dashboard.OpenBrowser)
