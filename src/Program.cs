@@ -89,6 +89,7 @@ public static class Program
         app.UseDefaultFiles();
         app.UseStaticFiles();
         app.MapHub<DashboardHub>("/hub");
+        app.MapGet("/trackmap", (TrackMapService maps) => maps.Current is { } map ? Results.Ok(map) : Results.NotFound());
 
         var logger = app.Services.GetRequiredService<ILogger<WebApplication>>();
         if (dashboard.OpenBrowser)
