@@ -151,7 +151,7 @@ public sealed partial class CommentaryService : BackgroundService
     private bool WatchedLive(double at, HashSet<int> cars) =>
         _watched.Any(w => w.Time <= at && at - w.Time <= 2 && w.Cars.Overlaps(cars));
 
-    private void QueueReplay(RaceEvent e)
+    internal void QueueReplay(RaceEvent e)
     {
         if (!e.Replayable || e.CarIdx < 0) return;
         if (!_league.Value.ReplayPasses && e.Type is RaceEventType.Overtake or RaceEventType.LeaderChange) return;
@@ -198,7 +198,7 @@ public sealed partial class CommentaryService : BackgroundService
             return;
         }
 
-        _replays.Add(new ReplayItem(e));
+        _replays.Add(new ReplayItem(e) { Lap = _state.Latest?.Cars.FirstOrDefault(c => c.CarIdx == e.CarIdx)?.Lap ?? 0 });
         // The cap is three clips; the one evicted is ranked lowest first by heavy contact, then
         // interest, then age.
         while (_replays.Count > 3)
@@ -220,7 +220,7 @@ public sealed partial class CommentaryService : BackgroundService
     private bool WorthReplaying(ReplayItem r) =>
         r.MustShow || _scorer.WorthInterrupting(r.Interest, _state.OnCameraCarIdx, _director.Value.ReplayInterruptMargin, r.Events);
 
-    private List<ReplayItem>? ReplaysDue()
+    internal List<ReplayItem>? ReplaysDue()
     {
         var o = _league.Value;
         // Expired clips are dropped before the hold check, so a cleared queue never holds stale
@@ -270,7 +270,7 @@ public sealed partial class CommentaryService : BackgroundService
         return WorthReplaying(r) ? null : "not worth cutting away";
     }
 
-    private void PublishReplayQueue()
+    internal void PublishReplayQueue()
     {
         var now = DateTime.UtcNow;
         var onCam = _state.OnCameraCarIdx;
@@ -310,6 +310,55 @@ public sealed partial class CommentaryService : BackgroundService
         return reel.Where(h => h.CarIdx >= 0).OrderBy(h => h.Moment.SessionTime)
             .Select(h => new ReplayItem(h.Moment) { Lap = h.Lap, Situation = h.Situation })
             .ToList();
+    }
+
+    // Plays clips one after another: the line is drafted while the sim searches and airs once the clip
+    // is on screen; slowed through the moment, run on for its lead time, held for the line, then back
+    // to live. Only the post-race reel plays once the results are in.
+    internal async Task PlayReplaysAsync(List<ReplayItem> clips, CancellationToken ct)
+    {
+        var reel = _state.ResultsIn;
+        foreach (var r in clips)
+        {
+            _replays.Remove(r);
+            var draft = new ReplayDraft { Cts = CancellationTokenSource.CreateLinkedTokenSource(ct) };
+            var what = string.Join(" Also: ", r.Events.OrderBy(e => e != r.First).Select(e => e.Description + Cost(e)));
+            draft.Speak = SpeakAsync((reel ? $"Race highlights, lap {r.Lap}: {what} {r.Situation}" : $"Instant replay: {what}") +
+                "\nThe replay is on screen now: talk the viewers through it in the past tense, what happened and how. One sentence.",
+                false, [.. r.Cars], r.Cars, force: true, keepLine: false, draft.Cts.Token, line => draft.Said = line,
+                allowOffScreen: true, holdUntil: draft.Shown.Task);
+            var shown = await _replay.StartIncidentReplayAsync(r.First.CarIdx, r.SessionTime, reel ? HighlightExtraLeadSeconds : 0,
+                string.Join(" · ", r.Cars.Select(CarLabel)), reel ? "Race highlights"
+                    : System.Text.RegularExpressions.Regex.Replace(r.First.Type.ToString(), "(?<=[a-z])(?=[A-Z])", " "),
+                r.Lap > 0 ? $"Lap {r.Lap}" : null);
+            draft.Shown.TrySetResult(shown);
+            if (!shown) { draft.Cts.Cancel(); return; }
+            try
+            {
+                await UntilViewAsync(r.SessionTime - 1, ct);
+                _replay.SetSlowMotion(true);
+                await UntilViewAsync(r.End + 1, ct);
+                _replay.SetSlowMotion(false);
+                await UntilViewAsync(r.End + Lead(r.First), ct);
+                await Task.WhenAny(draft.Speak, Task.Delay(TimeSpan.FromSeconds(15), ct));
+                if (draft.Said is { } said) await Task.WhenAny(said.Done, Task.Delay(TimeSpan.FromSeconds(20), ct));
+            }
+            finally
+            {
+                draft.Cts.Cancel();
+                await _replay.EndIncidentReplayAsync();
+                _lastReplay = DateTime.UtcNow;
+                _shownReplays.Add((r.SessionTime, r.End, r.Cars, _lastReplay));
+            }
+        }
+    }
+
+    // Waits (30 s at most) for the replay on screen to reach a session time.
+    private async Task UntilViewAsync(double time, CancellationToken ct)
+    {
+        for (var stop = DateTime.UtcNow.AddSeconds(30); DateTime.UtcNow < stop && _state.IsConnected
+             && _state.Latest is { } s && s.ViewTime < time;)
+            await Task.Delay(100, ct);
     }
 
     // Lead time for an event, by type: longest for incidents that weren't pinpointed.

@@ -135,7 +135,7 @@ public sealed partial class CommentaryService : BackgroundService
     private bool MayCallOffScreenToo(RaceEvent e)
         => e.AllowOffScreen || Notable(e);
 
-    private sealed class ReplayItem
+    internal sealed class ReplayItem
     {
         public ReplayItem(RaceEvent first)
         {

@@ -228,6 +228,51 @@ public sealed class ReplayController(IRacingService iracing, RaceState state,
     }
 
     /// <summary>
+    /// Cuts to an instant replay of <paramref name="carIdx"/>'s moment at session time
+    /// <paramref name="at"/>: marks where to resume, wipes in, points the camera at the car and rolls
+    /// the sim's replay from the league's lead-in (plus <paramref name="extraLead"/>) before it, with
+    /// the caption up. Busy until <see cref="EndIncidentReplayAsync"/>; false when it can't start.
+    /// </summary>
+    public async Task<bool> StartIncidentReplayAsync(int carIdx, double at, double extraLead,
+        string caption, string title, string? lap)
+    {
+        if (!state.IsConnected || state.Latest is not { } snap || Interlocked.Exchange(ref _busy, 1) == 1)
+        {
+            return false;
+        }
+        try
+        {
+            _resume = (snap.SessionNum, snap.ViewTime, DateTime.UtcNow);
+            (Caption, Title, Lap, Speed) = (caption, title, lap, 1);
+            Transition = "replay";
+            await Task.Delay(WipeIn);
+            // Set before the search, so the past on screen is never taken for live.
+            state.InstantReplay = true;
+            var sdk = iracing.Sdk;
+            if (state.Drivers.TryGetValue(carIdx, out var driver))
+            {
+                sdk.CamSwitchNum(driver.CarNumberRaw, 0);
+            }
+            var from = Math.Max(0.0, at - league.Value.ReplayLeadInSeconds - extraLead);
+            sdk.ReplaySearchSessionTime(snap.SessionNum, (int)(from * 1000));
+            sdk.ReplaySetPlaySpeed(1, false);
+            await WaitForAsync(s => Math.Abs(s.ViewTime - from) < 5, TimeSpan.FromSeconds(5));
+            SetStatus($"Instant replay: {title}");
+            return true;
+        }
+        catch (Exception e)
+        {
+            logger.LogWarning(e, "Instant replay failed");
+            await EndIncidentReplayAsync();
+            return false;
+        }
+        finally
+        {
+            Transition = null;
+        }
+    }
+
+    /// <summary>
     /// Hands the picture back from an instant replay: to the point the
     /// replay left, moved on by the time spent away, when watching a replay,
     /// otherwise to the live end. Always clears the instant-replay state.

@@ -189,7 +189,7 @@ def race(grid):
     sim = Sim(ref, cars)
     sim.run(script, 600)
     done = next(t for t, fr in sim.frames if all(fr[i][3] & 1 for i in grid))
-    return [f for f in sim.frames if f[0] <= done + 15], sim.ev, done
+    return [f for f in sim.frames if f[0] <= done + 240], sim.ev, done
 
 # ---- telemetry rows ----
 def telemetry(session, frames, state, flags, laps_total, time_limit, grid, info, day, carry={}):
