@@ -89,8 +89,9 @@ public static class Program
         app.UseDefaultFiles();
         app.UseStaticFiles();
         app.MapHub<DashboardHub>("/hub");
+        app.MapGet("/trackmap", (TrackMapService maps) => maps.Current is { } map ? Results.Ok(map) : Results.NotFound());
 
-        var logger = app.Services.GetRequiredService<ILogger<WebApplication>>();
+        var logger = app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("evneRix");
         app.Lifetime.ApplicationStarted.Register(() => logger.LogInformation("Dashboard on {Url}, overlay on {Url}/overlay.html; running {Services}",
             dashboard.Url, dashboard.Url.TrimEnd('/'), string.Join(", ", app.Services.GetServices<IHostedService>().Select(s => s.GetType().Name))));
         if (dashboard.OpenBrowser)

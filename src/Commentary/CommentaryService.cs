@@ -35,7 +35,7 @@ public sealed partial class CommentaryService : BackgroundService
     private readonly IOptions<LeagueOptions> _league;
     private readonly IOptions<SpeechOptions> _speechOptions;
     private readonly ILogger<CommentaryService> _logger;
-    private readonly List<RaceEvent> _pending = [];
+    internal readonly List<RaceEvent> _pending = [];
     /// <summary>
     /// Starting the clock at construction means the first cooldown is measured from start-up, not
     /// from the earliest possible time.
@@ -145,7 +145,7 @@ public sealed partial class CommentaryService : BackgroundService
     private const double StoryShotSeconds = 20;
     private readonly List<string> _storyTexts = [];
     private const int MaxStoryTexts = 10;
-    private readonly Queue<(string Text, int Priority)> _talk = new();
+    private readonly Queue<(string Speaker, int Words)> _talk = new();
     private const int TalkWindowLines = 12;
     private const int TalkMinLines = 4;
     private const int MaxStoryNotes = 6;
@@ -462,7 +462,7 @@ Events may be a few seconds old by the time you speak: if one says it happened a
     #region Finish order
 
     /// <summary>The finishers due, ordered as the field classified them, held back from a final classification until the cars ahead are known.</summary>
-    private List<RaceEvent> FinishersInOrder()
+    internal List<RaceEvent> FinishersInOrder()
     {
         // A fresh attempt (the grid's back at a start) wipes what the last one called and may call again:
         // events leave the pending list on their own schedule, so the sets can hold a car that will never
@@ -475,8 +475,8 @@ Events may be a few seconds old by the time you speak: if one says it happened a
             _outOfOrderLogged.Clear();
         }
 
-        // Finish-line events leave in Priority order, never in the order they arrived.
-        List<RaceEvent> finishers = [.. _pending.Where(e => e.Type == RaceEventType.FinishLine).OrderBy(e => e.Priority)];
+        // Finish-line events leave in finishing order, never in the order they arrived.
+        List<RaceEvent> finishers = [.. _pending.Where(e => e.Type == RaceEventType.FinishLine).OrderBy(FinishOrder)];
         // Once results are in, the classification is settled, so everything pending goes out
         // without holding back.
         if (finishers.Count == 0 || _state.ResultsIn)
