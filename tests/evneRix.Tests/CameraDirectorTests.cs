@@ -96,7 +96,7 @@ public sealed class CameraDirectorTests : IAsyncLifetime
     }
 
     [Fact]
-    public void A_crash_cuts_in_after_the_urgent_minimum_and_holds_before_the_next_one()
+    public void A_crash_cuts_in_after_the_urgent_minimum_and_incidents_and_story_shots_hold()
     {
         FrontBattle();
         Assert.Equal(1, Shown(0));
@@ -111,6 +111,14 @@ public sealed class CameraDirectorTests : IAsyncLifetime
         var cut = Options.UrgentMinShotSeconds + 1;
         Assert.Equal(4, Shown(cut + Options.IncidentHoldSeconds - 0.5));
         Assert.Equal(3, Shown(cut + Options.IncidentHoldSeconds + 0.5));
+
+        // A story shot cuts at once, onboard, and holds to its end even against the crash.
+        var told = cut + Options.IncidentHoldSeconds + 1;
+        Status.StoryShot = new StoryShot(1, -1, true, "the leader's comeback", _t0.AddSeconds(told + 20));
+        Assert.Equal(1, Shown(told));
+        Assert.Equal(("Nose", "story"), (Status.CurrentShot!.CameraGroup, Status.CurrentShot.Source));
+        Assert.Equal(1, Shown(told + 19));
+        Assert.Equal(3, Shown(told + 21));
     }
 
     [Fact]
