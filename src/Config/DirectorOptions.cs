@@ -12,7 +12,7 @@ public sealed class DirectorOptions
    /// <summary>Shorter floor for an urgent cut, in seconds.</summary>
    public double UrgentMinShotSeconds { get; set; } = 5;
 
-   /// <summary>How many times the kept shot's score a switch must beat.</summary>
+   /// <summary>How far above the kept shot's score, in score points, a switch must be.</summary>
    public double SwitchScoreMargin { get; set; } = 10;
 
    /// <summary>How long an incident camera claim stays held, in seconds.</summary>
