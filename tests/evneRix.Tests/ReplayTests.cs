@@ -102,7 +102,7 @@ public sealed class ReplayTests(ChatStandIn chat) : IClassFixture<ChatStandIn>, 
     public async Task Jump_to_race_start_lands_the_playback_just_before_the_green_flag()
     {
         await Play(20, 100); // green at 75 s
-        Speed(2);
+        Speed(1);
         Replay.JumpToRaceStart();
         Assert.True(Replay.Busy);
         await Until(() => !Replay.Busy, 30);
