@@ -1,43 +1,13 @@
-using System.Diagnostics;
-using System.Net.Sockets;
 using evneRix.Commentary;
 using evneRix.Dashboard;
 using evneRix.Desktop;
 using evneRix.Events;
 using evneRix.Telemetry;
 using Microsoft.Extensions.DependencyInjection;
-using Xunit;
 
 namespace evneRix.Tests;
 
-/// <summary>The Azure OpenAI stand-in (stubs/OpenAiServer), run as the README runs it, on a free loopback port.</summary>
-public sealed class ChatStandIn : IAsyncLifetime
-{
-    private Process? _server;
-    public string Url { get; } = $"http://127.0.0.1:{HostFixture.FreePort()}";
-
-    public async Task InitializeAsync()
-    {
-        var root = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!Directory.Exists(Path.Combine(root.FullName, "stubs", "OpenAiServer"))) root = root.Parent!;
-        _server = Process.Start(new ProcessStartInfo("dotnet", ["run", "--project", Path.Combine(root.FullName, "stubs", "OpenAiServer"), "--", Url])
-            { RedirectStandardOutput = true, RedirectStandardError = true })!;
-        var uri = new Uri(Url);
-        for (var stop = DateTime.UtcNow.AddMinutes(2); ; await Task.Delay(250))
-        {
-            try { using var tcp = new TcpClient(); await tcp.ConnectAsync(uri.Host, uri.Port); return; }
-            catch (SocketException) when (DateTime.UtcNow < stop && !_server.HasExited) { }
-        }
-    }
-
-    public Task DisposeAsync()
-    {
-        _server?.Kill(entireProcessTree: true);
-        return Task.CompletedTask;
-    }
-}
-
-public sealed class CommentaryTests(ChatStandIn chat) : IClassFixture<ChatStandIn>
+public sealed class CommentaryTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandIn>
 {
     private static IServiceProvider Services(string endpoint = "http://127.0.0.1:9") => Program.Build(["--Dashboard:Url=http://127.0.0.1:0",
         $"--AzureOpenAI:Endpoint={endpoint}", "--AzureOpenAI:ApiKey=test", "--League:MinLineGapSeconds=1"], new UiLogSink()).Services;
@@ -53,12 +23,16 @@ public sealed class CommentaryTests(ChatStandIn chat) : IClassFixture<ChatStandI
     public async Task A_published_event_goes_on_air()
     {
         var services = Services(chat.Url);
-        var commentary = services.GetRequiredService<CommentaryService>();
-        services.GetRequiredService<RaceState>().IsConnected = true;
+        var (commentary, state, status) = (services.GetRequiredService<CommentaryService>(), services.GetRequiredService<RaceState>(),
+            services.GetRequiredService<BroadcastStatus>());
+        state.IsConnected = true;
+        state.Latest = new RaceSnapshot(DateTime.UtcNow, 0, 0, 4, 0, 0, -1, [], Paused: true);
         await commentary.StartAsync(CancellationToken.None);
-        services.GetRequiredService<RaceEventBus>().Publish(new RaceEvent(RaceEventType.Flag, 8, "Green flag: the race is on"));
+        services.GetRequiredService<RaceEventBus>().Publish(new RaceEvent(RaceEventType.Flag, 8, "Green flag: the race is on", MaxAgeSeconds: 60));
+        await Task.Delay(2000);
+        Assert.Empty(status.Lines); // the sim's pause holds it
 
-        var status = services.GetRequiredService<BroadcastStatus>();
+        state.Latest = state.Latest with { Paused = false };
         for (var stop = DateTime.UtcNow.AddSeconds(20); !status.Lines.Any(l => l.Text.Contains("Green flag")) && DateTime.UtcNow < stop;)
             await Task.Delay(100);
         await commentary.StopAsync(CancellationToken.None);
