@@ -25,9 +25,7 @@ public sealed record RaceEvent(
     bool Pinpointed = false,
     double Interest = 0,
     IReadOnlyList<RaceHighlight>? Highlights = null,
-    int ProvisionalPos = 0,
-    bool ReportChanges = false,
-    double Within = 0)
+    int ProvisionalPos = 0)
 {
     public IReadOnlyList<int> Cars { get; init; } = Cars ?? new[] { CarIdx, OtherCarIdx }.Where(i => i >= 0).ToArray();
     public DateTime CreatedAt { get; init; } = DateTime.UtcNow;

@@ -99,7 +99,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         // -1 stands for no fastest lap or no incidents.
         var info = new RaceUpdateInfo(leader.CarIdx, climbers, slippers, fastest?.CarIdx ?? -1, mostIncidents?.CarIdx ?? -1, byClass);
         Emit(new RaceEvent(RaceEventType.RaceUpdate, 6, string.Join(". ", parts) + ".", SessionTime: t,
-            Update: info, ReportChanges: true, Within: 90));
+            Update: info, AllowOffScreen: true, MaxAgeSeconds: 90));
     }
 
     private double? RaceLength(RaceSnapshot cur, double t)

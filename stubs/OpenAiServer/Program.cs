@@ -124,6 +124,7 @@ static string Commentate(string system, string user)
     // Drivers under "ON SCREEN NOW"; the instruction is what follows the data's last "- " list.
     var lines = user.Split('\n');
     var onScreen = new List<string>();
+    string? lastSpeaker = null;
     var start = 0;
     for (var i = 0; i < lines.Length; i++)
     {
@@ -132,16 +133,20 @@ static string Commentate(string system, string user)
             if (lines[i].StartsWith("ON SCREEN") &&
                 Regex.Match(lines[start], @"^- (?:\[CAMERA FOCUS\] )?(?:P\d+ )?#\S*\s+(.+?) \(") is { Success: true } m)
                 onScreen.Add(m.Groups[1].Value);
+            else if (lines[i].StartsWith("Your recent lines") && Regex.Match(lines[start], @"^- (.+?): ") is { Success: true } r)
+                lastSpeaker = r.Groups[1].Value;
     }
     var ask = lines[start..].Where(l => l.Trim().Length > 0).ToList();
     var asked = string.Join("\n", ask);
 
-    // Who speaks: everyone in a given order, or the one named (after the lead's welcome), else the lead.
+    // Who speaks: everyone in a given order, or the one named (after the lead's welcome), else whoever didn't say the
+    // newest recent line (so a booth shares the lines), else the lead.
+    var next = booth.FirstOrDefault(b => b.Length > 0 && lastSpeaker != null && b != lastSpeaker) ?? lead;
     var welcome = asked.Contains("FIRST line of the broadcast");
     var order = Regex.Match(asked, @"in this order: (.+?)\. Put each");
     var named = Regex.Matches(asked, @"Write (.+?)'s sign-off line ONLY|^After the welcome, (.+?) says the above|^(?:This is a big moment: )?(.+?) (?:calls it|says this line)\.$",
             RegexOptions.Multiline).Select(m => m.Groups.Values.Skip(1).First(g => g.Success).Value)
-        .Select(n => booth.FirstOrDefault(b => b.Length > 0 && b.Equals(n, StringComparison.OrdinalIgnoreCase))).FirstOrDefault(b => b != null) ?? lead;
+        .Select(n => booth.FirstOrDefault(b => b.Length > 0 && b.Equals(n, StringComparison.OrdinalIgnoreCase))).FirstOrDefault(b => b != null) ?? next;
     List<string> speakers = order.Success ? [.. order.Groups[1].Value.Split(", then ")]
         : welcome && named != lead ? [lead, named] : [named];
 

@@ -21,7 +21,7 @@ public sealed class ReplayCollection;
 /// <summary>Instant replays, the highlight queue and the jump to the race start, on the host as Program builds it
 /// (services started one by one) and the sample race the iRacing stand-in plays.</summary>
 [Collection(nameof(ReplayTests))]
-public sealed class ReplayTests(ChatStandIn chat) : IClassFixture<ChatStandIn>, IAsyncLifetime
+public sealed class ReplayTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandIn>, IAsyncLifetime
 {
     WebApplication? _app;
     WebApplication App => _app ??= Program.Build([$"--Dashboard:Url=http://127.0.0.1:{HostFixture.FreePort()}",
