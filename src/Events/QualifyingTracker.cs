@@ -289,8 +289,8 @@ internal sealed class QualifyingTracker(RaceState state) {
         var kind = run.Done ? QualiRunKind.Done
                  : c.OnPitRoad || c.TrackSurface < 0 ? QualiRunKind.InPits
                  : run.OutLap ? QualiRunKind.OutLap
-                 : push > 0 && frac > 0.25 && elapsed > push * frac * 1.12 + 4 ? QualiRunKind.Flying
-                 : QualiRunKind.Slow;
+                 : push > 0 && frac > 0.25 && elapsed > push * frac * 1.12 + 4 ? QualiRunKind.Slow
+                 : QualiRunKind.Flying;
 
         int left;
         if (kind == QualiRunKind.Done)

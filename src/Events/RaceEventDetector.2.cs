@@ -9,7 +9,7 @@ namespace evneRix.Events;
 
 public sealed partial class RaceEventDetector : BackgroundService
 {
-    private void Detect(RaceSnapshot prev, RaceSnapshot cur)
+    internal void Detect(RaceSnapshot prev, RaceSnapshot cur)
     {
         var now = DateTime.UtcNow;
         var t = cur.SessionTime;
@@ -75,7 +75,7 @@ public sealed partial class RaceEventDetector : BackgroundService
 
         var raceEvents = phase == RacePhase.Racing ||
                          phase == RacePhase.PostRace ||
-                         (phase == RacePhase.PreRace && cur.SessionState == SessionState.Racing);
+                         (phase == RacePhase.Other && cur.SessionState == SessionState.Racing);
 
         // Off-track: a car that was on track last step and is off it now.
         foreach (var c in cur.Cars)

@@ -165,7 +165,7 @@ public sealed class IRacingService : IHostedService
         }
     }
 
-    void OnSessionInfo()
+    internal void OnSessionInfo()
     {
         try
         {
@@ -309,7 +309,7 @@ public sealed class IRacingService : IHostedService
         }
     }
 
-    void OnTelemetryData()
+    internal void OnTelemetryData()
     {
         try
         {
@@ -419,7 +419,7 @@ public sealed class IRacingService : IHostedService
                 Player: player,
                 Weather: conditions,
                 PaceCar: pace,
-                ScenicActive: Try(() => (data.GetBitField("CamCameraState") & 0x04u) != 0, false)
+                ScenicActive: Try(() => (data.GetBitField("CamCameraState") & 0x02u) != 0, false)
                     || _state.CameraGroups.Any(g => g.IsScenic && g.GroupNum == camGroup),
                 // -1 when the replay values can't be read.
                 ReplayTime: Try(() => data.GetDouble("ReplaySessionTime"), -1d),

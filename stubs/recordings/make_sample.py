@@ -106,8 +106,8 @@ class Sim:
             if c.D - d0 > vp[where(d0)[0]] * DT / L:  # no faster than the track allows: lose time instead
                 c.D, c.g = d0 + vp[where(d0)[0]] * DT / L, self.ref.gap(d0 + vp[where(d0)[0]] * DT / L)
             if c.stall is not None and frac(d0) < PIT_IN <= frac(c.D): c.mode = 'lane'
-        elif c.mode in SPEEDS:
-            c.D += SPEEDS[c.mode] * DT / L
+        elif c.mode in SPEEDS:  # slowing to it no harder than a car brakes (no speed drop that reads as a crash)
+            c.D += max(SPEEDS[c.mode], c.speed - 8 * DT) * DT / L
             if c.mode != 'lane' and frac(d0) < PIT_IN <= frac(c.D): c.mode = 'lane'
             elif c.mode == 'lane' and c.stall is not None and frac(d0) < STALL <= frac(c.D):
                 c.D, c.mode, c.timer, c.stall = math.floor(c.D) + STALL, 'stall', c.stall, None
@@ -139,7 +139,7 @@ def qualifying():
                 c.target(c.g + math.copysign(99, pace[c.idx]), abs(pace[c.idx]))
         c6 = cars[6]
         if s.once('off', 'flag' in s.ev and c6.mode == 'g' and frac(c6.D) > 0.6):
-            c6.off = 2.2; c6.target(c6.g + 1.8, 0.8)
+            c6.off = 2.2; c6.target(c6.g + 1.8, 0.3)
     sim = Sim(ref, cars)
     sim.run(script, 200)
     done = next(t for t, fr in sim.frames if all(fr[i][3] & 1 for i in cars))
@@ -164,11 +164,11 @@ def race(grid):
         if 'green' not in ev: return
         if s.once('pass', c5.D >= 0.3): c5.target(c3.g - 0.5, 0.04)
         if s.once('battle', c1.D >= 0.6): c1.target(c2.g + 0.45, 0.03)
-        if s.once('off', c6.D >= 1.4): c6.off = 2.5; c6.target(c6.g + 2.0, 0.8)
+        if s.once('off', c6.D >= 1.4): c6.off = 2.5; c6.target(c6.g + 2.0, 0.3)
         if s.once('lead', c1.D >= 2.3): c1.target(c2.g - 0.7, 0.03)
         if s.once('pit', c3.D >= 2.5): c3.stall = 8.0
         if s.once('crash', c7.D >= 3.5 and c7.mode == 'g'):
-            c7.mode, c7.timer, c7.stall, c7.off = 'stop', 10.0, 15.0, 10.0
+            c7.mode, c7.timer, c7.stall, c7.off = 'stop', 32.0, 15.0, 32.0  # stopped past the 15 s incident window, at 2x too
         if 'crash' in ev and not c7.flags & 1: c7.flags = 0x100000 if t >= ev['crash'][0] + 3 and c7.mode != 'g' else 0
         if s.once('caution', 'crash' in ev and t >= ev['crash'][0] + 8):
             ref.mode = 'caution'
