@@ -27,9 +27,14 @@ public static class Program
         var logs = new UiLogSink();
         var app = Build(args, logs);
         if (!SignInAsync(app).GetAwaiter().GetResult()) return 1;
+        var updateUrl = app.Services.GetRequiredService<IOptions<ServiceOptions>>().Value.UpdateUrl;
+        if (!string.IsNullOrWhiteSpace(updateUrl))
+            _ = AppUpdates.DownloadForNextStartAsync(updateUrl, app.Services.GetRequiredService<ILoggerFactory>().CreateLogger("evneRix"));
 #if WINDOWS
         new System.Windows.Application().Run(new MainWindow(app, app.Services.GetRequiredService<IOptions<DashboardOptions>>().Value, logs));
 #else
+        // No window drains the log pane's queue here, so it is emptied as it fills.
+        using var drain = new Timer(_ => logs.Drain(), null, 1000, 1000);
         app.Run();
 #endif
         return 0;
@@ -53,7 +58,6 @@ public static class Program
         services.Configure<DashboardOptions>(config.GetSection("Dashboard"));
         services.AddSignalR();
 
-        services.AddSingleton(logs);
         services.AddSingleton<RaceState>();
         services.AddSingleton<RaceEventBus>();
         services.AddSingleton<BroadcastStatus>();
@@ -96,9 +100,6 @@ public static class Program
             dashboard.Url, dashboard.Url.TrimEnd('/'), string.Join(", ", app.Services.GetServices<IHostedService>().Select(s => s.GetType().Name))));
         if (dashboard.OpenBrowser)
             app.Lifetime.ApplicationStarted.Register(() => Process.Start(new ProcessStartInfo(dashboard.Url) { UseShellExecute = true }));
-        var updateUrl = app.Services.GetRequiredService<IOptions<ServiceOptions>>().Value.UpdateUrl;
-        if (!string.IsNullOrWhiteSpace(updateUrl))
-            _ = AppUpdates.DownloadForNextStartAsync(updateUrl, logger);
         return app;
     }
 

@@ -320,6 +320,7 @@ public sealed partial class CommentaryService : BackgroundService
         var reel = _state.ResultsIn;
         foreach (var r in clips)
         {
+            if (_status.PinnedCarIdx >= 0 || !_league.Value.InstantReplays) return;
             _replays.Remove(r);
             var draft = new ReplayDraft { Cts = CancellationTokenSource.CreateLinkedTokenSource(ct) };
             var what = string.Join(" Also: ", r.Events.OrderBy(e => e != r.First).Select(e => e.Description + Cost(e)));
@@ -332,7 +333,7 @@ public sealed partial class CommentaryService : BackgroundService
                     : System.Text.RegularExpressions.Regex.Replace(r.First.Type.ToString(), "(?<=[a-z])(?=[A-Z])", " "),
                 r.Lap > 0 ? $"Lap {r.Lap}" : null);
             draft.Shown.TrySetResult(shown);
-            if (!shown) { draft.Cts.Cancel(); return; }
+            if (!shown) { await DropAsync(draft); continue; }
             try
             {
                 await UntilViewAsync(r.SessionTime - 1, ct);
@@ -345,12 +346,20 @@ public sealed partial class CommentaryService : BackgroundService
             }
             finally
             {
-                draft.Cts.Cancel();
+                await DropAsync(draft);
                 await _replay.EndIncidentReplayAsync();
                 _lastReplay = DateTime.UtcNow;
                 _shownReplays.Add((r.SessionTime, r.End, r.Cars, _lastReplay));
             }
         }
+    }
+
+    // Stops a clip's line if it hasn't aired, and lets it finish before the next turn.
+    private static async Task DropAsync(ReplayDraft draft)
+    {
+        draft.Cts.Cancel();
+        try { await draft.Speak; } catch (OperationCanceledException) { }
+        draft.Cts.Dispose();
     }
 
     // Waits (30 s at most) for the replay on screen to reach a session time.

@@ -256,7 +256,8 @@ public sealed class ReplayController(IRacingService iracing, RaceState state,
             var from = Math.Max(0.0, at - league.Value.ReplayLeadInSeconds - extraLead);
             sdk.ReplaySearchSessionTime(snap.SessionNum, (int)(from * 1000));
             sdk.ReplaySetPlaySpeed(1, false);
-            await WaitForAsync(s => Math.Abs(s.ViewTime - from) < 5, TimeSpan.FromSeconds(5));
+            if (await WaitForAsync(s => Math.Abs(s.ViewTime - from) < 5, TimeSpan.FromSeconds(5)) is null)
+                throw new TimeoutException("the replay never reached the clip");
             SetStatus($"Instant replay: {title}");
             return true;
         }
