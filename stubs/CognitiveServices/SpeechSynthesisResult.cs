@@ -1,7 +1,7 @@
 // Stand-in for the Azure Speech SDK (Microsoft.CognitiveServices.Speech, not served here): synthesis results.
 namespace Microsoft.CognitiveServices.Speech;
 
-public enum ResultReason { SynthesizingAudio, SynthesizingAudioCompleted, Canceled }
+public enum ResultReason { SynthesizingAudioCompleted, Canceled }
 
 public enum CancellationReason { Error, CancelledByUser }
 

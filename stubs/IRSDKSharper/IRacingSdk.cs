@@ -28,7 +28,7 @@ public sealed class IRacingSdk
     CancellationTokenSource? _stop;
     Recording? _rec;
     double _live, _view, _rate = 1; // recording timeline: live end, what is shown, replay rate
-    bool _atLive = true, _slow;
+    bool _atLive = true;
     int _speed = 1, _info = -1;
     int? _camCar, _camGroup;
 
@@ -55,7 +55,7 @@ public sealed class IRacingSdk
             var rec = Recording.Load(path);
             lock (_gate)
             {
-                (_rec, _live, _view, _rate, _speed, _slow, _info, _camCar, _camGroup) = (rec, 0, 0, 1, 1, false, -1, null, null);
+                (_rec, _live, _view, _rate, _speed, _info, _camCar, _camGroup) = (rec, 0, 0, 1, 1, -1, null, null);
                 _atLive = !rec.IsReplay;
             }
             OnConnected?.Invoke();
@@ -99,7 +99,7 @@ public sealed class IRacingSdk
         else
         {
             _view = Math.Clamp(_view + dt * _rate, 0, _live);
-            if (!rec.IsReplay && _view >= _live) (_atLive, _rate, _speed, _slow) = (true, 1, 1, false);
+            if (!rec.IsReplay && _view >= _live) (_atLive, _rate, _speed) = (true, 1, 1);
         }
         return rec.IsReplay ? _view >= rec.End && _rate > 0 : _live >= rec.End;
     }
@@ -116,9 +116,6 @@ public sealed class IRacingSdk
         v["ReplaySessionTime"] = [v["SessionTime"][0]];
         v["ReplaySessionNum"] = [v["SessionNum"][0]];
         v["ReplayPlaySpeed"] = [_atLive ? 1 : _speed];
-        v["ReplayPlaySlowMotion"] = [_slow ? 1 : 0];
-        v["ReplayFrameNum"] = [Math.Floor(_view * 60)];
-        v["ReplayFrameNumEnd"] = [Math.Floor((_live - _view) * 60)];
         Data.Values = v;
         var info = v.TryGetValue("SessionInfoUpdate", out var u) ? Math.Clamp((int)u[0], 0, rec.Infos.Count - 1) : 0;
         if (info == _info) return false;
@@ -134,7 +131,7 @@ public sealed class IRacingSdk
         lock (_gate)
         {
             if (_atLive && speed == 1 && !slowMotion) return;
-            (_speed, _slow, _atLive) = (speed, slowMotion, false);
+            (_speed, _atLive) = (speed, false);
             _rate = slowMotion && speed != 0 ? Math.Sign(speed) / (Math.Abs(speed) + 1.0) : speed;
         }
     }
@@ -148,23 +145,17 @@ public sealed class IRacingSdk
         }
     }
 
-    /// <summary>Moves the replay as <see cref="IRacingSdkEnum.RpySrchMode"/> says; the lap and
-    /// incident searches are not played back and leave it where it is.</summary>
+    /// <summary>Moves the replay as <see cref="IRacingSdkEnum.RpySrchMode"/> says: to its end, which in a
+    /// live session is the live picture.</summary>
     public void ReplaySearch(int mode)
     {
         lock (_gate)
         {
             if (_rec is not { } rec) return;
-            var starts = rec.Sessions.Values.Select(s => s.Start).Order().ToList();
             switch (mode)
             {
-                case IRacingSdkEnum.RpySrchMode.ToStart: Seek(0); break;
-                case IRacingSdkEnum.RpySrchMode.ToEnd when !rec.IsReplay: (_atLive, _view, _rate, _speed, _slow) = (true, _live, 1, 1, false); break;
+                case IRacingSdkEnum.RpySrchMode.ToEnd when !rec.IsReplay: (_atLive, _view, _rate, _speed) = (true, _live, 1, 1); break;
                 case IRacingSdkEnum.RpySrchMode.ToEnd: Seek(rec.End); break;
-                case IRacingSdkEnum.RpySrchMode.PrevSession: Seek(starts.LastOrDefault(s => s < _view - 1)); break;
-                case IRacingSdkEnum.RpySrchMode.NextSession: Seek(starts.FirstOrDefault(s => s > _view, _live)); break;
-                case IRacingSdkEnum.RpySrchMode.PrevFrame: Seek(_view - 1 / 60.0); break;
-                case IRacingSdkEnum.RpySrchMode.NextFrame: Seek(_view + 1 / 60.0); break;
             }
         }
     }
@@ -173,17 +164,6 @@ public sealed class IRacingSdk
     {
         _view = Math.Clamp(to, 0, _live);
         _atLive = !_rec!.IsReplay && _view >= _live;
-    }
-
-    /// <summary>Shows the car in race position <paramref name="position"/> (below 1: the leader) on camera group <paramref name="group"/> (0 keeps the group).</summary>
-    public void CamSwitchPos(int position, int group, int camera = 0)
-    {
-        lock (_gate)
-        {
-            var pos = Data.Values.GetValueOrDefault("CarIdxPosition") ?? [];
-            var car = Array.IndexOf(pos, (double)Math.Max(1, position));
-            SwitchTo(car, group);
-        }
     }
 
     /// <summary>Shows the car with number <paramref name="carNumber"/> (CarNumberRaw) on camera group <paramref name="group"/> (0 keeps the group).</summary>

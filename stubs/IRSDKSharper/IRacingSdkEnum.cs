@@ -1,5 +1,5 @@
 // Stand-in for the iRacing SDK wrapper IRSDKSharper (not served by any registry): the int
-// constants of iRacing's documented irsdk enums and bitfields that the callers use.
+// constants of iRacing's documented irsdk enums that the callers use.
 namespace IRSDKSharper;
 
 public static class IRacingSdkEnum
@@ -19,13 +19,6 @@ public static class IRacingSdkEnum
     /// <summary>irsdk_RpySrchMode: targets of <see cref="IRacingSdk.ReplaySearch"/>.</summary>
     public static class RpySrchMode
     {
-        public const int ToStart = 0, ToEnd = 1, PrevSession = 2, NextSession = 3, PrevLap = 4, NextLap = 5,
-            PrevFrame = 6, NextFrame = 7, PrevIncident = 8, NextIncident = 9;
-    }
-
-    /// <summary>irsdk_CameraState bits (CamCameraState).</summary>
-    public static class CameraState
-    {
-        public const uint IsSessionScreen = 0x01, IsScenicActive = 0x02, CamToolActive = 0x04, UIHidden = 0x08;
+        public const int ToEnd = 1;
     }
 }

@@ -115,24 +115,28 @@ static int Words(string s) => s.Split(' ', '\n').Count(w => w.Length > 0);
 static string Commentate(string system, string user)
 {
     // The booth: "- Name (lead, ...)" and "- Name (co-commentator)" lines, or a lone "You are Name, the lead commentator".
-    var booth = Regex.Matches(system, @"^- (.+?) \((?:lead,|co-commentator\))", RegexOptions.Multiline)
+    var booth = Regex.Matches(system, @"^- (.+?) \((?:lead|co-commentator)", RegexOptions.Multiline)
         .Select(m => m.Groups[1].Value).ToList();
     if (booth.Count == 0)
-        booth.Add(Regex.Match(system, @"You are (.+?), the lead commentator").Groups[1].Value);
+        booth.Add(Regex.Match(system, @"You are (.+?),").Groups[1].Value);
     var lead = booth[0];
 
-    // Drivers under "ON SCREEN NOW"; the instruction is what follows the data's last "- " list.
+    // Drivers under "ON SCREEN NOW" (with any place they finished in); the instruction is what follows the data's last "- " list.
     var lines = user.Split('\n');
     var onScreen = new List<string>();
+    var results = new List<string>();
     string? lastSpeaker = null;
     var start = 0;
     for (var i = 0; i < lines.Length; i++)
     {
-        if (!Regex.IsMatch(lines[i], "^(ON SCREEN NOW|EARLIER IN THIS RACE|Your recent lines|No data yet)")) continue;
+        if (!Regex.IsMatch(lines[i], "^(ON SCREEN|EARLIER IN|Your recent lines|No data yet)")) continue;
         for (start = i + 1; start < lines.Length && lines[start].StartsWith("- "); start++)
             if (lines[i].StartsWith("ON SCREEN") &&
                 Regex.Match(lines[start], @"^- (?:\[CAMERA FOCUS\] )?(?:P\d+ )?#\S*\s+(.+?) \(") is { Success: true } m)
+            {
                 onScreen.Add(m.Groups[1].Value);
+                if (Regex.Match(lines[start], @"finished (P\d+)") is { Success: true } f) results.Add($"{m.Groups[1].Value} {f.Groups[1].Value}");
+            }
             else if (lines[i].StartsWith("Your recent lines") && Regex.Match(lines[start], @"^- (.+?): ") is { Success: true } r)
                 lastSpeaker = r.Groups[1].Value;
     }
@@ -142,33 +146,39 @@ static string Commentate(string system, string user)
     // Who speaks: everyone in a given order, or the one named (after the lead's welcome), else whoever didn't say the
     // newest recent line (so a booth shares the lines), else the lead.
     var next = booth.FirstOrDefault(b => b.Length > 0 && lastSpeaker != null && b != lastSpeaker) ?? lead;
-    var welcome = asked.Contains("FIRST line of the broadcast");
-    var order = Regex.Match(asked, @"in this order: (.+?)\. Put each");
-    var named = Regex.Matches(asked, @"Write (.+?)'s sign-off line ONLY|^After the welcome, (.+?) says the above|^(?:This is a big moment: )?(.+?) (?:calls it|says this line)\.$",
-            RegexOptions.Multiline).Select(m => m.Groups.Values.Skip(1).First(g => g.Success).Value)
-        .Select(n => booth.FirstOrDefault(b => b.Length > 0 && b.Equals(n, StringComparison.OrdinalIgnoreCase))).FirstOrDefault(b => b != null) ?? next;
+    var welcome = Regex.IsMatch(asked, @"first line", RegexOptions.IgnoreCase);
+    var order = Regex.Match(asked, @"in this order: (.+?)\.(?:\s|$)");
+    var named = booth.FirstOrDefault(b => b.Length > 0 &&
+        Regex.IsMatch(asked, $@"\b{Regex.Escape(b)}(?:'s sign-off| says| calls)", RegexOptions.IgnoreCase)) ?? next;
     List<string> speakers = order.Success ? [.. order.Groups[1].Value.Split(", then ")]
         : welcome && named != lead ? [lead, named] : [named];
 
     // What to say: the names and places read out, a goodbye, or the drivers on screen and the instruction's gist.
-    var exact = Regex.Matches(asked, @"exactly as ""([^""]+)""").Select(m => m.Groups[1].Value).Distinct().ToList();
+    var exact = Regex.Matches(asked, @"\bas ""([^""]+)""").Select(m => m.Groups[1].Value).Distinct().ToList();
     var finishers = Regex.Matches(asked, @"^- P(\d+): (.+)$", RegexOptions.Multiline)
         .Select((m, i) => $"{m.Groups[2].Value}{(i == 0 ? " takes" : "")} P{m.Groups[1].Value}").ToList();
     var gist = string.Join(' ', Regex.Replace(ask.FirstOrDefault() ?? "", @"[""“”]|:(?=\s)", m => m.Value == ":" ? " -" : "")
         .Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(30)).TrimEnd('.', ',', ';', ' ') + ".";
-    var said = Regex.IsMatch(asked, @"SIGN OFF|sign-off") ? "That's all from us, thanks for watching - goodbye!"
+    var track = Regex.Match(user, @"^Track: (.+?)\. Session:", RegexOptions.Multiline).Groups[1].Value;
+    // A sign-off gives what it is asked for: thanks to whoever it names, the results given, from where, and the goodbye.
+    var thanked = Regex.Match(asked, @"\bthanks? (?:the )?(\w+)", RegexOptions.IgnoreCase).Groups[1].Value;
+    string[] signOff = [thanked.Length > 0 ? $"Thank you {thanked}" : "", .. results, track.Length > 0 ? $"from {track}" : "",
+        Regex.Match(asked, @"\b(?:goodbye|farewell|bye)\b", RegexOptions.IgnoreCase).Value];
+    var said = Regex.IsMatch(asked, @"sign[- ]?off", RegexOptions.IgnoreCase) ? string.Join(", ", signOff.Where(p => p.Length > 0)) + "!"
         : finishers.Count > 0 ? string.Join(", ", finishers) + "."
         : onScreen.Count > 0 ? $"Eyes on {string.Join(" and ", onScreen)} - {gist}"
         : gist;
-    var track = Regex.Match(user, @"^Track: (.+?)\. Session:", RegexOptions.Multiline).Groups[1].Value;
     var site = exact.Count > 0 ? string.Join(" and ", exact) : "the broadcast";
+    // The welcome sets the scene given (where, when, weather, today's race) and introduces the booth with the roles asked.
+    var scene = Regex.Matches(user, @"^(?:Where|Time of day[^:]*|Weather|Today): (.+?)\.?$", RegexOptions.Multiline)
+        .Select(m => m.Groups[1].Value).Where(v => v != "unknown").DefaultIfEmpty(track).Where(v => v.Length > 0).ToList();
+    var intro = booth.Select(b => Regex.Match(asked, $@"\b{Regex.Escape(b)} \(([^)]+)\)") is { Success: true } r ? $"{b}, {r.Groups[1].Value}" : b).ToList();
 
     return string.Join("\n", speakers.Select((speaker, k) =>
     {
         var text = !welcome || k > 0 ? said
-            : $"Welcome to {site}{(track.Length > 0 ? $", live from {track}" : "")}! " +
-              (lead.Length > 0 ? $"I'm {lead}, calling the action" : "") +
-              (booth.Count > 1 ? $", with {string.Join(" and ", booth.Skip(1))} alongside me on analysis. " : ". ") +
+            : $"Welcome to {site}{(scene.Count > 0 ? $": {string.Join(", ", scene)}" : "")}. " +
+              (lead.Length > 0 ? $"I'm {intro[0]}{(intro.Count > 1 ? $", with {string.Join(" and ", intro.Skip(1))}" : "")}. " : "") +
               (speakers.Count == 1 ? said : "");
         // Strings to write exactly go on the last line, unless the welcome already said them.
         if (!welcome && k == speakers.Count - 1 && exact.Count > 0)
