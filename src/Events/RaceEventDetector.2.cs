@@ -288,30 +288,30 @@ public sealed partial class RaceEventDetector : BackgroundService
             // whether it was reported. Moving more than stepPv restarts the position and time but
             // keeps LastFast.
             if (!_stops.TryGetValue(c.CarIdx, out var rec))
-                rec = (double.NegativeInfinity, t, c.TotalDistance, false);
-            if (Math.Abs(c.TotalDistance - rec.Position) > stepPv)
-                rec = (rec.LastFastAt, t, c.TotalDistance, false);
+                rec = (c.TotalDistance, t, double.NegativeInfinity, false);
+            if (Math.Abs(c.TotalDistance - rec.Dist) > stepPv)
+                rec = (c.TotalDistance, t, rec.LastFast, false);
             if (speed > StopFastSpeed)
-                rec.LastFastAt = t;
+                rec.LastFast = t;
 
             // The car must have been still for 6 s, and it must have been fast no more than 8 s
             // before stopping. That reports a car that halts abruptly, not one that crawled to a
             // stop, and it reports it once per standstill.
-            if (!rec.IncidentSeen && fastOverall && c.TotalDistance > 0.05 &&
-                t - rec.StopAt >= 6 && rec.StopAt - rec.LastFastAt <= 8 &&
+            if (!rec.Reported && fastOverall && c.TotalDistance > 0.05 &&
+                t - rec.At >= 6 && rec.At - rec.LastFast <= 8 &&
                 CanIncident(c.CarIdx, now, false))
             {
-                rec.IncidentSeen = true;
+                rec.Reported = true;
                 // The moment is searched from 1 s before it was last fast to 1 s after it stopped,
                 // so the event time points at the slowdown.
-                var idx = FindMoment(c.CarIdx, rec.LastFastAt - 1, rec.StopAt + 1, false);
-                var at = idx is { } ix ? ix.T : t;
+                var idx = FindMoment(c.CarIdx, rec.LastFast - 1, rec.At + 1, false);
+                var at = idx is { } ix ? ix.Time : t;
                 var stopPlace = c.TrackSurface == TrackSurface.OffTrack
                     ? "has stopped off the track"
                     : "has stopped out on the circuit";
                 var score = _scorer.Incident(RaceEventType.Stopped, [c.CarIdx],
                     idx is { } stopIx
-                        ? NearbyAt(stopIx.Frame, _frames[stopIx.Frame].Cars[c.CarIdx].Pct, [c.CarIdx])
+                        ? NearbyAt(stopIx.I, _frames[stopIx.I].Cars[c.CarIdx].Pct, [c.CarIdx])
                         : NearbyNow(cur, c.LapDistPct, [c.CarIdx]));
                 Emit(new RaceEvent(RaceEventType.Stopped, 9,
                     $"{name} {stopPlace}!{Pos(c.CarIdx, " Running P{0}")}{Spot(c.LapDistPct)}",

@@ -62,12 +62,12 @@ public sealed partial class RaceEventDetector : BackgroundService
         // A pass is a cause when its slower car is among these cars and it happened in the 4 s up
         // to t. The most recent such pass wins.
         var cause = _tookPlaceAt
-            .Where(p => cars.Contains(p.Key.OvertakenIdx) && t >= p.Value && t - p.Value <= 4)
+            .Where(p => cars.Contains(p.Key.Slower) && t >= p.Value && t - p.Value <= 4)
             .Select(p => (p.Key, p.Value)).OrderByDescending(p => p.Value).FirstOrDefault();
         // With no match, FirstOrDefault gives a default tuple whose time is 0, so this test means
         // a pass was found.
         if (cause.Value > 0)
-            desc += $" (just after {_state.DriverName(cause.Key.OvertakenIdx)} was passed by {_state.DriverName(cause.Key.OvertakerIdx)}, so that pass was no clean one)";
+            desc += $" (just after {_state.DriverName(cause.Key.Slower)} was passed by {_state.DriverName(cause.Key.Faster)}, so that pass was no clean one)";
         var down = TroubleSpot(cars, pct, t);
         // A repeat-trouble note replaces the plain place note and is not added alongside it.
         desc += down.Length > 0 ? down : Spot(pct);
@@ -101,10 +101,10 @@ public sealed partial class RaceEventDetector : BackgroundService
         if (pct < 0 || pct > 1 || _state.TrackLengthMeters <= 0) return ""; // no usable place: say nothing about where
         // This is taken before the current trouble is added, so it holds only earlier trouble at
         // least 10 s old within SameCornerMeters.
-        var before = _trouble.Where(x => x.Time < t - 10 && Metres(x.X, pct) <= SameCornerMeters).ToList();
+        var before = _trouble.Where(x => x.T < t - 10 && Metres(x.Pct, pct) <= SameCornerMeters).ToList();
         // The same cars at the same spot within 10 s are recorded once, so a crash reported
         // several ways does not count as repeat trouble.
-        if (!_trouble.Any(x => Math.Abs(x.Time - t) <= 10 && x.Cars.Intersect(cars).Any() && Metres(x.X, pct) <= SameCornerMeters))
+        if (!_trouble.Any(x => Math.Abs(x.T - t) <= 10 && x.Cars.Intersect(cars).Any() && Metres(x.Pct, pct) <= SameCornerMeters))
             _trouble.Add((t, pct, cars));
         if (before.Count == 0) return "";
         var faces = cars.Where(c => before.Any(x => x.Cars.Contains(c))).ToList();
@@ -215,7 +215,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// Incident points given to each of the given cars within ten seconds of the given moment, summed per car.
     /// </summary>
     private Dictionary<int, int> PointsAround(double t, IReadOnlyCollection<int> cars) => _points
-        .Where(p => cars.Contains(p.Car) && Math.Abs(p.Time - t) <= 10)
+        .Where(p => cars.Contains(p.Car) && Math.Abs(p.T - t) <= 10)
         .GroupBy(p => p.Car).ToDictionary(g => g.Key, g => g.Sum(p => p.Points));
 
     /// <summary>
@@ -223,7 +223,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// seconds of the given moment.
     /// </summary>
     private bool HasHeavyContact(double t, IReadOnlyCollection<int> cars) =>
-        _points.Any(p => p.Points >= 4 && cars.Contains(p.Car) && Math.Abs(p.Time - t) <= 10);
+        _points.Any(p => p.Points >= 4 && cars.Contains(p.Car) && Math.Abs(p.T - t) <= 10);
 
     /// <summary>
     /// When this car and at least one of the given others got heavy incident points around
@@ -232,7 +232,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     private List<int> MultiCarContact(int carIdx, double at, IEnumerable<int> with)
     {
         // These are all cars with a heavy award (4+ points) within 10 s of the moment.
-        var multi = _points.Where(p => p.Points >= 4 && Math.Abs(p.Time - at) <= 10).Select(p => p.Car).ToHashSet();
+        var multi = _points.Where(p => p.Points >= 4 && Math.Abs(p.T - at) <= 10).Select(p => p.Car).ToHashSet();
         if (!multi.Contains(carIdx)) return null;
         var all = with.Prepend(carIdx).Distinct().Where(multi.Contains).ToList();
         // If any of these cars was already reported within 10 s, nothing is returned. This keeps

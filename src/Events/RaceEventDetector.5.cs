@@ -12,7 +12,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     // trouble looks worst between from and to: a sharp loss of speed, a drop
     // from the racing surface onto the grass, and with contact also another
     // car close by that was losing speed at the same moment.
-    private (int Frame, double T)? FindMoment(int carIdx, double from, double to, bool contact)
+    private (int I, double Time)? FindMoment(int carIdx, double from, double to, bool contact)
     {
         (int Frame, double T)? best = null;
         double bestScore = 3;

@@ -60,7 +60,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     private readonly Dictionary<(int, int), double> _closeSince = new();
     private const double BattleHoldSeconds = 3;
     // When a pass between two cars took place (telemetry clock).
-    private readonly Dictionary<(int OvertakerIdx, int OvertakenIdx), double> _tookPlaceAt = new();
+    private readonly Dictionary<(int Faster, int Slower), double> _tookPlaceAt = new();
     private const double JustPassedSeconds = 30;
 
     // Per-driver cooldowns for incident and off-track calls.
@@ -72,8 +72,8 @@ public sealed partial class RaceEventDetector : BackgroundService
     private const double StopFastWithinSeconds = 8;     // how far back from the stop the driver can have last been that fast
     private const double StopMinSeconds = 6;
     private const double StopMoveMeters = 10;           // a little wobble while stationary doesn't reset anything
-    // car => (LastFastAt, StopAt, Position when it stopped, IncidentSeen)
-    private readonly Dictionary<int, (double LastFastAt, double StopAt, double Position, bool IncidentSeen)> _stops = new();
+    // car => (Dist where it stopped, At when it stopped, LastFast, Reported)
+    private readonly Dictionary<int, (double Dist, double At, double LastFast, bool Reported)> _stops = new();
 
     // Last known position of each car, so a DNF can still be reported after it is out.
     private readonly Dictionary<int, int> _lastKnownPos = new();
@@ -104,9 +104,9 @@ public sealed partial class RaceEventDetector : BackgroundService
     private int _updatesSinceLeader;                        // updates since leader changed
 
     private readonly List<Mishap> _mishaps = new();
-    private readonly List<(double Time, double X, int[] Cars)> _trouble = new();
+    private readonly List<(double T, double Pct, int[] Cars)> _trouble = new();
     private const double SameCornerMeters = 80;
-    private readonly List<(double Time, int Car, int Points)> _points = new();
+    private readonly List<(double T, int Car, int Points)> _points = new();
 
     private readonly Dictionary<int, double> _multiCarAt = new();
     private const double MishapWindowSeconds = 10;
