@@ -3,16 +3,25 @@ using evneRix.Dashboard;
 using evneRix.Desktop;
 using evneRix.Events;
 using evneRix.Telemetry;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace evneRix.Tests;
 
-public sealed class CommentaryTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandIn>
+public sealed class CommentaryTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandIn>, IAsyncLifetime
 {
-    private static IServiceProvider Services(string endpoint = "http://127.0.0.1:9") => Program.Build(["--Dashboard:Url=http://127.0.0.1:0",
-        $"--AzureOpenAI:Endpoint={endpoint}", "--AzureOpenAI:ApiKey=test", "--League:MinLineGapSeconds=1"], new UiLogSink()).Services;
+    readonly List<WebApplication> _apps = [];
+    private IServiceProvider Services(string endpoint = "http://127.0.0.1:9")
+    {
+        _apps.Add(Program.Build(["--Dashboard:Url=http://127.0.0.1:0",
+            $"--AzureOpenAI:Endpoint={endpoint}", "--AzureOpenAI:ApiKey=test", "--League:MinLineGapSeconds=1"], new UiLogSink()));
+        return _apps[^1].Services;
+    }
 
-    private static CommentaryService Service(out RaceState state)
+    public Task InitializeAsync() => Task.CompletedTask;
+    public async Task DisposeAsync() { foreach (var app in _apps) await app.DisposeAsync(); }
+
+    private CommentaryService Service(out RaceState state)
     {
         var services = Services();
         state = services.GetRequiredService<RaceState>();

@@ -2,17 +2,20 @@ using evneRix.Dashboard;
 using evneRix.Desktop;
 using evneRix.Events;
 using evneRix.Telemetry;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace evneRix.Tests;
 
 /// <summary>RaceEventDetector as Program wires it (with the real RaceState, RaceEventBus and InterestScorer).</summary>
 [Collection("Sim")]
-public sealed class EventTests
+public sealed class EventTests : IAsyncLifetime
 {
-    readonly IServiceProvider _services = Program.Build([$"--Dashboard:Url=http://127.0.0.1:{HostFixture.FreePort()}",
-        "--AzureOpenAI:Endpoint=http://127.0.0.1:9", "--AzureOpenAI:ApiKey=test"], new UiLogSink()).Services;
-    T Get<T>() where T : notnull => _services.GetRequiredService<T>();
+    readonly WebApplication _app = Program.Build([$"--Dashboard:Url=http://127.0.0.1:{HostFixture.FreePort()}",
+        "--AzureOpenAI:Endpoint=http://127.0.0.1:9", "--AzureOpenAI:ApiKey=test"], new UiLogSink());
+    T Get<T>() where T : notnull => _app.Services.GetRequiredService<T>();
+    public Task InitializeAsync() => Task.CompletedTask;
+    public Task DisposeAsync() => _app.DisposeAsync().AsTask();
     RaceState State => Get<RaceState>();
     static readonly string[] Names = ["", "Ann", "Bob", "Cy", "Dee"];
 
@@ -39,7 +42,8 @@ public sealed class EventTests
         var info = Sim.Info(Sim.Session(0, "Race", "3 laps", Sim.Positions("QualifyPositions", (1, 20f, 0), (2, 20.1f, 0), (3, 20.2f, 0), (4, 20.3f, 0))),
             Sim.Driver(1, "Ann"), Sim.Driver(2, "Bob"), Sim.Driver(3, "Cy"), Sim.Driver(4, "Dee"));
 
-        await Sim.PlayAsync(_services, Sim.Save([info], Enumerable.Range(0, 170).Select(i => Frame(i / 2.0))), 5, Get<RaceEventDetector>());
+        // 2x: the detector samples every 250 ms, and the pace car is off for only 3 s before the green.
+        await Sim.PlayAsync(_app.Services, Sim.Save([info], Enumerable.Range(0, 170).Select(i => Frame(i / 2.0))), 2, Get<RaceEventDetector>());
 
         var history = Get<RaceEventBus>().History;
         var next = 0;

@@ -14,13 +14,9 @@ using static evneRix.Events.RaceEventType;
 
 namespace evneRix.Tests;
 
-/// <summary>One test at a time: the iRacing stand-in takes its recording and speed from the environment.</summary>
-[CollectionDefinition(nameof(ReplayTests), DisableParallelization = true)]
-public sealed class ReplayCollection;
-
 /// <summary>Instant replays, the highlight queue and the jump to the race start, on the host as Program builds it
 /// (services started one by one) and the sample race the iRacing stand-in plays.</summary>
-[Collection(nameof(ReplayTests))]
+[Collection("Sim")] // the iRacing stand-in takes its recording and speed from the environment
 public sealed class ReplayTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandIn>, IAsyncLifetime
 {
     WebApplication? _app;
@@ -35,6 +31,7 @@ public sealed class ReplayTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandI
 
     public async Task DisposeAsync()
     {
+        if (_app is null) return;
         await Get<IRacingService>().StopAsync(default);
         await Get<SpeechService>().StopAsync(default);
         await App.DisposeAsync();
@@ -80,7 +77,7 @@ public sealed class ReplayTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandI
         Commentary.QueueReplay(new RaceEvent(Crash, 9, "Tyler Brooks spins running P7!", 6, -1, 120, Replayable: true, Pinpointed: true));
         List<CommentaryService.ReplayItem>? due = null;
         await Until(() => (due = Commentary.ReplaysDue()) is not null, 30); // held through the opening minute, then due
-        Speed(4);
+        Speed(1); // 4x once the lead-in is checked
 
         var playing = Commentary.PlayReplaysAsync(due!, default);
         await Until(() => State.InstantReplay && State.Latest!.CamCarIdx == 6, 10);
@@ -88,6 +85,7 @@ public sealed class ReplayTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandI
         Assert.Equal((true, "#31 Brooks", "Crash", $"Lap {live.Cars.First(c => c.CarIdx == 6).Lap}", 1.0),
             (desk.InstantReplay, desk.ReplayCaption, desk.ReplayTitle, desk.ReplayLap, desk.ReplaySpeed));
         Assert.InRange(State.Latest!.ViewTime, 109, 116); // the league's 10 s lead-in before the moment
+        Speed(4);
         Assert.True(Replay.Busy);
         await Until(() => Replay.Speed == 0.5, 20); // slowed through the moment
         await playing;

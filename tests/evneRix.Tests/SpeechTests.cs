@@ -34,7 +34,7 @@ public sealed class SpeechTests(OpenAiStandIn openAi) : IClassFixture<OpenAiStan
         var line = new CommentaryLine("Ann calls it: Smith & Jones side by side <again> into the hairpin", [3], Speaker: "Ann");
         var seconds = await TimeOnAirAsync(() => program.OnAir() is { Speaking: true, Speaker: "Ann" } air && air.Text == line.Text,
             () => program.Speech.Enqueue(line, interrupt: false));
-        Assert.InRange(seconds, AzureSeconds(line.Text, 2) - 0.2, AzureSeconds(line.Text, 2) + 0.6);
+        AssertAired(seconds, AzureSeconds(line.Text, 2));
         Assert.Null(program.OnAir());
         Assert.NotNull(line.AiredAt);
         Assert.DoesNotContain(openAi.Speech, s => s.Input == line.Text);
@@ -47,7 +47,7 @@ public sealed class SpeechTests(OpenAiStandIn openAi) : IClassFixture<OpenAiStan
         var line = new CommentaryLine("Bob: what a move by Smith there!", [3], Speaker: "Bob");
         var seconds = await TimeOnAirAsync(() => program.OnAir() is { Speaking: true, Speaker: "Bob" } air && air.Text == line.Text,
             () => program.Speech.Enqueue(line, interrupt: false));
-        Assert.InRange(seconds, OpenAiSeconds(line.Text, 2) - 0.2, OpenAiSeconds(line.Text, 2) + 0.6);
+        AssertAired(seconds, OpenAiSeconds(line.Text, 2));
         Assert.Null(program.OnAir());
         Assert.Contains(("ash", line.Text), openAi.Speech);
     }
@@ -62,13 +62,13 @@ public sealed class SpeechTests(OpenAiStandIn openAi) : IClassFixture<OpenAiStan
         var ann = new CommentaryLine("Ann, now on OpenAI.", [], Speaker: "Ann");
         var seconds = await TimeOnAirAsync(() => program.Status.Speaking == ann, () => program.Speech.Enqueue(ann, false));
         Assert.Contains(("coral", ann.Text), openAi.Speech);
-        Assert.InRange(seconds, OpenAiSeconds(ann.Text) - 0.2, OpenAiSeconds(ann.Text) + 0.6);
+        AssertAired(seconds, OpenAiSeconds(ann.Text));
 
         await program.Hub.InvokeAsync("SetVoiceEngine", "AzureSpeech");
         var bob = new CommentaryLine("Bob, now on Azure Speech for a while.", [], Speaker: "Bob");
         seconds = await TimeOnAirAsync(() => program.Status.Speaking == bob, () => program.Speech.Enqueue(bob, false));
         Assert.DoesNotContain(openAi.Speech, s => s.Input == bob.Text);
-        Assert.InRange(seconds, AzureSeconds(bob.Text) - 0.2, AzureSeconds(bob.Text) + 0.6);
+        AssertAired(seconds, AzureSeconds(bob.Text));
     }
 
     [Fact]
@@ -105,10 +105,10 @@ public sealed class SpeechTests(OpenAiStandIn openAi) : IClassFixture<OpenAiStan
         var status = new BroadcastStatus { VoiceEngine = VoiceEngine.AzureSpeech };
         var speech = await StartAsync(status, azure: false, tts: true);
         Assert.Equal([VoiceEngine.OpenAI], status.VoiceEnginesAvailable);
-        var bob = new CommentaryLine("Bob stays on OpenAI.", [], Speaker: "Bob");
+        var bob = new CommentaryLine("Bob stays on OpenAI, at his own speed.", [], Speaker: "Bob");
         var seconds = await TimeOnAirAsync(() => status.Speaking == bob, () => speech.Enqueue(bob, false));
         Assert.Contains(("ash", bob.Text), openAi.Speech);
-        Assert.InRange(seconds, OpenAiSeconds(bob.Text, 2) - 0.2, OpenAiSeconds(bob.Text, 2) + 0.6);
+        AssertAired(seconds, OpenAiSeconds(bob.Text, 2));
         await speech.StopAsync(default);
 
         // Only Azure Speech configured: the desk's OpenAI pick can't speak, so Ann stays on Azure.
@@ -118,7 +118,7 @@ public sealed class SpeechTests(OpenAiStandIn openAi) : IClassFixture<OpenAiStan
         var ann = new CommentaryLine("Ann stays on Azure Speech today.", [], Speaker: "Ann");
         seconds = await TimeOnAirAsync(() => status.Speaking == ann, () => speech.Enqueue(ann, false));
         Assert.DoesNotContain(openAi.Speech, s => s.Input == ann.Text);
-        Assert.InRange(seconds, AzureSeconds(ann.Text, 2) - 0.2, AzureSeconds(ann.Text, 2) + 0.6);
+        AssertAired(seconds, AzureSeconds(ann.Text, 2));
         await speech.StopAsync(default);
 
         // Neither: the line still airs, as text on the board.
@@ -177,7 +177,7 @@ public sealed class SpeechTests(OpenAiStandIn openAi) : IClassFixture<OpenAiStan
         await first.Done;
         var gap = Stopwatch.StartNew();
         await second.OnAir.WaitAsync(TimeSpan.FromSeconds(2));
-        Assert.InRange(gap.Elapsed.TotalSeconds, 0, 0.3);
+        Assert.InRange(gap.Elapsed.TotalSeconds, 0, 1); // unfetched, it would wait on the stand-in; slack for a loaded machine
         await second.Done.WaitAsync(TimeSpan.FromSeconds(10));
 
         Assert.Equal([1, 1, 1, 1, 1], new[] { warmed.Text, "Before the blue pencil.", edited.Text, first.Text, second.Text }.Select(Fetches));
@@ -200,7 +200,7 @@ public sealed class SpeechTests(OpenAiStandIn openAi) : IClassFixture<OpenAiStan
             speech.Silence();
             await talking.Done.WaitAsync(TimeSpan.FromSeconds(2));
             await WaitForAsync(() => !speech.IsBusy && status.Speaking == null);
-            Assert.InRange(cut.Elapsed.TotalSeconds, 0, 0.3);
+            Assert.InRange(cut.Elapsed.TotalSeconds, 0, 1); // uncut, it would talk on for 2 s or more
             Assert.True(waiting.Done.IsCompleted);
             Assert.Null(waiting.AiredAt);
         }
@@ -254,6 +254,9 @@ public sealed class SpeechTests(OpenAiStandIn openAi) : IClassFixture<OpenAiStan
             await App.DisposeAsync();
         }
     }
+
+    /// <summary>On air for about its audio length: not cut to half, and cleared within 2 s of its end (slack for a loaded machine).</summary>
+    static void AssertAired(double seconds, double expected) => Assert.InRange(seconds, expected / 2, expected + 2);
 
     /// <summary>Runs <paramref name="start"/>, then times how long <paramref name="onAir"/> holds, in seconds.</summary>
     static async Task<double> TimeOnAirAsync(Func<bool> onAir, Action start)

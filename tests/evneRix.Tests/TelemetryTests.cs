@@ -3,13 +3,14 @@ using System.Globalization;
 using evneRix.Desktop;
 using evneRix.Telemetry;
 using IRSDKSharper;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using YamlDotNet.Serialization;
 
 namespace evneRix.Tests;
 
-/// <summary>Tests that set IRSDK_RECORDING run on their own, after the rest, so no other host plays their recording.</summary>
+/// <summary>Tests that set IRSDK_RECORDING or IRSDK_SPEED run on their own, after the rest, so no other host plays their recording.</summary>
 [CollectionDefinition("Sim", DisableParallelization = true)]
 public sealed class SimCollection;
 
@@ -121,10 +122,18 @@ internal static class Sim
 
 /// <summary>IRacingService as Program wires it, on the IRSDKSharper stand-in.</summary>
 [Collection("Sim")]
-public sealed class TelemetryTests
+public sealed class TelemetryTests : IAsyncLifetime
 {
-    static IServiceProvider Services() => Program.Build([$"--Dashboard:Url=http://127.0.0.1:{HostFixture.FreePort()}",
-        "--AzureOpenAI:Endpoint=http://127.0.0.1:9", "--AzureOpenAI:ApiKey=test"], new UiLogSink()).Services;
+    readonly List<WebApplication> _apps = [];
+    IServiceProvider Services()
+    {
+        _apps.Add(Program.Build([$"--Dashboard:Url=http://127.0.0.1:{HostFixture.FreePort()}",
+            "--AzureOpenAI:Endpoint=http://127.0.0.1:9", "--AzureOpenAI:ApiKey=test"], new UiLogSink()));
+        return _apps[^1].Services;
+    }
+
+    public Task InitializeAsync() => Task.CompletedTask;
+    public async Task DisposeAsync() { foreach (var app in _apps) await app.DisposeAsync(); }
 
     static readonly string Sessions = Sim.Session(0, "Lone Qualify", "unlimited") + "\n"
         + Sim.Session(1, "Race", "3 laps", Sim.Positions("QualifyPositions", (1, 25f, 0), (2, 25.2f, 0), (3, 0f, 0)));
@@ -174,7 +183,7 @@ public sealed class TelemetryTests
         Assert.InRange(end[2].LastLapTime, 24.9f, 25.1f); // timed by us at the line
     }
 
-    static (IRacingService Service, RaceState State) Service()
+    (IRacingService Service, RaceState State) Service()
     {
         var services = Services();
         return (services.GetRequiredService<IRacingService>(), services.GetRequiredService<RaceState>());
