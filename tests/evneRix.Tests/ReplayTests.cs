@@ -103,11 +103,13 @@ public sealed class ReplayTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandI
         Speed(1);
         Replay.JumpToRaceStart();
         Assert.True(Replay.Busy);
-        await Until(() => !Replay.Busy, 30);
+        // Where the playback stood when it was declared rolling (it rolls on at 1x from there).
+        RaceSnapshot landed = null!;
+        await Until(() => { if (Replay.Status == "Rolling from the race start") return true; landed = State.Latest!; return false; }, 30);
+        await Until(() => !Replay.Busy, 5);
 
-        Assert.Equal("Rolling from the race start", Replay.Status);
-        Assert.Equal((1, 3), (State.Latest!.SessionNum, State.Latest.SessionState)); // still the parade lap
-        Assert.InRange(State.Latest.SessionTime, 63, 75);
+        Assert.Equal((1, 3), (landed.SessionNum, landed.SessionState)); // still the parade lap
+        Assert.InRange(landed.SessionTime, 60, 75);
         Assert.False(State.ReplaySeeking);
     }
 
