@@ -83,7 +83,7 @@ sealed class Recording
         if (i + 1 >= Samples.Count) return v;
         var (b, vb) = Samples[i + 1];
         if (va["SessionNum"][0] != vb["SessionNum"][0] || b <= a) return v;
-        var f = (at - a) / (b - a);
+        var f = Math.Max(0, (at - a) / (b - a)); // a tick just short of the sample it took stays on it
         foreach (var name in Smooth)
             if (va.TryGetValue(name, out var x) && vb.TryGetValue(name, out var y))
                 v[name] = x.Select((xi, k) => Mix(name, xi, k < y.Length ? y[k] : xi, f)).ToArray();

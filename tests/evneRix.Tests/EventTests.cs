@@ -43,7 +43,7 @@ public sealed class EventTests : IAsyncLifetime
             Sim.Driver(1, "Ann"), Sim.Driver(2, "Bob"), Sim.Driver(3, "Cy"), Sim.Driver(4, "Dee"));
 
         // 2x: the detector samples every 250 ms, and the pace car is off for only 3 s before the green.
-        await Sim.PlayAsync(_app.Services, Sim.Save([info], Enumerable.Range(0, 170).Select(i => Frame(i / 2.0))), 2, Get<RaceEventDetector>());
+        await Sim.PlayAsync(_app.Services, Sim.Save([info], Enumerable.Range(0, 850).Select(i => Frame(i / 10.0))), 2, Get<RaceEventDetector>());
 
         var history = Get<RaceEventBus>().History;
         var next = 0;
