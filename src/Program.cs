@@ -24,6 +24,8 @@ public static class Program
     [STAThread]
     public static int Main(string[] args)
     {
+        // Velopack starts an installed app with its own hook arguments while it installs and updates.
+        Velopack.VelopackApp.Build().Run();
         var logs = new UiLogSink();
         var app = Build(args, logs);
         if (!SignInAsync(app).GetAwaiter().GetResult()) return 1;
@@ -117,11 +119,12 @@ public static class Program
     /// </summary>
     static async Task<bool> SignInAsync(WebApplication app)
     {
-        var account = app.Services.GetRequiredService<AccountService>();
-        if (!account.IsHosted) return true;
         var logger = app.Services.GetRequiredService<ILogger<AccountService>>();
         try
         {
+            // Hosted settings left out fail here, with the message for the user.
+            var account = app.Services.GetRequiredService<AccountService>();
+            if (!account.IsHosted) return true;
             await account.AcquireTokenAsync(true, CancellationToken.None);
             var info = await account.RefreshAsync(CancellationToken.None);
             if (Version.TryParse(info.MinAppVersion, out var min) && min > AccountService.AppVersion)
@@ -140,7 +143,7 @@ public static class Program
         }
         catch (Exception ex)
         {
-            logger.LogError(ex, "Couldn't sign in to evnerix.live");
+            logger.LogError("Couldn't sign in to evnerix.live: {Message}", ex.Message);
             return false;
         }
     }
