@@ -13,10 +13,10 @@ using Xunit;
 namespace evneRix.Tests;
 
 /// <summary>The director as Program wires it (host built, not started), on a four-car race.</summary>
-public sealed class CameraDirectorTests : IAsyncLifetime
+public sealed class CameraDirectorTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandIn>, IAsyncLifetime
 {
     readonly WebApplication _app = Program.Build([$"--Dashboard:Url=http://127.0.0.1:{HostFixture.FreePort()}",
-        "--AzureOpenAI:Endpoint=http://127.0.0.1:9", "--AzureOpenAI:ApiKey=test", "--Director:EnableAiOverride=false"], new UiLogSink());
+        $"--AzureOpenAI:Endpoint={chat.Url}", "--AzureOpenAI:ApiKey=test", "--Director:EnableAiOverride=false"], new UiLogSink());
     T Get<T>() where T : notnull => _app.Services.GetRequiredService<T>();
     CameraDirector Director => Get<CameraDirector>();
     RaceState State => Get<RaceState>();
@@ -74,25 +74,54 @@ public sealed class CameraDirectorTests : IAsyncLifetime
     }
 
     [Fact]
-    public void A_shot_is_kept_for_its_minimum_switched_when_beaten_by_the_margin_and_held_while_talked_about()
+    public void A_shot_is_kept_for_its_minimum_switched_when_beaten_by_the_margin_and_held_while_talked_about_up_to_its_maximum()
     {
         FrontBattle();
         Assert.Equal(1, Shown(0));
         LonelyLeader();
         Assert.Equal(1, Shown(Options.MinShotSeconds - 1));
-        Assert.Equal(2, Shown(Options.MinShotSeconds + 1));
 
-        // Beaten by less than the margin: kept until the maximum, unless it is being talked about.
-        Options.SwitchScoreMargin = 1000;
-        var since = Options.MinShotSeconds + 1;
-        Assert.Equal(2, Shown(since + Options.MaxShotSeconds - 1));
+        // Beaten, but talked about: held for the line and PostCommentaryHoldSeconds after it.
         var speech = Get<SpeechService>();
-        speech.Enqueue(new CommentaryLine("Driver 2 dives down the inside", [2]), false);
-        var talked = since + Options.MaxShotSeconds + 1;
-        Assert.Equal(2, Shown(talked));
+        speech.Enqueue(new CommentaryLine("Driver 1 leads on his own", [1]), false);
+        var talked = Options.MinShotSeconds + 1;
+        Assert.Equal(1, Shown(talked));
         speech.Silence();
-        Assert.Equal(2, Shown(talked + Options.PostCommentaryHoldSeconds - 1));
-        Assert.NotEqual(2, Shown(talked + Options.PostCommentaryHoldSeconds + 1));
+        Assert.Equal(1, Shown(talked + Options.PostCommentaryHoldSeconds - 1));
+        var since = talked + Options.PostCommentaryHoldSeconds + 1;
+        Assert.Equal(2, Shown(since));
+
+        // Beaten by less than the margin: kept until the maximum. Talk that goes on holds it past
+        // the maximum only while a line about it that went on air before then finishes.
+        Options.SwitchScoreMargin = 1000;
+        speech.Enqueue(new CommentaryLine("Driver 2 dives down the inside", [2]), false);
+        var onAir = new CommentaryLine("Driver 2 has been on the limit all race", [2]);
+        onAir.MarkOnAir();
+        Status.Speaking = onAir;
+        Assert.Equal(2, Shown(since + Options.MaxShotSeconds - 1));
+        Assert.Equal(2, Shown(since + Options.MaxShotSeconds + 1));
+        Status.Speaking = null;
+        Assert.NotEqual(2, Shown(since + Options.MaxShotSeconds + 2));
+    }
+
+    [Fact]
+    public async Task The_AI_advisor_is_asked_while_talk_holds_the_shot_and_its_answer_taken_when_a_cut_is_allowed()
+    {
+        FrontBattle();
+        Assert.Equal(1, Shown(0));
+        (Options.SwitchScoreMargin, Options.EnableAiOverride) = (1000, true);
+        LonelyLeader();
+        var speech = Get<SpeechService>();
+        speech.Enqueue(new CommentaryLine("Driver 1 leads on his own", [1]), false);
+        var asked = Options.AiOverrideIntervalSeconds;
+        Assert.Equal(1, Shown(asked));
+        for (int i = 0; i < 100 && !chat.Log.Any(l => l.Contains("carIdx")); i++) await Task.Delay(100);
+        await Task.Delay(1000);
+        speech.Silence();
+
+        var shot = Shown(asked + Options.PostCommentaryHoldSeconds + 1);
+        Assert.Equal("AI", Status.CurrentShot!.Source);
+        Assert.Equal(Status.Candidates[0].CarIdx, shot);
     }
 
     [Fact]

@@ -80,4 +80,10 @@ public sealed class ProgramTests(HostFixture host) : IClassFixture<HostFixture>
         await hub.InvokeAsync("SetVoiceEngine", "openai");
         Assert.Equal(VoiceEngine.OpenAI, status.VoiceEngine);
     }
+
+    [Fact]
+    public void Start_with_no_keys_and_no_hosted_settings_refuses_with_exit_code_1()
+    {
+        Assert.Equal(1, Program.Main([$"--Dashboard:Url=http://127.0.0.1:{HostFixture.FreePort()}", "--AzureOpenAI:ApiKey=", "--Service:ApiUrl="]));
+    }
 }
