@@ -23,10 +23,11 @@ public sealed class EventTests : IAsyncLifetime
     public async Task A_recorded_race_puts_its_moments_on_the_bus_and_the_desk()
     {
         // Four cars on a 1 km track at 50 m/s, three laps: 8 s on the grid (s < 3), a parade behind the pace car, green at
-        // s = 12; Cy passes Bob for P2 at about s = 16 and Ann for the lead at about s = 22; Dee stops in the pits from 26 to 30.
+        // s = 12; Cy passes Bob for P2 at about s = 16 and Ann for the lead at about s = 22; Dee stops in the pits from 28 to 32
+        // (after the lead change is confirmed, 4 s after the pass).
         const double green = 12;
         double Dist(int k, double s) => -0.15 - 0.01 * k + (s < 3 ? 0 : s < green ? 0.02 * (s - 3) : 0.18 + 0.05 * (s - green))
-            + (k == 2 ? 0.005 * Math.Clamp(s - 14, 0, 3) + 0.005 * Math.Clamp(s - 20, 0, 4) : 0) - (k == 3 ? 0.025 * Math.Clamp(s - 26, 0, 4) : 0);
+            + (k == 2 ? 0.005 * Math.Clamp(s - 14, 0, 3) + 0.005 * Math.Clamp(s - 20, 0, 4) : 0) - (k == 3 ? 0.025 * Math.Clamp(s - 28, 0, 4) : 0);
         Dictionary<string, double[]> Frame(double t)
         {
             var s = t - 5;
@@ -34,7 +35,7 @@ public sealed class EventTests : IAsyncLifetime
             var lead = d.Max();
             var state = s < 3 ? 1 : s < green ? 3 : d.Min() < 3.02 ? 4 : 5;
             uint flags = s < 3 ? 0 : s < green ? 0x200u : lead >= 3 ? 1u : lead >= 2 ? 6u : 4u;
-            var pit = s is >= 26 and < 30;
+            var pit = s is >= 28 and < 32;
             var cars = d.Select((x, k) => new Sim.Car(x, (state < 4 ? k : d.Count(o => o > x)) + 1, Pit: k == 3 && pit,
                 Surface: k == 3 && pit ? 1 : 3, Gap: state == 4 ? (float)((lead - x) * 20) : 0));
             return Sim.Frame(0, t, state, flags, [new(-0.12 + (s < 3 ? 0 : 0.02 * (Math.Min(s, green) - 3)), Pit: s >= 9, Surface: s >= 9 ? 1 : 3), .. cars]);
