@@ -99,15 +99,18 @@ public sealed class ReplayTests(OpenAiStandIn chat) : IClassFixture<OpenAiStandI
     [Fact]
     public async Task Jump_to_race_start_lands_the_playback_just_before_the_green_flag()
     {
-        await Play(20, 100); // green at 75 s
+        await Play(20, 130); // green at 75 s; live past 120 s, so the jump waits for its seek to the session start
         Speed(1);
+        // Where the playback stood when it was declared rolling (it rolls on at 1x from there), read as
+        // the sim publishes it rather than when this test's polling gets a thread.
+        RaceSnapshot landed = null!;
+        void Watch(RaceSnapshot s) { if (Replay.Status != "Rolling from the race start") landed = s; else State.SnapshotUpdated -= Watch; }
+        State.SnapshotUpdated += Watch;
         Replay.JumpToRaceStart();
         Assert.True(Replay.Busy);
-        // Where the playback stood when it was declared rolling (it rolls on at 1x from there).
-        RaceSnapshot landed = null!;
-        await Until(() => { if (Replay.Status == "Rolling from the race start") return true; landed = State.Latest!; return false; }, 30);
-        await Until(() => !Replay.Busy, 5);
+        await Until(() => !Replay.Busy, 30);
 
+        Assert.Equal("Rolling from the race start", Replay.Status);
         Assert.Equal((1, 3), (landed.SessionNum, landed.SessionState)); // still the parade lap
         Assert.InRange(landed.SessionTime, 60, 75);
         Assert.False(State.ReplaySeeking);
