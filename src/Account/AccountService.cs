@@ -66,7 +66,7 @@ public sealed class AccountService
     public AccountInfo? Current { get; private set; }
 
     public static Version AppVersion =>
-        Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0);
+        Assembly.GetEntryAssembly()?.GetName().Version ?? new Version(0, 0, 0);
 
     public static string DisplayVersion => AppVersion.ToString(3);
 

@@ -171,11 +171,12 @@ public sealed partial class RaceEventDetector : BackgroundService
         if (_state.IsRaceSession && leader != null)
         {
             // A backwards session time (a replay or session reset) drops any pending candidate and
-            // adopts the current leader without announcing a change.
+            // adopts the current leader without announcing a change; the clock restarts from here.
             if (_leader < 0 || t < _leaderCandidateSince)
             {
                 _leader = leader.CarIdx;
                 _leaderCandidate = -1;
+                _leaderCandidateSince = t;
             }
             else if (leader.CarIdx == _leader)
             {

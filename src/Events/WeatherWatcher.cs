@@ -79,8 +79,8 @@ internal sealed class WeatherWatcher(RaceState state)
         bool haveTemps = weather.TrackTemp != 0f || weather.AirTemp != 0f;
 
         // A new session restarts the baseline, so conditions at formation are not shouted as
-        // a change.
-        if (_start is null || t < _startT)
+        // a change; so do the first live temperatures after a baseline taken without them.
+        if (_start is null || t < _startT || haveTemps && _start.TrackTemp == 0f && _start.AirTemp == 0f)
         {
             _start = weather;
             _startT = t;

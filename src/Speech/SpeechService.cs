@@ -128,6 +128,7 @@ public sealed class SpeechService(
             while (_prepared.Count > MaxPrepared)
             {
                 _prepared[0].Cts.Cancel();
+                _prepared[0].Cts.Dispose();
                 _prepared.RemoveAt(0);
             }
         }
@@ -166,6 +167,7 @@ public sealed class SpeechService(
                     return;
                 }
                 existing.Cts.Cancel();
+                existing.Cts.Dispose();
                 _prefetch = null;
             }
             var (voice, engine) = EngineFor(next);
@@ -194,6 +196,7 @@ public sealed class SpeechService(
         lock (_lock)
         {
             _prefetch?.Cts.Cancel();
+            _prefetch?.Cts.Dispose();
             _prefetch = null;
         }
     }
@@ -360,6 +363,9 @@ public sealed class SpeechService(
                 // Use the pipelined warmed fetch if it matches what's about to speak;
                 // otherwise fetch now (the first line after idle, or the model changed).
                 Task<BinaryData>? synthesis = null;
+                // The fetch's own source, released with its link once the line is done.
+                CancellationTokenSource? fetchCts = null;
+                CancellationTokenRegistration fetchLink = default;
                 lock (_lock)
                 {
                     // Matched by reference, not by text: a fresh line with the same words still
@@ -367,16 +373,17 @@ public sealed class SpeechService(
                     if (_prefetch is { } pending && pending.Line == line)
                     {
                         synthesis = pending.Audio;
-                        var prefetchCts = pending.Cts;
+                        var prefetchCts = fetchCts = pending.Cts;
                         _prefetch = null;
                         // A shutdown or abort mid-fetch shouldn't leave the HTTP call running.
-                        cts.Token.Register(prefetchCts.Cancel);
+                        fetchLink = cts.Token.Register(prefetchCts.Cancel);
                     }
                     // ...else a state change warmed the line from the desk (Prepare).
                     else if (TakePrepared(line) is (var prepared, var prepareCts))
                     {
                         synthesis = prepared;
-                        cts.Token.Register(prepareCts.Cancel);
+                        fetchCts = prepareCts;
+                        fetchLink = cts.Token.Register(prepareCts.Cancel);
                     }
                 }
                 // Start fetching the next line while this one plays.
@@ -429,6 +436,8 @@ public sealed class SpeechService(
                     // silenced.
                     line.MarkDropped();
                     _lineCts = null;
+                    fetchLink.Dispose();
+                    fetchCts?.Dispose();
                     _speaking = false;
                     _current = null;
                     // A newer line may already own the board; only clear it if it still shows this

@@ -280,7 +280,7 @@ public sealed partial class RaceState
             var d = Drivers.GetValueOrDefault(c.CarIdx);
             sb.AppendLine($"P{c.Position} #{d?.CarNumber} {d?.Name} ({d?.CarClass}) gap {c.GapToLeader:0.0}s{(c.OnPitRoad ? " [PIT]" : "")}");
         }
-        if (FocusCarIdx >= 0) sb.AppendLine($"On camera: {DriverName(FocusCarIdx)}");
+        if (OnCameraCarIdx is var cam and >= 0) sb.AppendLine($"On camera: {DriverName(cam)}");
         return sb.ToString();
     }
 

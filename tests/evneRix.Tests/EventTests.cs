@@ -71,6 +71,7 @@ public sealed class EventTests : IAsyncLifetime
 
     RaceSnapshot? _prev;
     PaceCarState? _pace;
+    Conditions? _weather;
 
     void Setup(string session = "Race")
     {
@@ -88,7 +89,7 @@ public sealed class EventTests : IAsyncLifetime
     {
         var lead = cars.Max(c => c.TotalDistance);
         var cur = new RaceSnapshot(DateTime.UtcNow, t, 1, state, flags, 10, -1,
-            cars.Select(c => c with { GapToLeader = (float)((lead - c.TotalDistance) % 1 * 25) }).ToList(), PaceCar: _pace);
+            cars.Select(c => c with { GapToLeader = (float)((lead - c.TotalDistance) % 1 * 25) }).ToList(), PaceCar: _pace, Weather: _weather);
         var bus = Get<RaceEventBus>();
         var before = bus.History.Count;
         State.Publish(cur);
@@ -119,6 +120,12 @@ public sealed class EventTests : IAsyncLifetime
         Assert.Single(Said(said, RaceEventType.Overtake, RaceEventType.LeaderChange));
         At(6.5, (3, 0), (1, .001), (2, .006));
         Assert.StartsWith("[LeaderChange] Cy takes the lead from Ann", Said(said, RaceEventType.LeaderChange).Single());
+        At(7, (1, 0), (3, .001), (2, .006)); // Ann leads as the replay jumps back
+        At(1, (1, 0), (3, .001), (2, .006)); // taken as the leader, not called
+        At(1.5, (3, 0), (1, .001), (2, .006));
+        At(5.5, (3, 0), (1, .001), (2, .006));
+        Assert.StartsWith("[LeaderChange] Cy takes the lead from Ann", Said(said, RaceEventType.LeaderChange).Last());
+        Assert.Equal(2, Said(said, RaceEventType.LeaderChange).Length);
     }
 
     [Fact]
@@ -189,6 +196,26 @@ public sealed class EventTests : IAsyncLifetime
             "[Flag] Green flag!", "[Flag] Local yellow flag.", "[FinalLap] White flag - final lap!",
             "[Finish] Checkered flag! Ann crosses the line to win the race!", "[Finish] Checkered flag - the session is over." }, Said(said,
             RaceEventType.Flag, RaceEventType.PaceCar, RaceEventType.RaceStart, RaceEventType.FinalLap, RaceEventType.Finish));
+    }
+
+    [Fact]
+    public void The_track_temperature_is_called_in_steps_against_the_first_reading_with_live_temperatures()
+    {
+        Setup();
+        var said = new List<RaceEvent>();
+        void At(double t, float track)
+        {
+            _weather = new Conditions(track == 0 ? 0 : 20, track, 1, 0, 1, 0, false, 0.5f);
+            said.AddRange(Step(t, 4, 4, Car(1, 1, 1 + t / 25), Car(2, 2, 0.9 + t / 25)));
+        }
+
+        At(0, 0); // no live temperatures yet
+        At(1, 0);
+        At(10, 30);
+        At(200, 31); // a degree: not called
+        At(400, 34);
+        Assert.Equal(new[] { "[Weather] The track temperature has climbed to 34°C, 4 degrees hotter than at the start of the session. A hotter track usually means less grip." },
+            Said(said, RaceEventType.Weather));
     }
 
     [Fact]
