@@ -20,12 +20,12 @@ public sealed partial class CommentaryService : BackgroundService
     {
         // Balance is only judged once at least four lines are in the talk window, so the first few
         // lines never force a speaker change.
-        if (c.MaxShare is not { } maxShare || _talk.Count < 4) return false;
-        var total = _talk.Sum(t => t.Item2);
+        if (c.MaxShare is not { } maxShare || _talk.Count < TalkMinLines) return false;
+        var total = _talk.Sum(t => t.Words);
         // An empty-word window (every line split to zero words) counts as nobody over share rather
         // than dividing by zero.
         if (total <= 0) return false;
-        return (double)_talk.Where(t => t.Item1 == c.Name).Sum(t => t.Item2) / total >= maxShare;
+        return (double)_talk.Where(t => t.Speaker == c.Name).Sum(t => t.Words) / total >= maxShare;
     }
 
     /// <summary>On a two-man booth, the lead voice when every other seat has had more than
@@ -234,11 +234,11 @@ public sealed partial class CommentaryService : BackgroundService
         // are chosen by camera, weight and recency, then re-sorted by session time so they read in
         // race order.
         var notes = _state.Story
-            .Where(n => (now - n.At).TotalSeconds >= 60d && n.Cars.Any(shown.Contains))
+            .Where(n => (now - n.At).TotalSeconds >= StoryMinAgeSeconds && n.Cars.Any(shown.Contains))
             .OrderByDescending(n => n.Cars.Contains(cam))
             .ThenByDescending(n => n.Weight)
             .ThenByDescending(n => n.SessionTime)
-            .Take(6)
+            .Take(MaxStoryNotes)
             .OrderBy(n => n.SessionTime)
             .ToList();
         if (notes.Count == 0) return;

@@ -131,7 +131,7 @@ public sealed partial class CommentaryService : BackgroundService
                 _racingSince = latest.SessionTime;
             }
 
-            return latest.SessionTime - _racingSince < 60d;
+            return latest.SessionTime - _racingSince < OpeningSeconds;
         }
     }
 
@@ -149,7 +149,7 @@ public sealed partial class CommentaryService : BackgroundService
     }
 
     private bool WatchedLive(double at, HashSet<int> cars) =>
-        _watched.Any(w => w.Time <= at && at - w.Time <= 2 && w.Cars.Overlaps(cars));
+        _watched.Any(w => w.Time <= at && at - w.Time <= WatchedLeadSeconds && w.Cars.Overlaps(cars));
 
     internal void QueueReplay(RaceEvent e)
     {
@@ -167,23 +167,22 @@ public sealed partial class CommentaryService : BackgroundService
         // A recent clip window widened by eight seconds on each side blocks new clips of
         // overlapping cars.
         if (_shownReplays.Any(s => (DateTime.UtcNow - s.At).TotalSeconds <= HeavyContactExpirySeconds
-                && at >= s.FirstTime - 8 && at <= s.LastTime + 8 && s.Cars.Overlaps(cars)))
+                && at >= s.FirstTime - SameMomentSeconds && at <= s.LastTime + SameMomentSeconds && s.Cars.Overlaps(cars)))
             return;
         // Same cars passing again after a clip of them already ran or is queued.
         if (e.Type is RaceEventType.Overtake or RaceEventType.LeaderChange)
         {
-            var pair = cars;
             // A pass is dropped once its cars are a subset of any shown or queued pass clip's
             // cars, whatever the timing.
-            if (_shownReplays.Any(s => pair.IsSubsetOf(s.Cars))
-                || _replays.Any(r => r.IsPass && pair.IsSubsetOf(r.Cars)))
+            if (_shownReplays.Any(s => cars.IsSubsetOf(s.Cars))
+                || _replays.Any(r => r.IsPass && cars.IsSubsetOf(r.Cars)))
                 return;
         }
 
         // An event close to a clip that is still queued becomes part of it
         // rather than a separate replay.
         var existing = _replays
-            .Where(r => at >= r.SessionTime - 8 && at <= r.End + 8 && r.Cars.Overlaps(cars))
+            .Where(r => at >= r.SessionTime - SameMomentSeconds && at <= r.End + SameMomentSeconds && r.Cars.Overlaps(cars))
             .ToList();
         if (existing.Count > 0)
         {
@@ -201,7 +200,7 @@ public sealed partial class CommentaryService : BackgroundService
         _replays.Add(new ReplayItem(e) { Lap = _state.Latest?.Cars.FirstOrDefault(c => c.CarIdx == e.CarIdx)?.Lap ?? 0 });
         // The cap is three clips; the one evicted is ranked lowest first by heavy contact, then
         // interest, then age.
-        while (_replays.Count > 3)
+        while (_replays.Count > MaxQueuedReplays)
             _replays.Remove(_replays.OrderBy(r => r.HeavyContact).ThenBy(r => r.Interest).ThenBy(r => r.CreatedAt).First());
     }
     private static void Merge(ReplayItem item, RaceEvent e)
@@ -373,7 +372,7 @@ public sealed partial class CommentaryService : BackgroundService
     // Lead time for an event, by type: longest for incidents that weren't pinpointed.
     private static double Lead(RaceEvent e) => e.Type switch
     {
-        RaceEventType.Stopped or RaceEventType.Incident when !e.Pinpointed => TalkWindowLines,
+        RaceEventType.Stopped or RaceEventType.Incident when !e.Pinpointed => 12,
         RaceEventType.Overtake or RaceEventType.LeaderChange => 9,
         _ => 8,
     };

@@ -21,13 +21,13 @@ public sealed partial class CommentaryService : BackgroundService
             return false;
         }
 
-        var whole = d.Name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var parts = d.Name.Split(' ', StringSplitOptions.RemoveEmptyEntries);
         // The surname: the last part of three or more characters that starts with a letter.
-        var surname = whole.Where(p => p.Length >= 3 && char.IsLetter(p[0])).LastOrDefault();
+        var surname = parts.Where(p => p.Length >= 3 && char.IsLetter(p[0])).LastOrDefault();
         // First names are everything before the last part, used only with three or more parts:
         // "Anna Maria Lopez" gives "Anna Maria". With two parts the first name alone never counts
         // as a mention.
-        var first = whole.Length >= 3 ? string.Join(' ', whole[..^1]) : null;
+        var first = parts.Length >= 3 ? string.Join(' ', parts[..^1]) : null;
         // The full name is a plain substring test, not a whole-word match, unlike the surname and
         // first names below.
         return line.Contains(d.Name, StringComparison.OrdinalIgnoreCase)
@@ -172,7 +172,7 @@ public sealed partial class CommentaryService : BackgroundService
         /// Items that must be shown use HeavyContactExpirySeconds; all others expire after 60
         /// seconds.
         /// </summary>
-        public double ExpirySeconds => MustShow ? HeavyContactExpirySeconds : 60d;
+        public double ExpirySeconds => MustShow ? HeavyContactExpirySeconds : ReplayExpirySeconds;
 
         public bool MustShow => HeavyContact || Events.Any(e => e.Type is RaceEventType.Stopped or RaceEventType.Crash);
     }
@@ -190,6 +190,6 @@ public sealed partial class CommentaryService : BackgroundService
         /// assigned.
         /// </summary>
         public Task<bool> Speak { get; set; } = Task.FromResult(false);
-        public Dashboard.CommentaryLine Said { get; set; }
+        public CommentaryLine Said { get; set; }
     }
 }

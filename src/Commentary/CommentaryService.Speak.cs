@@ -70,7 +70,7 @@ public sealed partial class CommentaryService : BackgroundService
         var options = new ChatCompletionOptions { MaxOutputTokenCount = 1000, ReasoningEffortLevel = ChatReasoningEffortLevel.Low };
         // Send the token limit as max_completion_tokens.
         options.SetNewMaxCompletionTokensPropertyEnabled();
-        await foreach (var part in _chat!.CompleteChatStreamingAsync(
+        await foreach (var part in _chat.CompleteChatStreamingAsync(
             [new SystemChatMessage(SystemPrompt), new UserChatMessage(context.ToString())], options, ct))
         {
             foreach (var chunk in part.ContentUpdate)
@@ -78,7 +78,7 @@ public sealed partial class CommentaryService : BackgroundService
         }
         var spoken = SplitSpeakers(completion.ToString().Trim());
 
-        var lines = new List<(CommentatorOptions speaker, string text, List<int> subjects, bool expensive)>();
+        var lines = new List<(CommentatorOptions speaker, string text, List<int> subjects, bool excited)>();
         for (var i = 0; i < spoken.Count; i++)
         {
             var (speaker, text) = spoken[i];
@@ -121,7 +121,7 @@ public sealed partial class CommentaryService : BackgroundService
                 }
             }
 
-            // Only the first line of an excited call is marked expensive, and only if it survived
+            // Only the first line of an excited call is marked excited, and only if it survived
             // filtering.
             lines.Add((speaker, line, subjects, excited && i == 0));
             if (line.Contains(Site, StringComparison.OrdinalIgnoreCase))
@@ -135,7 +135,7 @@ public sealed partial class CommentaryService : BackgroundService
                 // Audio is prepared for every line before waiting, so it can play straight away
                 // once the hold resolves; a false result discards the batch.
                 foreach (var line in lines)
-                    _speech.Prepare(line.text, IsDuo ? line.speaker.Name : null, line.expensive);
+                    _speech.Prepare(line.text, IsDuo ? line.speaker.Name : null, line.excited);
 
                 if (!await holdUntil)
                     return;
@@ -151,13 +151,13 @@ public sealed partial class CommentaryService : BackgroundService
                 {
                     // The wait is timed from when the pause was first seen, not from when the line
                     // was written.
-                    var writtenDuringIssue = DateTime.UtcNow;
+                    var pausedAt = DateTime.UtcNow;
                     while (HoldForPause())
                         await Task.Delay(200, ct);
 
                     // A pause over ten seconds drops this line and every line after it, since the
                     // method returns rather than skips.
-                    if ((DateTime.UtcNow - writtenDuringIssue).TotalSeconds > 10)
+                    if ((DateTime.UtcNow - pausedAt).TotalSeconds > PausedLineMaxSeconds)
                     {
                         _logger.LogInformation("Dropped line written during a pause: {Line}", text);
                         return;

@@ -334,7 +334,7 @@ Events may be a few seconds old by the time you speak: if one says it happened a
     {
         // IsTimedOff already ensures TimeLost is not null. Exactly 1 second or any place lost
         // counts as a cost, matching the "at least a whole second" threshold in Notable and Cost.
-        return IsTimedOff(e) && e.TimeLost is < 1 && e.PlacesLost == 0;
+        return IsTimedOff(e) && e.TimeLost is < OffCostSeconds && e.PlacesLost == 0;
     }
 
     /// <summary>Still wheel to wheel with someone just behind the mishap car? If so, a pass there is live action and the off is worth remembering.</summary>
@@ -383,7 +383,7 @@ Events may be a few seconds old by the time you speak: if one says it happened a
     private bool Notable(RaceEvent e) =>
         InterestScorer.IsMishap(e.Type) && !CostNothingYet(e) &&
         (BigMishap(e) || e.Type is RaceEventType.Stopped or RaceEventType.Crash ||
-         e.HeavyContact || e.PlacesLost > 0 || e.TimeLost is >= 1);
+         e.HeavyContact || e.PlacesLost > 0 || e.TimeLost is >= OffCostSeconds);
     /// <summary>
     /// How long an event stays worth reporting, given what it was. An event should only ask for as long
     /// as it genuinely goes stale: a long-gone crash being reported as fresh is how "he's spun because of
@@ -409,7 +409,7 @@ Events may be a few seconds old by the time you speak: if one says it happened a
 
         // The extra 4 seconds for a timed off comes on top of everything else. For example, a
         // notable timed off with an 8 s league window gets 15 + 4 = 19 s.
-        return seconds + (IsTimedOff(e) ? 4 : 0);
+        return seconds + (IsTimedOff(e) ? OffHoldSeconds : 0);
     }
 
     /// <summary>
@@ -431,7 +431,7 @@ Events may be a few seconds old by the time you speak: if one says it happened a
             parts.Add(e.PlacesLost == 1 ? "a place" : $"{e.PlacesLost} places");
         }
 
-        if (e.TimeLost is >= 1)
+        if (e.TimeLost is >= OffCostSeconds)
         {
             // Math.Round uses banker's rounding by default, so 2.5 s reads as "about 2 seconds"
             // and 3.5 s as "about 4 seconds". Because of the threshold, the text never says zero
@@ -451,7 +451,6 @@ Events may be a few seconds old by the time you speak: if one says it happened a
         return $" (so far it has cost {driver} {string.Join(" and ", parts)})";
     }
 
-    #region Staged examination
 
     /// <summary>
     /// Whether every car the event names is in <paramref name="onScreen"/>.
@@ -535,7 +534,6 @@ Events may be a few seconds old by the time you speak: if one says it happened a
         return runnable;
     }
 
-    #endregion
     #endregion
 
 }
