@@ -24,7 +24,7 @@ public sealed class IRacingService : IHostedService
     const int MaxCars = 64;
 
     // iRacing session state while the green flag is out.
-    const int RacingState = 4;
+    const int RacingState = SessionState.Racing;
 
     readonly IRacingSdk _sdk;
 
@@ -190,7 +190,7 @@ public sealed class IRacingService : IHostedService
             // Incidents per car according to this session's results; anything
             // beyond that already on the car is taken as a baseline and
             // subtracted from the incident counts.
-            var fastest = (sessionInfo?.ResultsPositions ?? [])
+            var resultIncidents = (sessionInfo?.ResultsPositions ?? [])
                 .GroupBy(r => r.CarIdx).ToDictionary(g => g.Key, g => g.Max(r => r.Incidents));
 
             _resultBest = (sessionNum, (sessionInfo?.ResultsPositions ?? [])
@@ -209,7 +209,7 @@ public sealed class IRacingService : IHostedService
             var drivers = new Dictionary<int, DriverInfo>();
             foreach (var d in info.DriverInfo?.Drivers ?? [])
             {
-                var fromResults = fastest.GetValueOrDefault(d.CarIdx, -1);
+                var fromResults = resultIncidents.GetValueOrDefault(d.CarIdx, -1);
                 // max(Cur, Team): whichever counter iRacing populates.
                 var raw = Math.Max(d.CurDriverIncidentCount, d.TeamIncidentCount);
                 // A baseline is set once per car per session. It is only replaced when the earlier
@@ -270,12 +270,12 @@ public sealed class IRacingService : IHostedService
             _state.RubberState = sessionInfo?.SessionTrackRubberState ?? "";
 
             // Race-session qualifying result: what the grid was built from.
-            var qualSession = sessionInfo is { SessionType.Length: > 0 } qs
+            var raceSession = sessionInfo is { SessionType.Length: > 0 } qs
                               && qs.SessionType.Contains("Race", StringComparison.OrdinalIgnoreCase)
                 ? qs
                 : info.SessionInfo?.Sessions?.FirstOrDefault(s =>
                     s.SessionType?.Contains("Race", StringComparison.OrdinalIgnoreCase) ?? false);
-            var positions = (qualSession?.QualifyPositions ?? [])
+            var positions = (raceSession?.QualifyPositions ?? [])
                 .Select(q => (q.CarIdx, q.Position, q.FastestTime))
                 .ToList();
             if (positions.Count == 0)

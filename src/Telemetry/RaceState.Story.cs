@@ -134,8 +134,8 @@ public sealed partial class RaceState
         if (!IsRaceSession) return RacePhase.Other;
         return s.SessionState switch
         {
-            < 4 => RacePhase.PreRace,
-            4 when (s.SessionFlags & 1u) == 0u => RacePhase.Racing,
+            < SessionState.Racing => RacePhase.PreRace,
+            SessionState.Racing when (s.SessionFlags & FlagBits.Checkered) == 0u => RacePhase.Racing,
             _ => RacePhase.PostRace,
         };
     }

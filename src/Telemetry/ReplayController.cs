@@ -16,7 +16,7 @@ public sealed class ReplayController(IRacingService iracing, RaceState state,
     ILogger<ReplayController> logger)
 {
     // SessionState 4 = Racing (green); see RaceState.
-    private const int SessionStateRacing = 4;
+    private const int SessionStateRacing = SessionState.Racing;
     // Replay speed factor while fast-forwarding to the green flag.
     private const int FastForwardSpeed = 16;
 
@@ -28,14 +28,14 @@ public sealed class ReplayController(IRacingService iracing, RaceState state,
     /// only through Volatile or Interlocked.
     /// </summary>
     private int _busy;
-    private (string Text, DateTime Expiry)? _status;
+    private (string Text, DateTime SetAt)? _status;
 
     // How long to wait for the replay to reach the resume point before
     // reporting back.
     private const int LiveHoldMs = 200;
 
     private string? _transition;
-    private (int SessionNum, double Now, DateTime At)? _resume;
+    private (int SessionNum, double ViewTime, DateTime At)? _resume;
 
     private static readonly TimeSpan WipeIn = TimeSpan.FromMilliseconds(260);
 
@@ -92,7 +92,7 @@ public sealed class ReplayController(IRacingService iracing, RaceState state,
     /// Stays up for a few seconds once it settles, then clears, so a
     /// finished replay isn't confused with the next one being built.</summary>
     public string? Status => Busy || (_status is { } s
-        && (DateTime.UtcNow - s.Expiry).TotalSeconds < 8)
+        && (DateTime.UtcNow - s.SetAt).TotalSeconds < 8)
         ? _status?.Text : null;
 
     private void SetStatus(string text)
@@ -292,7 +292,7 @@ public sealed class ReplayController(IRacingService iracing, RaceState state,
             var sdk = iracing.Sdk;
             // The resume point moves on by the wall time spent in the replay. For example, leaving
             // at 1200 s and returning 45 s later searches to 1245 s, which is 1,245,000 ms.
-            var now = back.Now + (DateTime.UtcNow - back.At).TotalSeconds;
+            var now = back.ViewTime + (DateTime.UtcNow - back.At).TotalSeconds;
             if (state.IsReplay)
             {
                 sdk.ReplaySearchSessionTime(back.SessionNum,
