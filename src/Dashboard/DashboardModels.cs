@@ -39,7 +39,7 @@ public sealed class BroadcastStatus
 
     /// <summary>Shot candidates this tick, for the DECISIONS panel.</summary>
     public IReadOnlyList<ShotCandidate> Candidates { get; set; } = [];
-    /// <summary>mxKv: the camera car is pinned out of rotation. -1 while the
+    /// <summary>The camera car is pinned out of rotation. -1 while the
     /// director drives.</summary>
     public volatile int PinnedCarIdx = -1;
     /// <summary>The booth's switchable TTS engines, most capable first (empty in
@@ -56,7 +56,7 @@ public sealed class BroadcastStatus
     }
     private volatile int _voiceEngine = -1;
 
-    /// <summary>mxKv: the replay host re-anchors the window near this replay frame
+    /// <summary>The replay host re-anchors the window near this replay frame
     /// (half a minute before an incident) so the camera shows the live call; null
     /// leaves playback uninterrupted.</summary>
     public string? ReplayHold { get; set; }
@@ -72,7 +72,7 @@ public sealed class BroadcastStatus
 
     /// <summary>Cars drafting with the current shot car.</summary>
     public IReadOnlyList<int> Drafting { get; set; } = [];
-    /// <summary>On-track cars awaiting their finish line call (see evneRix.1yo).</summary>
+    /// <summary>On-track cars awaiting their finish line call.</summary>
     public IReadOnlyList<int> FinishersToCall { get; set; } = [];
 
     public void AddLine(CommentaryLine line)
@@ -102,8 +102,8 @@ public sealed class BroadcastStatus
 public sealed class DashboardHub(
     BroadcastStatus status, evneRix.Telemetry.RaceState state,
     TrackMapService trackMaps, evneRix.Telemetry.ReplayController replay,
-    Microsoft.Extensions.Logging.ILogger<DashboardHub> logger)
-    : Microsoft.AspNetCore.SignalR.Hub
+    ILogger<DashboardHub> logger)
+    : Hub
 {
     public void PinCar(int carIdx)
     {
@@ -140,32 +140,32 @@ public sealed class DashboardHub(
         logger.LogInformation("Operator switched the booth to {Engine} voices", choice);
     }
 
-    /// <summary>evneRix.o6x: drop the remembered map after a mistake, and let a
+    /// <summary>Drop the remembered map after a mistake, and let a
     /// reconnect lay the track again.</summary>
     public void ResetTrackMap() => trackMaps.Reset();
 
-    /// <summary>mxKv: jump the replay to the start of the live race (just after the
+    /// <summary>Jump the replay to the start of the live race (just after the
     /// pace laps), in case the host drifted to an old incident.</summary>
     public void JumpToRaceStart() => replay.JumpToRaceStart();
 }
 
 /// <summary>Pushes dashboard view snapshots to dashboards every 200ms.</summary>
 public sealed class DashboardBroadcaster(
-    Microsoft.AspNetCore.SignalR.IHubContext<DashboardHub> hub,
+    IHubContext<DashboardHub> hub,
     DashboardViewBuilder builder,
     evneRix.Telemetry.ReplayController replay,
-    Microsoft.Extensions.Logging.ILogger<DashboardBroadcaster> logger)
-    : Microsoft.Extensions.Hosting.BackgroundService
+    ILogger<DashboardBroadcaster> logger)
+    : BackgroundService
 {
     /// <summary>One pending "push now" at a time — a held nudge while a push is in
     /// flight just means the next push is immediate.</summary>
-    private readonly SemaphoreSlim _now = new(initialCount: 0, maxCount: 1);
+    private readonly SemaphoreSlim _pushNow = new(initialCount: 0, maxCount: 1);
 
     private void SendNow()
     {
         // The semaphore's max count is 1, so a second nudge before the loop takes the first throws
         // SemaphoreFullException. Swallowing it folds both nudges into one immediate push.
-        try { _now.Release(); } catch (SemaphoreFullException) { /* one already queued */ }
+        try { _pushNow.Release(); } catch (SemaphoreFullException) { /* one already queued */ }
     }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
@@ -181,7 +181,7 @@ public sealed class DashboardBroadcaster(
                 // push follows either way. A transition therefore goes out at once, and otherwise
                 // pushes run about five times a second. Its true/false result does not matter
                 // here.
-                await _now.WaitAsync(TimeSpan.FromMilliseconds(200), stoppingToken);
+                await _pushNow.WaitAsync(TimeSpan.FromMilliseconds(200), stoppingToken);
                 await BroadcastAsync(stoppingToken);
             }
         }

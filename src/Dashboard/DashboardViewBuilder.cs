@@ -78,7 +78,7 @@ public sealed class DashboardViewBuilder
         List<string> sessionFlags = [];
         List<int> caption = [];
         ConditionsView? conditions = null;
-        string? trackCondition = null;
+        string? paceCarLocation = null;
         var camCar = -1;
         List<string>? camFlags = null;
 
@@ -124,10 +124,10 @@ public sealed class DashboardViewBuilder
 
             // Cars without a position follow the running order, by car index.
             var parked = snap.Cars.Where(c => c.Position <= 0).OrderBy(c => c.CarIdx).ToList();
-            // Positioned cars come first, so that myAhead always refers to the last positioned car
+            // Positioned cars come first, so that carAhead always refers to the last positioned car
             // seen. Parked cars never replace it and never get a gap of their own.
             var cs = running.Concat(parked).ToList();
-            CarState? myAhead = null;
+            CarState? carAhead = null;
             foreach (var c in cs)
             {
                 // Cars with no driver entry are skipped entirely. They neither appear in the list
@@ -139,37 +139,37 @@ public sealed class DashboardViewBuilder
 
                 float? gapAhead = null;
                 double? distAhead = null;
-                if (myAhead is not null && c.Position > 0)
+                if (carAhead is not null && c.Position > 0)
                 {
-                    var d2 = myAhead.TotalDistance - c.TotalDistance;
+                    var d2 = carAhead.TotalDistance - c.TotalDistance;
                     // The gap is only computed when the car ahead is less than one full lap up.
                     // Lapped pairs get no gap to the car ahead.
                     if (d2 >= 0 && d2 < 1)
                     {
-                        var lap = LapSeconds(myAhead, drivers.GetValueOrDefault(myAhead.CarIdx));
+                        var lap = LapSeconds(carAhead, drivers.GetValueOrDefault(carAhead.CarIdx));
                         if (lap > 0)
                         {
-                            // Despite its name, this is a time: the lap fraction times the lap
-                            // pace. For example, 0.02 of a 90 s lap gives 1.8 s.
-                            var metres = d2 * lap;
+                            // The lap fraction times the lap pace. For example, 0.02 of a 90 s lap
+                            // gives 1.8 s.
+                            var paceGap = d2 * lap;
 
                             // The estimated-time gap, wrapped across the line, is trusted only while it
                             // agrees with the distance gap to within a factor of three.
-                            var fromEst = c.EstTime > 0 || myAhead.EstTime > 0
-                                ? myAhead.EstTime - c.EstTime + (myAhead.LapDistPct < c.LapDistPct ? lap : 0d)
+                            var fromEst = c.EstTime > 0 || carAhead.EstTime > 0
+                                ? carAhead.EstTime - c.EstTime + (carAhead.LapDistPct < c.LapDistPct ? lap : 0d)
                                 : double.NaN;
                             // A NaN fails the comparison with zero, so a missing estimate falls
                             // back to the distance gap. Below 0.1 s any non-negative estimate is
                             // accepted.
                             var fromEstOk = fromEst >= 0 &&
-                                            (metres < 0.1 || (fromEst > metres / 3 && fromEst < metres * 3));
-                            gapAhead = (float)Math.Max(0, fromEstOk ? fromEst : metres);
+                                            (paceGap < 0.1 || (fromEst > paceGap / 3 && fromEst < paceGap * 3));
+                            gapAhead = (float)Math.Max(0, fromEstOk ? fromEst : paceGap);
                         }
                         else if (c.GapToLeader > 0)
                         {
                             // This is only reached when no lap pace is known at all. The
                             // difference in gaps to the leader is used instead.
-                            gapAhead = Math.Max(0, c.GapToLeader - myAhead.GapToLeader);
+                            gapAhead = Math.Max(0, c.GapToLeader - carAhead.GapToLeader);
                         }
 
                         if (trackLen > 0)
@@ -182,14 +182,14 @@ public sealed class DashboardViewBuilder
                 // Whole laps down are taken from the difference in total race distance, rounded
                 // down. A deficit of 1.7 laps counts as one lap down, and a car ahead of the
                 // leader counts as zero.
-                var lapsAhead = leader is not null && c.Position > 0
+                var lapsDown = leader is not null && c.Position > 0
                     ? Math.Max(0, (int)Math.Floor(leader.TotalDistance - c.TotalDistance))
                     : 0;
 
                 cars.Add(new CarView(
                     c.CarIdx, c.Position, c.ClassPosition,
                     d.CarNumber, d.Name, d.TeamName, d.CarClass, d.ClassColor, d.IRating, d.License,
-                    c.Lap, c.LapDistPct, c.GapToLeader, gapAhead, distAhead, lapsAhead, StatusOf(c), c.LastLapTime, c.BestLapTime,
+                    c.Lap, c.LapDistPct, c.GapToLeader, gapAhead, distAhead, lapsDown, StatusOf(c), c.LastLapTime, c.BestLapTime,
                     fastest?.CarIdx == c.CarIdx, battles.Contains(c.CarIdx), d.CarName, d.Country, d.CountryCode,
                     CarFlagNames.Where(f => (c.Flags & f.Bit) != 0).Select(f => f.Name).ToList(),
                     d.Incidents, _state.Finished.GetValueOrDefault(c.CarIdx),
@@ -197,7 +197,7 @@ public sealed class DashboardViewBuilder
 
                 if (c.Position > 0)
                 {
-                    myAhead = c;
+                    carAhead = c;
                 }
             }
 
@@ -239,13 +239,13 @@ public sealed class DashboardViewBuilder
 
             // Where the pace car is: out on track (also not in world during the parade laps of a
             // race), in the pits, or neither.
-            trackCondition = pace is null
+            paceCarLocation = pace is null
                 ? null
                 : PaceCarOut(snap)
                     ? "track"
-                    : pace.OnPitRoad || pace.TrackSurface is 1 or 2
+                    : pace.OnPitRoad || pace.TrackSurface is TrackSurface.InPitStall or TrackSurface.ApproachingPits
                         ? "pits"
-                        : pace.TrackSurface < 0 && _state.IsRaceSession && snap.SessionState == 3
+                        : pace.TrackSurface < 0 && _state.IsRaceSession && snap.SessionState == ParadeLaps
                             ? "track"
                             : null;
         }
@@ -288,12 +288,12 @@ public sealed class DashboardViewBuilder
         }
 
         // The "Lap X of Y" label: the leader's lap, held at the race's lap count where there is one.
-        var runningLaps = snap is not null && lapsLeft is not null ? _state.SessionOf(snap)?.Laps : null;
+        var totalLaps = snap is not null && lapsLeft is not null ? _state.SessionOf(snap)?.Laps : null;
         var leaderLap = snap?.Running.FirstOrDefault()?.Lap;
         // In a laps race the label never exceeds the race's lap count. So a leader on lap 31 of a
         // 30-lap race shows lap 30.
-        var flagLapOf = leaderLap is > 0
-            ? (int?)Math.Min(leaderLap.Value, runningLaps ?? int.MaxValue)
+        var shownLeaderLap = leaderLap is > 0
+            ? (int?)Math.Min(leaderLap.Value, totalLaps ?? int.MaxValue)
             : null;
 
         RaceUpdateView? raceUpdate = null;
@@ -314,11 +314,11 @@ public sealed class DashboardViewBuilder
         if (_state.GridWalk is { } grid && _state.Phase == RacePhase.PreRace && _state.GridWalkDone is not { IsCompleted: true })
         {
             // The row on air, kept within the grid's rows.
-            var visible = (grid.Slots.Count + 1) / 2;
+            var rows = (grid.Slots.Count + 1) / 2;
             // The row on air never falls behind the row before the one called. It is also kept
             // within 0 to rows - 1, and stays 0 on an empty grid.
-            var row = Math.Clamp(Math.Max(_state.GridRowOnAir, grid.CalledRow - 1), 0, Math.Max(0, visible - 1));
-            gridWalk = new GridWalkView(grid.Slots.Select(g => new GridSlotView(g.CarIdx, g.Position, g.QualifyTime)).ToList(), row, visible);
+            var row = Math.Clamp(Math.Max(_state.GridRowOnAir, grid.CalledRow - 1), 0, Math.Max(0, rows - 1));
+            gridWalk = new GridWalkView(grid.Slots.Select(g => new GridSlotView(g.CarIdx, g.Position, g.QualifyTime)).ToList(), row, rows);
         }
 
         // A session state outside the known names shows as an empty string.
@@ -344,12 +344,12 @@ public sealed class DashboardViewBuilder
             _director.Value.MaxShotSeconds,
             _state.IsReplay, _replay.Busy, _replay.Status, caption,
             conditions,
-            trackCondition,
+            paceCarLocation,
             _state.Phase.ToString(), _state.InstantReplay, _replay.Transition,
             _state.InstantReplay ? _replay.Caption : null,
             _replay.Title, _state.InstantReplay ? _replay.Speed : null,
             _league.Value.Season, SessionTitle(), raceUpdate, gridWalk,
-            flagLapOf, runningLaps, camFlags,
+            shownLeaderLap, totalLaps, camFlags,
             snap?.ScenicActive ?? false,
             _state.IsQualifying ? _state.QualiSession?.FinishCountdown : null,
             camCar >= 0 ? _scorer.Watching(camCar) : null,
@@ -388,10 +388,10 @@ public sealed class DashboardViewBuilder
                 sessionBits = DerivedFlags(car, snap);
                 source = "derived";
             }
-            else if (_state.IsRaceSession && (sessionBits & 1) != 0 && car.Position > 0)
+            else if (_state.IsRaceSession && (sessionBits & FlagBits.Checkered) != 0 && car.Position > 0)
             {
                 // Under the checkered, a car that has finished sees the checkered, the others the white.
-                sessionBits = (sessionBits & ~5u) | (_state.Finished.ContainsKey(car.CarIdx) ? 1u : 2u);
+                sessionBits = (sessionBits & ~5u) | (_state.Finished.ContainsKey(car.CarIdx) ? FlagBits.Checkered : FlagBits.White);
             }
 
             // Car-only bits such as blue or black stay alongside whichever session-wide bits are
@@ -400,7 +400,7 @@ public sealed class DashboardViewBuilder
         }
 
         // The checkered puts away the white, green, yellow and blue.
-        if ((bits & 1) != 0)
+        if ((bits & FlagBits.Checkered) != 0)
         {
             bits &= ~0x12Eu;
         }
@@ -412,9 +412,9 @@ public sealed class DashboardViewBuilder
         }
 
         // Any other session-wide flag puts away the green.
-        if ((bits & SessionWideBits & ~4u) != 0)
+        if ((bits & SessionWideBits & ~FlagBits.Green) != 0)
         {
-            bits &= ~4u;
+            bits &= ~FlagBits.Green;
         }
 
         // The live-race rule runs last, so a checkered flag that was just derived also drops the
@@ -476,25 +476,25 @@ public sealed class DashboardViewBuilder
         var moving = now - _paceMovedAt < TimeSpan.FromSeconds(4);
         var surface = pace.TrackSurface switch
         {
-            -1 => "not in world",
-            0 => "off track",
-            1 => "in pit stall",
-            2 => "approaching pits",
-            3 => "on track",
+            TrackSurface.NotInWorld => "not in world",
+            TrackSurface.OffTrack => "off track",
+            TrackSurface.InPitStall => "in pit stall",
+            TrackSurface.ApproachingPits => "approaching pits",
+            TrackSurface.OnTrack => "on track",
             _ => pace.TrackSurface.ToString(),
         };
 
-        var onAir = !pace.OnPitRoad && pace.TrackSurface == (int)TrackSurface.OnTrack && moving;
+        var paceOut = !pace.OnPitRoad && pace.TrackSurface == TrackSurface.OnTrack && moving;
         var key = $"{pace.OnPitRoad}|{pace.TrackSurface}|{moving}";
         if (key != _lastPaceLog)
         {
             _lastPaceLog = key;
             _logger.LogInformation(
                 "Pace car: {Surface}, on pit road {PitRoad}, moving {Moving} at {Pct:0.000} of the lap -> {Out}",
-                surface, pace.OnPitRoad, moving, pace.LapDistPct, onAir ? "out on track" : "not out");
+                surface, pace.OnPitRoad, moving, pace.LapDistPct, paceOut ? "out on track" : "not out");
         }
 
-        return onAir;
+        return paceOut;
     }
 
     /// <summary>The one-to-green only means something while a race is live: past racing, under
@@ -503,9 +503,9 @@ public sealed class DashboardViewBuilder
     {
         // Past the racing state, under the checkered, or outside a race, the one-to-green bit is
         // cleared.
-        if (snap.SessionState > (int)SessionState.Racing || (bits & 0x1u) != 0u || !_state.IsRaceSession)
+        if (snap.SessionState > SessionState.Racing || (bits & FlagBits.Checkered) != 0u || !_state.IsRaceSession)
         {
-            bits &= ~0x200u;
+            bits &= ~FlagBits.OneLapToGreen;
         }
 
         return bits;
@@ -523,13 +523,13 @@ public sealed class DashboardViewBuilder
         {
             return snap.SessionState switch
             {
-                (int)SessionState.Racing => 4u,
-                > (int)SessionState.Racing => 1u,
+                SessionState.Racing => FlagBits.Green,
+                > SessionState.Racing => FlagBits.Checkered,
                 _ => 0u,
             };
         }
 
-        if (snap.SessionState < (int)SessionState.Racing)
+        if (snap.SessionState < SessionState.Racing)
         {
             return 0;
         }
@@ -537,37 +537,37 @@ public sealed class DashboardViewBuilder
         // A driver who has finished sees the checkered.
         if (_state.Finished.ContainsKey(car.CarIdx))
         {
-            return 1;
+            return FlagBits.Checkered;
         }
 
-        if (snap.SessionState > (int)SessionState.Racing)
+        if (snap.SessionState > SessionState.Racing)
         {
             // The race is over: a classified driver still running sees the white.
-            return car.Position > 0 || _state.RacePositions.ContainsKey(car.CarIdx) ? 2u : 0u;
+            return car.Position > 0 || _state.RacePositions.ContainsKey(car.CarIdx) ? FlagBits.White : 0u;
         }
 
         // The caution while the pace car is out on the racing surface.
         if (PaceCarOut(snap))
         {
-            return 0x4000;
+            return FlagBits.Caution;
         }
 
         var session = _state.SessionOf(snap);
         var leader = snap.Running.FirstOrDefault();
         if (leader is null)
         {
-            return 4;
+            return FlagBits.Green;
         }
 
         // Laps races: the white shows once the leader is on the last lap.
-        if (session?.Laps is { } red)
+        if (session?.Laps is { } raceLaps)
         {
-            if (leader.Lap < red)
+            if (leader.Lap < raceLaps)
             {
-                return 4;
+                return FlagBits.Green;
             }
 
-            return leader.Lap >= red ? 2u : 0;
+            return leader.Lap >= raceLaps ? FlagBits.White : 0;
         }
 
         // Timed races: once the clock has run out, the white shows when the leader next crosses the line.
@@ -583,10 +583,10 @@ public sealed class DashboardViewBuilder
                 _logger.LogInformation("Flags: the race clock has run out with {Leader} on lap {Lap}; white flag when they next cross the line", _state.DriverName(leader.CarIdx), leader.Lap);
             }
 
-            return leader.Lap > _leaderLapAtClockOut ? 0x2u : 0x4u;
+            return leader.Lap > _leaderLapAtClockOut ? FlagBits.White : FlagBits.Green;
         }
 
-        return 4;
+        return FlagBits.Green;
     }
 
     /// <summary>A driver's lap pace: their best lap, else their last lap, else the driver's
@@ -594,16 +594,16 @@ public sealed class DashboardViewBuilder
     private static double LapSeconds(CarState c, DriverInfo? d)
     {
         // Lap times of 5 s or less are treated as unset.
-        return c.BestLapTime > 5 ? c.BestLapTime : c.LastLapTime > 5 ? c.LastLapTime : d is not null && (double)d.EstLapTime > 5 ? d.EstLapTime : 0;
+        return c.BestLapTime > 5 ? c.BestLapTime : c.LastLapTime > 5 ? c.LastLapTime : d is not null && d.EstLapTime > 5 ? d.EstLapTime : 0;
     }
 
     private static string StatusOf(CarState c)
     {
         return c.OnPitRoad ? "pit" : c.TrackSurface switch
         {
-            (int)TrackSurface.NotInWorld => "out",
-            (int)TrackSurface.OffTrack => "off",
-            (int)TrackSurface.InPitStall or (int)TrackSurface.ApproachingPits => "pit",
+            TrackSurface.NotInWorld => "out",
+            TrackSurface.OffTrack => "off",
+            TrackSurface.InPitStall or TrackSurface.ApproachingPits => "pit",
             _ => "track",
         };
     }
@@ -621,7 +621,7 @@ public sealed class DashboardViewBuilder
         // is assumed so that gaps can still be worked out.
         var estLap = me.BestLapTime > 0 ? me.BestLapTime
             : me.LastLapTime > 0 ? me.LastLapTime
-            : drivers.TryGetValue(refIdx, out var d0) && (double)d0.EstLapTime > 5
+            : drivers.TryGetValue(refIdx, out var d0) && d0.EstLapTime > 5
                 ? d0.EstLapTime
                 : 90f;
 

@@ -173,14 +173,12 @@ public sealed class TrackMapService(RaceState state, ILogger<TrackMapService> lo
       if (_samples.Count < 100 || _samples[^1].pct < 0.95f)
          return;
 
-      var samples = _samples;
-
       // Close the loop so it ends where it began — spread the end-point drift over the lap
       // pro-rata.
-      var last = samples[^1];
+      var last = _samples[^1];
       // Each point is shifted by the end drift scaled by its pct, e.g. an end at (20, -10) moves
       // the halfway point by (-10, 5), so the last point lands near the origin.
-      var closed = samples.Select(s => (s.pct, x: s.x - last.x * s.pct, y: s.y - last.y * s.pct))
+      var closed = _samples.Select(s => (s.pct, x: s.x - last.x * s.pct, y: s.y - last.y * s.pct))
          .ToList();
       // Pins the loop closed at 100%, which also gives the resampler a point above every target
       // pct.

@@ -175,7 +175,7 @@ public sealed class MainWindow : Window
             Foreground = Text0,
             Background = Background0,
             BorderBrush = Border0,
-            Cursor = System.Windows.Input.Cursors.Hand,
+            Cursor = Cursors.Hand,
         };
         button.Click += onClick;
         return button;
@@ -275,8 +275,8 @@ public sealed class MainWindow : Window
         }
         catch (Exception exception)
         {
-            System.Windows.MessageBox.Show(this, exception.Message, "evnerix.live",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning);
+            MessageBox.Show(this, exception.Message, "evnerix.live",
+                MessageBoxButton.OK, MessageBoxImage.Warning);
         }
     }
 
@@ -297,9 +297,9 @@ public sealed class MainWindow : Window
         {
             _status.Text = "Failed to start – see the log";
             _status.Foreground = Error;
-            System.Windows.MessageBox.Show(this,
+            MessageBox.Show(this,
                 $"evnerix.live could not start:\n\n{exception.Message}", "evnerix.live",
-                System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Error);
+                MessageBoxButton.OK, MessageBoxImage.Error);
             return;
         }
 
@@ -357,7 +357,7 @@ public sealed class MainWindow : Window
     {
         try
         {
-            System.Windows.Clipboard.SetText(OverlayUrl);
+            Clipboard.SetText(OverlayUrl);
             _status.Text = $"Copied {OverlayUrl}";
         }
         catch (Exception exception)
@@ -470,7 +470,7 @@ public sealed class MainWindow : Window
             return;
         try
         {
-            System.Windows.Clipboard.SetText(text);
+            Clipboard.SetText(text);
         }
         catch
         {
@@ -480,7 +480,7 @@ public sealed class MainWindow : Window
 
     // -- input ---------------------------------------------------------------
 
-    protected override void OnKeyDown(System.Windows.Input.KeyEventArgs e)
+    protected override void OnKeyDown(KeyEventArgs e)
     {
         // F5 is handled at window level so it reloads the dashboard even when the log list has
         // focus. Before WebView2 is ready the ?. makes it do nothing.

@@ -373,10 +373,10 @@ public sealed class SpeechService(
                     if (_prefetch is { } pending && pending.Line == line)
                     {
                         synthesis = pending.Audio;
-                        var prefetchCts = fetchCts = pending.Cts;
+                        fetchCts = pending.Cts;
                         _prefetch = null;
                         // A shutdown or abort mid-fetch shouldn't leave the HTTP call running.
-                        fetchLink = cts.Token.Register(prefetchCts.Cancel);
+                        fetchLink = cts.Token.Register(pending.Cts.Cancel);
                     }
                     // ...else a state change warmed the line from the desk (Prepare).
                     else if (TakePrepared(line) is (var prepared, var prepareCts))
@@ -597,10 +597,10 @@ public sealed class SpeechService(
             onStart();
         }
         // Hold the line for what's left of the synthesized duration.
-        var audioLength = result.AudioDuration - (DateTime.UtcNow - started.Value);
-        if (audioLength > TimeSpan.Zero)
+        var remaining = result.AudioDuration - (DateTime.UtcNow - started.Value);
+        if (remaining > TimeSpan.Zero)
         {
-            await Task.Delay(audioLength, ct);
+            await Task.Delay(remaining, ct);
         }
     }
 

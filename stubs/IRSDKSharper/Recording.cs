@@ -44,19 +44,19 @@ sealed class Recording
             infos.Add(deserializer.Deserialize<IRacingSdkSessionInfo>(parser));
 
         string[]? names = null;
-        var samples = new List<(double, Dictionary<string, double[]>)>();
+        var samples = new List<(double At, Dictionary<string, double[]> Values)>();
         var sessions = new Dictionary<int, (double Start, double End, double Time)>();
         foreach (var line in File.ReadLines(csv))
         {
             if (line.Length == 0 || line.StartsWith('#')) continue;
             var cells = line.Split(',');
             if (names == null) { names = cells.Select(c => c.Trim()).ToArray(); continue; }
-            var row = samples.Count > 0 ? new Dictionary<string, double[]>(samples[^1].Item2) : new();
+            var row = samples.Count > 0 ? new Dictionary<string, double[]>(samples[^1].Values) : new();
             for (var i = 0; i < names.Length && i < cells.Length; i++)
                 if (cells[i].Trim().Length > 0) row[names[i]] = Parse(names[i], cells[i]);
             var (num, time) = ((int)row["SessionNum"][0], row["SessionTime"][0]);
-            var same = samples.Count > 0 && samples[^1].Item2["SessionNum"][0] == num;
-            var at = samples.Count == 0 ? 0 : samples[^1].Item1 + (same ? time - samples[^1].Item2["SessionTime"][0] : 1);
+            var same = samples.Count > 0 && samples[^1].Values["SessionNum"][0] == num;
+            var at = samples.Count == 0 ? 0 : samples[^1].At + (same ? time - samples[^1].Values["SessionTime"][0] : 1);
             sessions[num] = sessions.TryGetValue(num, out var s) ? s with { End = at } : (at, at, time);
             samples.Add((at, row));
         }
