@@ -32,7 +32,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         var samples = new Dictionary<int, Sample>();
         // Keeps only the last 40 s of frames, and drops any frame at or after the current time so
         // a replayed or rewound session never leaves stale frames ahead of the trail.
-        _frames.RemoveAll(f => f.T < t - 40 || f.T >= t);
+        _frames.RemoveAll(f => f.T < t - TrailSeconds || f.T >= t);
         _frames.Add(new Frame(t, samples));
 
         foreach (var c in cur.Cars)
@@ -61,7 +61,7 @@ public sealed partial class RaceEventDetector : BackgroundService
 
             if (!_speedHistory.TryGetValue(c.CarIdx, out var history)) _speedHistory[c.CarIdx] = history = new();
             history.Enqueue((t, speed));
-            while (history.Count > 0 && history.Peek().Item1 < t - 2) history.Dequeue();
+            while (history.Count > 0 && history.Peek().T < t - SlowCrashWindowSeconds) history.Dequeue();
 
             // A meatball counts once per appearance: the set entry is cleared when the flag goes
             // away, and Add returning false stops a repeat call while it stays shown.
@@ -83,12 +83,12 @@ public sealed partial class RaceEventDetector : BackgroundService
                 continue;
             }
 
-            var recentPeak = history.Where(h => h.Item1 >= t - 1).Select(h => h.Item2).DefaultIfEmpty(0f).Max();
-            var peak = history.Max(h => h.Item2);
+            var recentPeak = history.Where(h => h.T >= t - CrashWindowSeconds).Select(h => h.Speed).DefaultIfEmpty(0f).Max();
+            var peak = history.Max(h => h.Speed);
             // A sharp drop compares against the peak from the last second, a slow one against the
             // whole 2 s window; both need a peak of at least 25 m/s so slow running never counts.
-            var sharp = recentPeak >= 25 && recentPeak - speed >= CrashMinSpeedLoss && speed <= recentPeak * CrashMaxRemainingFraction;
-            var slow = peak >= 25 && peak - speed >= SlowCrashMinSpeedLoss && speed <= peak * 0.5f;
+            var sharp = recentPeak >= CrashMinPeakSpeed && recentPeak - speed >= CrashMinSpeedLoss && speed <= recentPeak * CrashMaxRemainingFraction;
+            var slow = peak >= SlowCrashMinPeakSpeed && peak - speed >= SlowCrashMinSpeedLoss && speed <= peak * SlowCrashMaxRemainingFraction;
             if (!sharp && !slow) continue;
 
             // A slow drop to a speed cars normally do here is just a braking zone.
@@ -109,8 +109,8 @@ public sealed partial class RaceEventDetector : BackgroundService
             history.Clear();
             _logger.LogInformation("Speed-drop crash on {Driver} ({Kind}): {Peak:0} -> {Speed:0} m/s at {T:0.0}s",
                 _state.DriverName(c.CarIdx), sharp ? "sharp" : "slow", sharp ? recentPeak : peak, speed, t);
-            if (inv.Item1.Count + inv.Item2.Count > 0)
-                _logger.LogInformation("  with {Fresh} (lost speed too) and {Earlier} (from a recent incident nearby)", Names(inv.Item1), Names(inv.Item2));
+            if (inv.Braking.Count + inv.Together.Count > 0)
+                _logger.LogInformation("  with {Fresh} (lost speed too) and {Earlier} (from a recent incident nearby)", Names(inv.Braking), Names(inv.Together));
             EmitMishap(RaceEventType.Crash, 10, CrashDescription(c, inv, CarPhase(phase, c.CarIdx, t), false), c.CarIdx, c.LapDistPct, inv, t, now, 10, false,
                 cars => NearbyNow(cur, c.LapDistPct, cars), false);
         }
@@ -120,7 +120,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// Maps a lap fraction onto a 20 m bucket index; the double modulo folds negative or above-one
     /// fractions back into [0,1), e.g. -0.1 becomes 0.9, so on a 4000 m track that is bucket 180.
     /// </summary>
-    private int SpeedBucket(double pct, double trackLen) => (int)(((pct % 1) + 1) % 1 * trackLen / 20);
+    private int SpeedBucket(double pct, double trackLen) => (int)(((pct % 1) + 1) % 1 * trackLen / SpeedProfileBucketMeters);
 
     // Speed profile by track position - learned on track only (pit road and off-track excluded).
     // Buckets are 20m apart. Lets the detector tell "braking" from "crashed".
@@ -147,14 +147,14 @@ public sealed partial class RaceEventDetector : BackgroundService
         if (len <= 0 || len != _trackSpeedsLength || pct < 0) return null;
         // The bucket count rounds up, so a final partial bucket still exists and the neighbour
         // lookup wraps across the start/finish line.
-        var buckets = (int)Math.Ceiling(len / 20);
+        var buckets = (int)Math.Ceiling(len / SpeedProfileBucketMeters);
         var b = SpeedBucket(pct, len);
         float? slowest = null;
         for (var i = -1; i <= 1; i++)
         {
             // The bucket and both neighbours are checked, each needing at least 4 samples; the
             // slowest median is returned so a nearby braking zone counts as normal.
-            if (!_trackSpeeds.TryGetValue(((b + i) % buckets + buckets) % buckets, out var hist) || hist.Count < 4) continue;
+            if (!_trackSpeeds.TryGetValue(((b + i) % buckets + buckets) % buckets, out var hist) || hist.Count < SpeedProfileMinSamples) continue;
             var l = hist.OrderBy(x => x).ToList();
             var median = l[l.Count / 2];
             slowest = slowest is null || median < slowest.Value ? median : slowest;
@@ -216,14 +216,14 @@ public sealed partial class RaceEventDetector : BackgroundService
         if (!CanIncident(c.CarIdx, now, false)) return;
         // Searches the last 10 s of the trail for the impact, so the announced time and track
         // position can point to the hit rather than the moment the flag showed.
-        var moment = FindMoment(c.CarIdx, t - 10, t, true);
+        var moment = FindMoment(c.CarIdx, t - MeatballLookbackSeconds, t, true);
         (List<int>, List<int>)? involved;
         double pct, at;
         if (moment is { } found)
         {
-            involved = InvolvementAt(c.CarIdx, found.Item1);
-            pct = _frames[found.Item1].Cars[c.CarIdx].Pct;
-            at = found.Item2;
+            involved = InvolvementAt(c.CarIdx, found.Frame);
+            pct = _frames[found.Frame].Cars[c.CarIdx].Pct;
+            at = found.Time;
         }
         else
         {
@@ -238,7 +238,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         if (inv.Item1.Count + inv.Item2.Count > 0)
             _logger.LogInformation("  with {Fresh} (lost speed too) and {Earlier} (from a recent incident nearby)", Names(inv.Item1), Names(inv.Item2));
         EmitMishap(RaceEventType.Crash, 10, CrashDescription(c, inv, CarPhase(phase, c.CarIdx, at), true), c.CarIdx, pct, inv, at, now, 10, moment.HasValue,
-            cars => moment is { } hit ? NearbyAt(hit.Item1, pct, cars) : NearbyNow(cur, pct, cars), false);
+            cars => moment is { } hit ? NearbyAt(hit.Frame, pct, cars) : NearbyNow(cur, pct, cars), false);
     }
 
     // Incident points of 2x or more, pinned back to the moment in the trail where they happened.
@@ -264,32 +264,32 @@ public sealed partial class RaceEventDetector : BackgroundService
             var heavy = delta >= 4;
             // The search starts no earlier than 25 s back and at least 2 s after this driver's
             // last pinned incident, so two reports never pin to the same moment.
-            var from = Math.Max(t - 25, _lastIncidentAt.GetValueOrDefault(d.CarIdx, double.NegativeInfinity) + 2);
+            var from = Math.Max(t - IncidentLookbackSeconds, _lastIncidentAt.GetValueOrDefault(d.CarIdx, double.NegativeInfinity) + 2);
             var moment = FindMoment(d.CarIdx, from, t, heavy);
-            _lastIncidentAt[d.CarIdx] = moment?.Item2 ?? t;
+            _lastIncidentAt[d.CarIdx] = moment?.Time ?? t;
 
             (List<int>, List<int>)? involved;
             int? nearest;
             double? pct;
             if (moment is { } found)
             {
-                involved = InvolvementAt(d.CarIdx, found.Item1);
-                nearest = NearestAt(d.CarIdx, found.Item1, 40)?.Item1;
-                pct = _frames[found.Item1].Cars[d.CarIdx].Pct;
+                involved = InvolvementAt(d.CarIdx, found.Frame);
+                nearest = NearestAt(d.CarIdx, found.Frame, ContactPartnerMeters)?.Car;
+                pct = _frames[found.Frame].Cars[d.CarIdx].Pct;
             }
             else
             {
                 // A driver with no car in the snapshot still gets empty involvement lists instead
                 // of the null that sends the event down the multi-car path.
                 involved = car is null ? (new List<int>(), new List<int>()) : Involvement(car, cur, t);
-                nearest = car is null ? null : NearestCar(car, cur, 40)?.CarIdx;
+                nearest = car is null ? null : NearestCar(car, cur, ContactPartnerMeters)?.CarIdx;
                 pct = car?.LapDistPct;
             }
 
-            var at = moment?.Item2 ?? t;
+            var at = moment?.Time ?? t;
             // Point records older than 50 s are pruned before the new one is added; they feed
             // multi-car contact grouping and rescoring.
-            _points.RemoveAll(p => t - p.Item1 > 50);
+            _points.RemoveAll(p => t - p.T > 50);
             _points.Add((at, d.CarIdx, delta));
             var recent = _mishaps.Where(mi => mi.Cars.Contains(d.CarIdx) && Math.Abs(mi.T - at) <= 10).SelectMany(mi => mi.Cars);
 
@@ -310,7 +310,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             if (heavy && fresh.Count == 0 && earlier.Count == 0 && nearest is { } near) fresh.Add(near);
 
             if (moment is { } pinned)
-                _logger.LogInformation("{Driver}'s {Delta}x pinned to {Seconds:0.0}s before it was reported", d.Name, delta, t - pinned.Item2);
+                _logger.LogInformation("{Driver}'s {Delta}x pinned to {Seconds:0.0}s before it was reported", d.Name, delta, t - pinned.Time);
             else
                 _logger.LogInformation("Couldn't pin down when {Driver}'s {Delta}x happened", d.Name, delta);
 
@@ -332,7 +332,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                     _scorer.Incident(RaceEventType.Incident, [d.CarIdx], 0, PointsAround(at, [d.CarIdx]), null, 0), null, 0) { HeavyContact = heavy });
             else
                 EmitMishap(RaceEventType.Incident, 10, text, d.CarIdx, pct.Value, (fresh, earlier), at, now, 12, moment.HasValue,
-                    cars => moment is { } hit ? NearbyAt(hit.Item1, pct.Value, cars) : NearbyNow(cur, pct.Value, cars), false);
+                    cars => moment is { } hit ? NearbyAt(hit.Frame, pct.Value, cars) : NearbyNow(cur, pct.Value, cars), false);
         }
     }
 }

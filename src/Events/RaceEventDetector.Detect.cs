@@ -35,7 +35,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                     first == null
                         ? "Green flag! They cross the start line and the race is underway!"
                         : $"Green flag! {_state.DriverName(first.CarIdx)} leads the field across the start line and the race is underway!",
-                    first?.CarIdx ?? -1, -1, t, true, SpeedProfileSamples));
+                    first?.CarIdx ?? -1, -1, t, true, 15));
             }
             else
             {
@@ -82,51 +82,50 @@ public sealed partial class RaceEventDetector : BackgroundService
         {
             // Cars with no entry in the previous snapshot are skipped entirely, so a car's first
             // step sets no stint, overtake, pit or stop state.
-            if (!prevById.TryGetValue(c.CarIdx, out var ch)) continue;
+            if (!prevById.TryGetValue(c.CarIdx, out var was)) continue;
 
             // Stint laps count from the lap the car last left the pits, clamped to 0.
-            if (ch.OnPitRoad && !c.OnPitRoad) _stintStart[c.CarIdx] = c.LapCompleted;
+            if (was.OnPitRoad && !c.OnPitRoad) _stintStart[c.CarIdx] = c.LapCompleted;
             // Stint laps are written for every car that has a previous entry, even outside racing
             // phases, so the value stays current through practice and pre-race.
             _state.StintLaps[c.CarIdx] = Math.Max(0, c.LapCompleted - _stintStart.GetValueOrDefault(c.CarIdx));
 
             if (!raceEvents) continue;
-            if (ch.TrackSurface != TrackSurface.OnTrack) continue;
+            if (was.TrackSurface != TrackSurface.OnTrack) continue;
             if (c.TrackSurface != TrackSurface.OffTrack) continue;
             // In qualifying, only an off on a pushing lap counts.
             if (IsQualifying && !_quali.WasPushing(c.CarIdx, t)) continue;
             if (!CanIncident(c.CarIdx, now, true)) continue;
 
-            var involvement = Involvement(c, cur, t);
-            if (involvement is not { } inv) continue;
+            if (Involvement(c, cur, t) is not { } inv) continue;
             var (near, hit) = inv;
-            var car = _state.DriverName(c.CarIdx);
+            var name = _state.DriverName(c.CarIdx);
 
             var carPhase = CarPhase(phase, c.CarIdx, t);
             var alongside = carPhase == RacePhase.PostRace || IsQualifying || hit.Count > 0 || near.Count > 0
                 ? null : Alongside(c.CarIdx, t);
-            if (alongside is { } running) near.Add(running);
+            if (alongside is { } other) near.Add(other);
             var text = alongside is { } rival
-                ? $"{car} goes off track" +
+                ? $"{name} goes off track" +
                   $"{Pos(c.CarIdx, " running P{0}")} in a tight scrap with" +
                   $" {_state.DriverName(rival)} - it looks as though the two touched!"
                 : hit.Count > 0
-                    ? $"{car} goes off as well, at the same spot as {Names(hit)}!"
+                    ? $"{name} goes off as well, at the same spot as {Names(hit)}!"
                     : near.Count > 0
                         ? $"{Names(near.Prepend(c.CarIdx))} go off track together" +
                           $"{Pos(c.CarIdx, " running P{0}")}!"
                         : carPhase == RacePhase.PostRace
-                            ? $"{car} goes off track after the flag!"
+                            ? $"{name} goes off track after the flag!"
                             : phase == RacePhase.PostRace
-                                ? $"{car} goes off track" +
+                                ? $"{name} goes off track" +
                                   $"{Pos(c.CarIdx, " running P{0}")} on the final lap!"
                                 : IsQualifying
-                                    ? $"{car} goes off track on a flying lap - in qualifying that will" +
+                                    ? $"{name} goes off track on a flying lap - in qualifying that will" +
                                       " cost them the lap!"
-                                    : $"{car} goes off track" +
+                                    : $"{name} goes off track" +
                                       $"{Pos(c.CarIdx, " running P{0}")}!";
-            var quantity = IsQualifying ? 6 : !alongside.HasValue ? 7 : 8;
-            EmitMishap(RaceEventType.OffTrack, quantity, text, c.CarIdx,
+            var priority = IsQualifying ? 6 : !alongside.HasValue ? 7 : 8;
+            EmitMishap(RaceEventType.OffTrack, priority, text, c.CarIdx,
                        c.LapDistPct, inv, t, now, null, false,
                        cars => NearbyNow(cur, c.LapDistPct, cars), alongside.HasValue);
         }
@@ -147,20 +146,19 @@ public sealed partial class RaceEventDetector : BackgroundService
         if (_state.IsRaceSession)
             DetectRaceUpdate(cur, order, t);
 
-        var movingPv = cur.Cars.Where(c => !c.OnPitRoad && c.TrackSurface >= 0).ToList();
+        var onTrack = cur.Cars.Where(c => !c.OnPitRoad && c.TrackSurface >= 0).ToList();
         // Stops are only reported while at least half of the cars on track (and at least two) are
         // above 5, so a stationary field under a slow phase raises no stop calls.
-        var fastOverall = movingPv.Count >= 2 &&
-                          movingPv.Count(c => _state.Speeds.GetValueOrDefault(c.CarIdx) > 5) * 2
-                          >= movingPv.Count;
-        // stepPv is 10 metres as a fraction of a lap. For a 5000 m track that is 0.002, which also
+        var fastOverall = onTrack.Count >= 2 &&
+                          onTrack.Count(c => _state.Speeds.GetValueOrDefault(c.CarIdx) > 5) * 2
+                          >= onTrack.Count;
+        // stopMoveLaps is StopMoveMeters as a fraction of a lap. For a 5000 m track that is 0.002, which also
         // serves as the fallback when the length is unknown.
-        var stepPv = _state.TrackLengthMeters > 0 ? 10.0 / _state.TrackLengthMeters : 0.002;
+        var stopMoveLaps = _state.TrackLengthMeters > 0 ? StopMoveMeters / _state.TrackLengthMeters : 0.002;
 
         if (_state.IsRaceSession) TrackPhysicalPasses(prevById, cur, t);
 
-        var lapsRemaining = cur.LapsRemaining;
-        var finalStretch = lapsRemaining is >= 0 and <= 1;
+        var finalStretch = cur.LapsRemaining is >= 0 and <= 1;
 
         var prevLeader = prev.Running.FirstOrDefault();
         var leader = order.FirstOrDefault();
@@ -187,7 +185,7 @@ public sealed partial class RaceEventDetector : BackgroundService
                 _leaderCandidate = leader.CarIdx;
                 _leaderCandidateSince = t;
             }
-            else if (t - _leaderCandidateSince >= 4)
+            else if (t - _leaderCandidateSince >= LeaderHoldSeconds)
             {
                 var beatenCar = cur.Cars.FirstOrDefault(o => o.CarIdx == _leader);
                 var beatenIdx = _leader;
@@ -195,14 +193,14 @@ public sealed partial class RaceEventDetector : BackgroundService
                 _leaderCandidate = -1;
                 // When a pass moment is found, the event is timestamped at that moment rather than
                 // now, and the track spot is added to the text.
-                var briefAim = PassTime(leader.CarIdx, beatenIdx, t);
+                var passedAt = PassTime(leader.CarIdx, beatenIdx, t);
                 _tookPlaceAt[(leader.CarIdx, beatenIdx)] = t;
                     Emit(new RaceEvent(RaceEventType.LeaderChange, 9,
                         $"{_state.DriverName(leader.CarIdx)} takes the lead from {_state.DriverName(beatenIdx)}" +
                         $"{(beatenCar != null ? PassedTrouble(beatenCar, t) : "")}" +
-                        $"{(briefAim is { } ba ? Spot(PctAt(leader.CarIdx, ba)) : "")}",
-                        leader.CarIdx, beatenIdx, briefAim ?? t, false, null, null, null,
-                        briefAim.HasValue, false,
+                        $"{(passedAt is { } pa ? Spot(PctAt(leader.CarIdx, pa)) : "")}",
+                        leader.CarIdx, beatenIdx, passedAt ?? t, false, null, null, null,
+                        passedAt.HasValue, false,
                         _scorer.Incident(RaceEventType.LeaderChange, [leader.CarIdx, beatenIdx])));
             }
         }
@@ -233,25 +231,25 @@ public sealed partial class RaceEventDetector : BackgroundService
                     passedCar = null;
                 if (passedCar != null)
                 {
-                    var atPct = PassTime(c.CarIdx, passedCar.CarIdx, t);
+                    var passedAt = PassTime(c.CarIdx, passedCar.CarIdx, t);
                     _tookPlaceAt[(c.CarIdx, passedCar.CarIdx)] = t;
                     // Passes into the top three or on the final lap or two get priority 8. Only
                     // top-three changes mark the podium as changed.
-                    var topMargin = c.Position <= 3 || finalStretch;
+                    var bigPass = c.Position <= 3 || finalStretch;
                     var changeAt3 = c.Position <= 3;
                     if (changeAt3) changeAtPodium = true;
                     Emit(new RaceEvent(RaceEventType.Overtake,
-                        topMargin ? 8 : 6,
+                        bigPass ? 8 : 6,
                         $"{name} passes {_state.DriverName(passedCar.CarIdx)}" +
                         $"{PassedTrouble(passedCar, t)}" +
                         $" for P{c.Position}" +
                         $"{(finalStretch ? " on the final laps" : "")}" +
-                        $"{(atPct is { } op ? Spot(PctAt(c.CarIdx, op)) : "")}",
-                        c.CarIdx, passedCar.CarIdx, atPct ?? t,
+                        $"{(passedAt is { } op ? Spot(PctAt(c.CarIdx, op)) : "")}",
+                        c.CarIdx, passedCar.CarIdx, passedAt ?? t,
                         changeAt3,
                         changeAt3 ? 20 : null,
                         null, null,
-                        topMargin && atPct != null, false,
+                        bigPass && passedAt != null, false,
                         _scorer.Incident(RaceEventType.Overtake, [c.CarIdx, passedCar.CarIdx])));
                 }
             }
@@ -286,11 +284,11 @@ public sealed partial class RaceEventDetector : BackgroundService
             // it is reported once it has stayed put for a few seconds after being fast.
             var speed = _state.Speeds.GetValueOrDefault(c.CarIdx);
             // The record holds where the car was, when it got there, when it was last fast, and
-            // whether it was reported. Moving more than stepPv restarts the position and time but
+            // whether it was reported. Moving more than stopMoveLaps restarts the position and time but
             // keeps LastFast.
             if (!_stops.TryGetValue(c.CarIdx, out var rec))
                 rec = (c.TotalDistance, t, double.NegativeInfinity, false);
-            if (Math.Abs(c.TotalDistance - rec.Dist) > stepPv)
+            if (Math.Abs(c.TotalDistance - rec.Dist) > stopMoveLaps)
                 rec = (c.TotalDistance, t, rec.LastFast, false);
             if (speed > StopFastSpeed)
                 rec.LastFast = t;
@@ -299,25 +297,25 @@ public sealed partial class RaceEventDetector : BackgroundService
             // before stopping. That reports a car that halts abruptly, not one that crawled to a
             // stop, and it reports it once per standstill.
             if (!rec.Reported && fastOverall && c.TotalDistance > 0.05 &&
-                t - rec.At >= 6 && rec.At - rec.LastFast <= 8 &&
+                t - rec.At >= StopMinSeconds && rec.At - rec.LastFast <= StopFastWithinSeconds &&
                 CanIncident(c.CarIdx, now, false))
             {
                 rec.Reported = true;
                 // The moment is searched from 1 s before it was last fast to 1 s after it stopped,
                 // so the event time points at the slowdown.
-                var idx = FindMoment(c.CarIdx, rec.LastFast - 1, rec.At + 1, false);
-                var at = idx is { } ix ? ix.Time : t;
+                var moment = FindMoment(c.CarIdx, rec.LastFast - 1, rec.At + 1, false);
+                var at = moment is { } ix ? ix.Time : t;
                 var stopPlace = c.TrackSurface == TrackSurface.OffTrack
                     ? "has stopped off the track"
                     : "has stopped out on the circuit";
                 var score = _scorer.Incident(RaceEventType.Stopped, [c.CarIdx],
-                    idx is { } stopIx
-                        ? NearbyAt(stopIx.I, _frames[stopIx.I].Cars[c.CarIdx].Pct, [c.CarIdx])
+                    moment is { } stopIx
+                        ? NearbyAt(stopIx.Frame, _frames[stopIx.Frame].Cars[c.CarIdx].Pct, [c.CarIdx])
                         : NearbyNow(cur, c.LapDistPct, [c.CarIdx]));
                 Emit(new RaceEvent(RaceEventType.Stopped, 9,
                     $"{name} {stopPlace}!{Pos(c.CarIdx, " Running P{0}")}{Spot(c.LapDistPct)}",
                     c.CarIdx, -1, at, false, null, null, null,
-                    true, idx.HasValue, score));
+                    true, moment.HasValue, score));
             }
             // The record is stored even when unchanged, so the Reported flag persists until the
             // car moves or leaves the track.
@@ -351,23 +349,23 @@ public sealed partial class RaceEventDetector : BackgroundService
             _closeSince.TryAdd(key, t);
             // A pair must stay within the gap for 3 s; a backwards clock counts as not yet. Each
             // pair is then muted for 60 s of wall-clock time.
-            if (t < _closeSince[key] || t - _closeSince[key] < 3) continue;
+            if (t < _closeSince[key] || t - _closeSince[key] < BattleHoldSeconds) continue;
 
             if (_battleCooldown.TryGetValue(key, out var cool) && cool > now)
                 continue;
             _battleCooldown[key] = now.AddSeconds(60);
 
             // The car ahead only just took the place from the chaser.
-            var used = _tookPlaceAt.TryGetValue((ahead.CarIdx, behind.CarIdx), out var at) &&
+            var justPassed = _tookPlaceAt.TryGetValue((ahead.CarIdx, behind.CarIdx), out var at) &&
                        t >= at && t - at <= JustPassedSeconds;
-            var aroundTag = used ? $", having lost the place to them {t - at:0} seconds ago (hanging on, not catching them)" : "";
+            var justPassedNote = justPassed ? $", having lost the place to them {t - at:0} seconds ago (hanging on, not catching them)" : "";
             Emit(new RaceEvent(RaceEventType.Battle, ahead.Position <= 3 ? 7 : 5,
                 $"{_state.DriverName(behind.CarIdx)} is {interval:0.0}s" +
                 (_state.Closeness(ahead, behind) is { Length: > 0 } c
                     ? $" ({c})"
                     : "") +
                 $" behind {_state.DriverName(ahead.CarIdx)} fighting for P{ahead.Position}" +
-                aroundTag,
+                justPassedNote,
                 behind.CarIdx, ahead.CarIdx, t));
         }
 

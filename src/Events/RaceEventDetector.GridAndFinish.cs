@@ -6,21 +6,21 @@ public sealed partial class RaceEventDetector : BackgroundService
 {
     private void DetectPreRace(RaceSnapshot cur, double t)
     {
-        if (!_state.IsRaceSession || cur.SessionState is < 1 or > 3) // not a race session, or the race is already under way
+        if (!_state.IsRaceSession || cur.SessionState is < SessionState.GetInCar or > SessionState.ParadeLaps) // not a race session, or the race is already under way
         { _state.GridWalk = null; return; }
-        var onTrack = cur.Cars.Where(c => !c.OnPitRoad && c.TrackSurface is 0 or 3).ToList();
+        var onTrack = cur.Cars.Where(c => !c.OnPitRoad && c.TrackSurface is TrackSurface.OffTrack or TrackSurface.OnTrack).ToList();
         // Warm-up needs at least two cars on track and at least half of them above 5 in the speed
         // table, so one car moving off alone does not start the parade call.
         bool warmup = onTrack.Count >= 2 && onTrack.Count(c => _state.Speeds.GetValueOrDefault(c.CarIdx) > 5f) * 2 >= onTrack.Count;
         static string Q(GridSlot s) => s.QualifyTime > 0 ? $" (qualified {LapTime.Format(s.QualifyTime, 1)})" : "";
 
         var order = GridOrder(cur, onTrack);
-        if (cur.SessionState == 3 && warmup && !_paradeCalled)
+        if (cur.SessionState == SessionState.ParadeLaps && warmup && !_paradeCalled)
         {
             // The parade lap is under way: name whoever starts from the front of the grid.
             _paradeCalled = true;
             int leader = order.Count > 0 ? order[0].CarIdx : -1;
-            Emit(new RaceEvent(RaceEventType.ParadeLap, 9, leader >= 0 ? $"The field rolls away behind the pace car to begin the parade lap, {_state.DriverName(leader)} leading them away from pole!" : "The field rolls away behind the pace car to begin the parade lap!", leader, -1, t, true, SpeedProfileSamples));
+            Emit(new RaceEvent(RaceEventType.ParadeLap, 9, leader >= 0 ? $"The field rolls away behind the pace car to begin the parade lap, {_state.DriverName(leader)} leading them away from pole!" : "The field rolls away behind the pace car to begin the parade lap!", leader, -1, t, true, 15));
         }
         // After the parade call, or with fewer than two cars, there is no grid to walk.
         if (_paradeCalled || order.Count < 2) { _state.GridWalk = null; return; }
@@ -34,11 +34,10 @@ public sealed partial class RaceEventDetector : BackgroundService
         // Rows still to call, at least 1 so the spacing division never divides by zero. Nine cars
         // make (9 + 1) / 2 = 5 rows, the last holding one car.
         int remainingRows = Math.Max(1, (order.Count + 1) / 2 - _nextGridRow);
-        double left = cur.SessionTimeRemaining;
         // With 300 s left, 8 rows to go and a 20 s setting, spacing is (300 - 8) / 8 = 36.5 s,
         // clamped to 20 s; with 40 s left it becomes (40 - 8) / 8 = 4 s. It never drops below 3.5
         // s or rises above the configured interval.
-        if (left is > 0 and < 3600) spacing = Math.Clamp((cur.SessionTimeRemaining - 8) / remainingRows, 3.5, spacing);
+        if (cur.SessionTimeRemaining is > 0 and < 3600) spacing = Math.Clamp((cur.SessionTimeRemaining - 8) / remainingRows, 3.5, spacing);
         // Stops once every row is called, since row r holds grid slots 2r and 2r+1.
         if (_nextGridRow * 2 >= order.Count || sinceCall < spacing) return;
         // Don't start another row while the last one is still being said.
@@ -53,16 +52,16 @@ public sealed partial class RaceEventDetector : BackgroundService
         string rowName = row == 0 ? "The front row"
             : row == rows - 1 ? $"Row {row + 1}, the back row of the grid"
             : $"Row {row + 1} of the grid";
-        string letter = row == 0
+        string lineup = row == 0
             ? $"{_state.DriverName(first.CarIdx)} on pole{Q(first)}" + (second is null ? "" : $", alongside {_state.DriverName(second.CarIdx)} in P2{Q(second)}")
             : $"{_state.DriverName(first.CarIdx)} starts P{first.Position}{Q(first)}" + (second is null ? "" : $" alongside {_state.DriverName(second.CarIdx)} in P{second.Position}{Q(second)}");
 
         // Row 0 and the last row are always coloured; middle rows only when GridRowWorthComment
         // finds something in them.
-        Emit(new RaceEvent(RaceEventType.GridRow, 8, $"Grid walk, row {row + 1} of {rows}. {rowName}: {letter}.", first.CarIdx, second?.CarIdx ?? -1, t, true, _league.Value.GridRowSeconds * 3) { NoColour = !GridRowWorthComment(order, row, rows) });
+        Emit(new RaceEvent(RaceEventType.GridRow, 8, $"Grid walk, row {row + 1} of {rows}. {rowName}: {lineup}.", first.CarIdx, second?.CarIdx ?? -1, t, true, _league.Value.GridRowSeconds * 3) { NoColour = !GridRowWorthComment(order, row, rows) });
     }
 
-    private bool GridRowWorthComment(System.Collections.Generic.List<GridSlot> grid, int row, int rows)
+    private bool GridRowWorthComment(List<GridSlot> grid, int row, int rows)
     {
         if (row == 0 || row == rows - 1) return true;
         var pair = grid.Skip(row * 2).Take(2).ToList();
@@ -82,7 +81,7 @@ public sealed partial class RaceEventDetector : BackgroundService
     }
 
     /// The grid as cars stand on track - the grid order filtered by who is actually here, so walking it never announces someone who has not made the session.
-    private System.Collections.Generic.List<GridSlot> GridOrder(RaceSnapshot cur, System.Collections.Generic.List<CarState> onTrack)
+    private List<GridSlot> GridOrder(RaceSnapshot cur, List<CarState> onTrack)
     {
         var present = cur.Cars.Select(c => c.CarIdx).ToHashSet();
         var order = _state.Grid.Where(g => present.Contains(g.CarIdx)).ToList();
@@ -100,16 +99,16 @@ public sealed partial class RaceEventDetector : BackgroundService
         var now = cur.PaceCar;
         // Fires only on the reading where the pace car goes from on track to pit road.
         if (was is null || now is null || !was.OnTrack || !now.OnPitRoad) return;
-        if (cur.SessionState is not (3 or 4)) return; // only during the parade laps or the race itself
+        if (cur.SessionState is not (SessionState.ParadeLaps or SessionState.Racing)) return; // only during the parade laps or the race itself
         // Just after the start the pace car leaving the track is not a restart.
-        if (cur.SessionState == 4 && t - _raceStartedAt < StoppedForGoodSeconds) return;
-        string text = cur.SessionState < 4
+        if (cur.SessionState == SessionState.Racing && t - _raceStartedAt < 90) return;
+        string text = cur.SessionState < SessionState.Racing
             ? "The pace car pulls off into the pit lane - the field is about to be released for the start!"
             : "The pace car peels off into the pits - we're about to go back to green!";
         Emit(new RaceEvent(RaceEventType.PaceCar, 9, text, -1, -1, t, false, 12));
     }
 
-    private void DetectFinishers(RaceSnapshot prev, RaceSnapshot cur, System.Collections.Generic.Dictionary<int, CarState> prevById, double t, System.DateTime now)
+    private void DetectFinishers(RaceSnapshot prev, RaceSnapshot cur, Dictionary<int, CarState> prevById, double t, DateTime now)
     {
         if (_winner < 0)
         {
@@ -141,13 +140,13 @@ public sealed partial class RaceEventDetector : BackgroundService
             int pos = ahead.Count + 1;
             // A car in earlier on fewer laps is pushed back one place per car finishing ahead of
             // it; _countedAhead stops the same car pushing it twice.
-            foreach (var (started, orders) in _finishLaps.ToList())
-                if (orders < lap && _state.Finished.TryGetValue(started, out int p) && p >= pos && !(_countedAhead.TryGetValue(started, out var seen) && seen.Contains(car.CarIdx)))
+            foreach (var (finisher, laps) in _finishLaps.ToList())
+                if (laps < lap && _state.Finished.TryGetValue(finisher, out int p) && p >= pos && !(_countedAhead.TryGetValue(finisher, out var seen) && seen.Contains(car.CarIdx)))
                 {
                     // A car already in on fewer laps and placed at or behind this one drops a place,
                     // once for each car that finishes ahead of it.
-                    _state.Finished[started] = p + 1;
-                    (_countedAhead.TryGetValue(started, out var set) ? set : (_countedAhead[started] = new())).Add(car.CarIdx);
+                    _state.Finished[finisher] = p + 1;
+                    (_countedAhead.TryGetValue(finisher, out var set) ? set : (_countedAhead[finisher] = new())).Add(car.CarIdx);
                 }
             // Kept so that a car already counted ahead at this finish is not counted again if this
             // car is later pushed back.
@@ -161,7 +160,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         if (_summaryDone) return;
 
         // Wait until every car still to finish has been stopped for good.
-        if (_state.YetToFinish(cur).Count(c => !_stops.TryGetValue(c.CarIdx, out var st) || t - st.Item2 < StoppedForGoodSeconds) > 0) return;
+        if (_state.YetToFinish(cur).Count(c => !_stops.TryGetValue(c.CarIdx, out var st) || t - st.At < StoppedForGoodSeconds) > 0) return;
 
         _summaryDone = true;
         _state.ResultsIn = true;
@@ -172,17 +171,17 @@ public sealed partial class RaceEventDetector : BackgroundService
         Emit(new RaceEvent(RaceEventType.RaceSummary, 8, summary, -1, -1, t, true, 300, Highlights: highlights));
     }
 
-    private System.Collections.Generic.List<RaceHighlight> Highlights()
+    private List<RaceHighlight> Highlights()
     {
         // Highest-interest moments first, at most five, skipping any within a minute of a chosen one with the same cars.
-        var chosen = new System.Collections.Generic.List<(RaceEvent E, int Lap, string Detail)>();
-        foreach (var m in _moments.OrderByDescending(m => m.Item1.Interest).ThenBy(m => m.Item1.SessionTime))
+        var chosen = new List<(RaceEvent E, int Lap, string Detail)>();
+        foreach (var m in _moments.OrderByDescending(m => m.Event.Interest).ThenBy(m => m.Event.SessionTime))
         {
-            if (chosen.Count >= 5) break;
+            if (chosen.Count >= MaxHighlights) break;
             // Two moments sharing a car within 60 s count as one; the one kept is the
             // higher-interest or earlier.
-            if (chosen.Any(p => System.Math.Abs(p.E.SessionTime - m.Item1.SessionTime) < 60 && p.E.Cars.Intersect(m.Item1.Cars).Any())) continue;
-            if (chosen.Count(p => p.Lap == m.Item2) < 2) chosen.Add(m); // no more than two on one lap
+            if (chosen.Any(p => Math.Abs(p.E.SessionTime - m.Event.SessionTime) < HighlightGapSeconds && p.E.Cars.Intersect(m.Event.Cars).Any())) continue;
+            if (chosen.Count(p => p.Lap == m.Lap) < MaxHighlightsPerLap) chosen.Add(m); // no more than two on one lap
         }
         // The moments are picked by interest, then told in race order.
         return chosen.OrderBy(p => p.E.SessionTime)

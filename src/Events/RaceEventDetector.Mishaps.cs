@@ -12,17 +12,17 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// within 25 m of it (nearest first) and the cars from recent mishaps within 60 m of it
     /// (nearest mishap first).
     /// </summary>
-    private (List<int> Blame, List<int> Together)? Involvement(CarState c, RaceSnapshot cur, double t)
+    private (List<int> Braking, List<int> Together)? Involvement(CarState c, RaceSnapshot cur, double t)
     {
         // Mishaps count as recent for 10 s. The upper bound also accepts one stamped up to a
         // second after t, so a mishap logged just ahead of this frame is still seen.
-        var recent = _mishaps.Where(m => t - m.T <= 10 && m.T <= t + 1).ToList();
+        var recent = _mishaps.Where(m => t - m.T <= MishapWindowSeconds && m.T <= t + 1).ToList();
         // A car that is itself in a recent non-minor mishap gets no involvement lists at all.
         // Minor mishaps (off-track alone or unconfirmed) do not block it.
         if (recent.Any(m => !m.Minor && m.Cars.Contains(c.CarIdx))) return null;
         // Distinct keeps the first occurrence, so cars from the nearest mishap come first in the
         // list.
-        var others = recent.Where(m => Metres(m.Pct, c.LapDistPct) <= 60)
+        var others = recent.Where(m => Metres(m.Pct, c.LapDistPct) <= MishapNearMeters)
                            .OrderBy(m => Metres(m.Pct, c.LapDistPct)).SelectMany(m => m.Cars).Where(i => i != c.CarIdx)
                            .Distinct()
                            .ToList();
@@ -32,7 +32,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             // Cars already listed from a mishap are skipped, so no car ends up in both lists.
             if (o.CarIdx == c.CarIdx || o.OnPitRoad || o.TrackSurface < 0 || others.Contains(o.CarIdx)) continue;
             var d = Metres(o.LapDistPct, c.LapDistPct);
-            if (d > 25 || !_speedHistory.TryGetValue(o.CarIdx, out var hist) || hist.Count == 0) continue;
+            if (d > ContactMeters || !_speedHistory.TryGetValue(o.CarIdx, out var hist) || hist.Count == 0) continue;
             // This is the peak speed over the last second. With no samples in that window it is 0,
             // which always fails the 12 check below.
             var peak = hist.Where(x => x.T >= t - 1).Select(x => x.Speed).DefaultIfEmpty(0f).Max();
@@ -52,11 +52,11 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// before it, where on the lap it happened (and whether this spot has caught people out
     /// before), puts the other cars on a cooldown, and scores the call's interest.
     /// </summary>
-    private void EmitMishap(RaceEventType type, int priority, string desc, int carIdx, double pct, (List<int> Blame, List<int> Together) inv, double t, DateTime now, double? maxAge, bool pinpointed = false, Func<int[], int> nearby = null, bool unconfirmed = false)
+    private void EmitMishap(RaceEventType type, int priority, string desc, int carIdx, double pct, (List<int> Braking, List<int> Together) inv, double t, DateTime now, double? maxAge, bool pinpointed = false, Func<int[], int> nearby = null, bool unconfirmed = false)
     {
-        // Together comes before Blame, so the second car named on the event prefers a car from a
+        // Together comes before Braking, so the second car named on the event prefers a car from a
         // mishap over one that was only braking nearby.
-        var others = inv.Together.Concat(inv.Blame).Distinct().ToList();
+        var others = inv.Together.Concat(inv.Braking).Distinct().ToList();
         // The car the call is about is always first in the array.
         var cars = others.Prepend(carIdx).ToArray();
         // A pass is a cause when its slower car is among these cars and it happened in the 4 s up
@@ -68,9 +68,9 @@ public sealed partial class RaceEventDetector : BackgroundService
         // a pass was found.
         if (cause.Value > 0)
             desc += $" (just after {_state.DriverName(cause.Key.Slower)} was passed by {_state.DriverName(cause.Key.Faster)}, so that pass was no clean one)";
-        var down = TroubleSpot(cars, pct, t);
+        var troubleNote = TroubleSpot(cars, pct, t);
         // A repeat-trouble note replaces the plain place note and is not added alongside it.
-        desc += down.Length > 0 ? down : Spot(pct);
+        desc += troubleNote.Length > 0 ? troubleNote : Spot(pct);
         // Unconfirmed calls put no one on cooldown.
         if (!unconfirmed)
         {
@@ -153,7 +153,7 @@ public sealed partial class RaceEventDetector : BackgroundService
         foreach (var m in _mishaps)
         {
             var ev = m.Event;
-            if (ev is null || t < m.T || t - m.T > 25) continue;
+            if (ev is null || t < m.T || t - m.T > TimeLostWindowSeconds) continue;
             // The cost only ever grows, and only in steps of at least 0.5 s, so small jitter in
             // the gap tracker does not trigger a rescore.
             var lost = TimeLost(m.Cars, m.T) is { } l2 && l2 >= (m.Lost ?? 0) + 0.5 ? l2 : m.Lost; // up only, by at least half a second
@@ -184,17 +184,17 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// </summary>
     private void DetectClosing(List<CarState> running, double t)
     {
-        // Each chaser/ahead pair is repeated at most once per 120 s, or once per BigCutSeconds of
-        // the slowest lap if that is longer.
-        var recent = Math.Max(120, _state.SlowestLapSeconds * BigCutSeconds);
+        // Each chaser/ahead pair is repeated at most once per 120 s, or once per one and a half
+        // of the slowest laps if that is longer.
+        var repeatSeconds = Math.Max(120, _state.SlowestLapSeconds * 1.5);
         foreach (var trend in _state.Gaps.Values)
         {
-            var cut = trend.LastLap >= BigCutSeconds && trend.Gap <= 5;
+            var cut = trend.LastLap >= BigCutSeconds && trend.Gap <= BigCutWithinSeconds;
             // A steady catch is only called while the gap is still wider than a battle, so cars
             // already fighting are left to other calls.
             var catching = trend.Streak >= 3 && trend.PerLap >= 0.25 && trend.LapsToCatch is <= 5 && trend.Gap > _options.Value.BattleGapSeconds;
             if (!cut && !catching) continue;
-            if (_closingAt.TryGetValue((trend.CarIdx, trend.AheadIdx), out var last) && t - last < recent) continue;
+            if (_closingAt.TryGetValue((trend.CarIdx, trend.AheadIdx), out var last) && t - last < repeatSeconds) continue;
             var ahead = running.FirstOrDefault(c => c.CarIdx == trend.AheadIdx);
             // If the car ahead is not running, the pair is not stamped and can be tried again on
             // the next pass.
@@ -266,9 +266,9 @@ public sealed partial class RaceEventDetector : BackgroundService
     /// </summary>
     private int? Alongside(int carIdx, double t)
     {
-        var back = new Dictionary<int, double>();
+        var timeAlongside = new Dictionary<int, double>();
         // The loop stops at index 1 because each frame's weight uses the frame before it.
-        for (var i = _frames.Count - 1; i >= 1 && _frames[i].T >= t - 3; i--)
+        for (var i = _frames.Count - 1; i >= 1 && _frames[i].T >= t - TouchingWithinSeconds; i--)
         {
             // Frames after t are skipped, and so are frames where this car was absent or pitting.
             if (_frames[i].T > t || !_frames[i].Cars.TryGetValue(carIdx, out var p) || p.OnPit) continue;
@@ -276,12 +276,12 @@ public sealed partial class RaceEventDetector : BackgroundService
             // share.
             var dt = Math.Min(1.0, _frames[i].T - _frames[i - 1].T);
             foreach (var (other, s) in _frames[i].Cars)
-                if (other != carIdx && other != _state.PaceCarIdx && !s.OnPit && s.Surface >= 0 && Metres(s.Pct, p.Pct) <= 6)
-                    back[other] = back.GetValueOrDefault(other) + dt;
+                if (other != carIdx && other != _state.PaceCarIdx && !s.OnPit && s.Surface >= 0 && Metres(s.Pct, p.Pct) <= TouchingMeters)
+                    timeAlongside[other] = timeAlongside.GetValueOrDefault(other) + dt;
         }
-        if (back.Count == 0) return null;
-        var pick = back.OrderByDescending(kv => kv.Value).First();
-        _logger.LogInformation("{Driver} went off with cars on top of them: {Cars} -> {Pick}", _state.DriverName(carIdx), string.Join(", ", back.Select(kv => $"{_state.DriverName(kv.Key)} {kv.Value:0}s")), _state.DriverName(pick.Key));
+        if (timeAlongside.Count == 0) return null;
+        var pick = timeAlongside.OrderByDescending(kv => kv.Value).First();
+        _logger.LogInformation("{Driver} went off with cars on top of them: {Cars} -> {Pick}", _state.DriverName(carIdx), string.Join(", ", timeAlongside.Select(kv => $"{_state.DriverName(kv.Key)} {kv.Value:0}s")), _state.DriverName(pick.Key));
         return pick.Key;
     }
 

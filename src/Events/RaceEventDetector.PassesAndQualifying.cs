@@ -12,10 +12,10 @@ public sealed partial class RaceEventDetector : BackgroundService
     // trouble looks worst between from and to: a sharp loss of speed, a drop
     // from the racing surface onto the grass, and with contact also another
     // car close by that was losing speed at the same moment.
-    private (int I, double Time)? FindMoment(int carIdx, double from, double to, bool contact)
+    private (int Frame, double Time)? FindMoment(int carIdx, double from, double to, bool contact)
     {
         (int Frame, double T)? best = null;
-        double bestScore = 3;
+        double bestScore = MinMomentScore;
         for (int i = 1; i < _frames.Count; i++)
         {
             var frame = _frames[i];
@@ -32,12 +32,12 @@ public sealed partial class RaceEventDetector : BackgroundService
             double when = loss > BrakingLossPerSecond ? lossFrom : frame.T;
             // Surface 3 going to surface 0 between consecutive frames adds a flat 15, which
             // outweighs most speed-loss scores on its own.
-            if (s.Surface == 0 && _frames[i - 1].Cars.TryGetValue(carIdx, out var before) && before.Surface == 3)
+            if (s.Surface == TrackSurface.OffTrack && _frames[i - 1].Cars.TryGetValue(carIdx, out var before) && before.Surface == TrackSurface.OnTrack)
                 score += 15;
             // Contact weighting runs from 6 at zero distance down to 0 at 25 m, plus the
             // neighbour's own loss beyond braking. A car 5 m away adds 4.8 plus that loss.
-            if (contact && NearestAt(carIdx, i, 25) is { } near)
-                score += 6 * (1 - near.Distance / 25) + Math.Max(0f, LossAt(near.Car, i).Loss - BrakingLossPerSecond);
+            if (contact && NearestAt(carIdx, i, ContactMeters) is { } near)
+                score += 6 * (1 - near.Distance / ContactMeters) + Math.Max(0f, LossAt(near.Car, i).Loss - BrakingLossPerSecond);
             // Strictly greater means the earliest frame wins a tie. With bestScore starting at 3,
             // a moment needs more than 3 to be returned at all, otherwise the result is null.
             if (score > bestScore)
@@ -101,22 +101,22 @@ public sealed partial class RaceEventDetector : BackgroundService
         // that contains the car.
         var me = f.Cars[carIdx];
         // Mishaps within 10 s either side of this frame's time count as recent.
-        var recent = _mishaps.Where(m => Math.Abs(m.T - f.T) <= 10).ToList();
+        var recent = _mishaps.Where(m => Math.Abs(m.T - f.T) <= MishapWindowSeconds).ToList();
         if (recent.Any(m => !m.Minor && m.Cars.Contains(carIdx)))
             return null;
         // Cars come out in order of their mishap's distance, nearest first, with duplicates
         // removed while keeping the first occurrence.
         var inMishaps = recent
-            .Where(m => Metres(m.Pct, me.Pct) <= 60)
+            .Where(m => Metres(m.Pct, me.Pct) <= MishapNearMeters)
             .OrderBy(m => Metres(m.Pct, me.Pct))
             .SelectMany(m => m.Cars)
             .Where(i => i != carIdx)
             .Distinct()
             .ToList();
-        // Frame indices within BigCutSeconds of this frame, used to look for braking anywhere near
+        // Frame indices within 1.5 s of this frame, used to look for braking anywhere near
         // this moment.
         var window = Enumerable.Range(0, _frames.Count)
-            .Where(j => Math.Abs(_frames[j].T - f.T) <= BigCutSeconds)
+            .Where(j => Math.Abs(_frames[j].T - f.T) <= 1.5)
             .ToList();
         var braking = new List<(int Car, double Distance)>();
         foreach (var (idx, s) in f.Cars)
@@ -127,7 +127,7 @@ public sealed partial class RaceEventDetector : BackgroundService
             double distance = Metres(s.Pct, me.Pct);
             // A car counts as braking when its worst one-second loss in the window reaches the
             // braking threshold while it is within 25 m at this frame.
-            if (distance <= 25 && window.Max(j => LossAt(idx, j).Loss) >= BrakingLossPerSecond)
+            if (distance <= ContactMeters && window.Max(j => LossAt(idx, j).Loss) >= BrakingLossPerSecond)
                 braking.Add((idx, distance));
         }
         return (braking.OrderBy(x => x.Distance).Select(x => x.Car).ToList(), inMishaps);
@@ -200,19 +200,19 @@ public sealed partial class RaceEventDetector : BackgroundService
     private string PassedTrouble(CarState passed, double t)
     {
         string? trouble = null;
-        if (passed.TrackSurface == 0)
+        if (passed.TrackSurface == TrackSurface.OffTrack)
         {
             trouble = "is off the track";
         }
-        else if ((passed.Flags & 0x100000u) != 0 && !passed.OnPitRoad)
+        else if ((passed.Flags & MeatballFlag) != 0 && !passed.OnPitRoad)
         {
             trouble = "is limping round with a damaged car, meatball showing";
         }
         else if (_speedHistory.TryGetValue(passed.CarIdx, out var history) && history.Count > 0)
         {
             float recentPeak = history
-                .Where(x => x.Item1 >= t - 1)
-                .Select(x => x.Item2)
+                .Where(x => x.T >= t - 1)
+                .Select(x => x.Speed)
                 .DefaultIfEmpty(0f)
                 .Max();
             float now = _state.Speeds.GetValueOrDefault(passed.CarIdx);
@@ -236,8 +236,8 @@ public sealed partial class RaceEventDetector : BackgroundService
                 if (median >= 20 && speed <= median * 0.5f)
                     trouble = "is limping round far off the pace with a stricken car";
             }
-            // Item4 of the stop record marks the car as stopped on the circuit.
-            if (trouble == null && _stops.TryGetValue(passed.CarIdx, out var stop) && stop.Item4)
+            // Reported in the stop record marks the car as stopped on the circuit.
+            if (trouble == null && _stops.TryGetValue(passed.CarIdx, out var stop) && stop.Reported)
                 trouble = "is stopped on the circuit";
         }
 

@@ -48,14 +48,14 @@ public sealed partial class RaceEventDetector : BackgroundService
         if (_updatesSent == 0 && RaceLength(cur, t) is { } len && len < 2 * interval) interval = len / 2;
         if (t - _lastUpdateAt < interval) return;
         if (cur.LapsRemaining is >= 0 and <= 2) return; // the final laps take care of themselves
-        // once the update is overdue by StoppedForGoodSeconds it goes out regardless
-        if (t - _lastUpdateAt - interval < StoppedForGoodSeconds)
+        // once the update is overdue by 90 s it goes out regardless
+        if (t - _lastUpdateAt - interval < 90)
         {
             // until then hold it back under caution, right after a mishap or in the first minute of the race
             var underCaution = (cur.SessionFlags & (FlagYellow | FlagYellowWaving | FlagOneLapToGreen | FlagCaution | FlagCautionWaving)) != 0;
             // Only mishaps at or before t count, so a mishap stamped with a later sim time doesn't
             // hold the update back.
-            if (underCaution || _mishaps.Any(m => m.T <= t && t - m.T <= StoppedForGoodSeconds) || t - _raceStartedAt < 60) return;
+            if (underCaution || _mishaps.Any(m => m.T <= t && t - m.T <= 90) || t - _raceStartedAt < 60) return;
         }
         _lastUpdateAt = t;
         _updatesSent++;

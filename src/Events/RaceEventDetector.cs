@@ -274,9 +274,9 @@ public sealed partial class RaceEventDetector : BackgroundService
         }
 
         if (e.Interest > 0)
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "[{Type}] {Description} (interest {Interest:0})", e.Type, e.Description, e.Interest);
+            _logger.LogInformation("[{Type}] {Description} (interest {Interest:0})", e.Type, e.Description, e.Interest);
         else
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_logger, "[{Type}] {Description}", e.Type, e.Description);
+            _logger.LogInformation("[{Type}] {Description}", e.Type, e.Description);
         // Race age is the lap of the first running car, taken as the leader, or 0 before any
         // snapshot.
         var raceAge = _state.Latest?.Running.FirstOrDefault()?.Lap ?? 0;
