@@ -32,7 +32,7 @@ public sealed class GapTracker
     const double MaxGapSeconds = 30;
 
     // Session flags of a caution, waving or not.
-    const uint CautionFlags = 0xC000;
+    const uint CautionFlags = FlagBits.Caution | FlagBits.CautionWaving;
 
     readonly RaceState _state;
     readonly Dictionary<int, Trail> _trails = new();
@@ -55,7 +55,6 @@ public sealed class GapTracker
             return;
         }
         _now = cur.SessionTime;
-        double dt = _now;
         // Either caution bit set counts as a caution.
         bool caution = (cur.SessionFlags & CautionFlags) != 0;
         foreach (var car in cur.Cars)
@@ -68,12 +67,12 @@ public sealed class GapTracker
             double dist = car.TotalDistance;
             if (!_trails.TryGetValue(car.CarIdx, out var trail))
                 _trails[car.CarIdx] = trail = new Trail { CleanFrom = (long)Math.Floor(dist * Marks) + Marks / 2 };
-            double step = dt - trail.At;
+            double step = _now - trail.At;
             // A gap in time over two seconds, or time not moving forward, restarts the run from
             // this frame without filling marks.
             if (double.IsNaN(trail.Dist) || step <= 0 || step > 2)
             {
-                trail.Dist = dist; trail.At = dt;           // New run / first sight
+                trail.Dist = dist; trail.At = _now;           // New run / first sight
             }
             else if (dist > trail.Dist && dist - trail.Dist < 0.5)
             {
@@ -86,7 +85,7 @@ public sealed class GapTracker
                     trail.Mark[k % Keep] = k;
                     trail.Last = k;
                 }
-                trail.Dist = dist; trail.At = dt;
+                trail.Dist = dist; trail.At = _now;
             }
 
             // A pit visit or a caution invalidates the trend: nothing logged up to here is compared.
@@ -130,17 +129,16 @@ public sealed class GapTracker
         if (!_trails.TryGetValue(aheadIdx, out var ahead) || !_trails.TryGetValue(behindIdx, out var behind)) return null;
         long cleanFrom = Math.Max(ahead.CleanFrom, behind.CleanFrom);
 
-        long ago = -1;
+        long gapMark = -1;
         double gap = double.NaN;
         // Tries the newest mark and the two before it, since the car ahead may not have a time at
         // the very newest one yet.
         for (long mark = behind.Last; mark >= 0 && (mark > behind.Last - 3 && double.IsNaN(gap)); mark--)
         {
-            var readAt = mark;
             // The current gap ignores CleanFrom; only the earlier laps it is compared with must be
             // clean.
             gap = GapAt(ahead, behind, mark, long.MinValue);
-            ago = readAt;
+            gapMark = mark;
         }
         if (double.IsNaN(gap) || gap <= 0 || gap > MaxGapSeconds) return null;
         var history = new List<double> { gap };
@@ -148,7 +146,7 @@ public sealed class GapTracker
         // fewer than TrendLaps older gaps.
         for (int i = 1; i <= TrendLaps; i++)
         {
-            double g = GapAt(ahead, behind, ago - i * Marks, cleanFrom);
+            double g = GapAt(ahead, behind, gapMark - i * Marks, cleanFrom);
             if (double.IsNaN(g) || g <= 0) break;
             history.Add(g);
         }
@@ -187,7 +185,6 @@ public sealed class GapTracker
         // Steps back at most one lap to find the newest mark reached at least a second before
         // since; a mark with no time gives NaN and the search continues.
         for (; mark > last - Marks && !(trail.Time(mark) <= since - 1); mark--) { }     // The newest mark not later than since
-        long from = last;
         // The stretch a lap earlier must lie wholly after CleanFrom.
         if (!(trail.Time(mark) <= since - 1) || mark - Marks < trail.CleanFrom) return null;
 
@@ -197,7 +194,7 @@ public sealed class GapTracker
         double atLast = trail.Time(last) - trail.Time(mark) - (trail.Time(last - Marks) - start);
         // Time lost up to now, against the lap-earlier stretch that ends one mark past last;
         // either part is NaN when its mark has no time, and the larger known one is returned.
-        double atNow = _now - trail.Time(mark) - (trail.Time(from + 1 - Marks) - start);
+        double atNow = _now - trail.Time(mark) - (trail.Time(last + 1 - Marks) - start);
         return double.IsNaN(atLast) && double.IsNaN(atNow) ? null
             : double.IsNaN(atLast) ? atNow : double.IsNaN(atNow) ? atLast : Math.Max(atLast, atNow);
     }

@@ -83,12 +83,12 @@ public sealed class InterestScorer
         {
             RaceEventType.Crash => 35,
             RaceEventType.Incident => fault ? 25 : 8,
-            RaceEventType.Stopped => ClosingBase,
+            RaceEventType.Stopped => 30,
             RaceEventType.OffTrack => 5,
             RaceEventType.LeaderChange => 55,
             RaceEventType.Overtake => 40,
             RaceEventType.Closing => ClosingBase,
-            _ => ChaseGapSeconds,
+            _ => 10,
         };
         if (mishap)
         {
@@ -142,7 +142,7 @@ public sealed class InterestScorer
         double horizon = Math.Clamp(1 - (laps - 1) / 7, 0, 1);
         // A streak of one or less, or a negative one, gives 0.6.
         double streak = gap.Streak >= 3 ? 1 : gap.Streak == 2 ? 0.8 : 0.6;
-        return Math.Round((RunawaySeconds * pace + RecentEventSeconds * horizon) * streak, 1);
+        return Math.Round((RunawaySeconds * pace + 20 * horizon) * streak, 1);
     }
 
     // What the watched car is worth right now: its standing, a close same-lap neighbour or a
@@ -164,8 +164,8 @@ public sealed class InterestScorer
             {
                 // Only neighbours on the same lap and off pit road count; the interval is taken
                 // with the car ahead first.
-                if (at >= 0 && j >= 0 && j < ranked.Count && ranked[j] is { OnPitRoad: false } run && run.Lap == car.Lap)
-                    best = Math.Min(best, Math.Abs(j < at ? _state.Interval(run, car) : _state.Interval(car, run)));
+                if (at >= 0 && j >= 0 && j < ranked.Count && ranked[j] is { OnPitRoad: false } neighbour && neighbour.Lap == car.Lap)
+                    best = Math.Min(best, Math.Abs(j < at ? _state.Interval(neighbour, car) : _state.Interval(car, neighbour)));
             }
             // A neighbour within twice the battle gap adds up to ClosingBase, falling linearly to
             // nothing at that distance.
@@ -225,7 +225,7 @@ public sealed class InterestScorer
         double standing = place <= 0 ? 0.3 : q.ClassField <= 1 ? 1 : 1 - (place - 1) / (double)(q.ClassField - 1);
         // A car already on provisional pole gains less from the chance of improving.
         double chanceScale = q.ProvisionalPos == 1 ? 0.6 : 1;
-        double s = 12 + ClosingBase * q.GainChance * chanceScale * (0.3 + 0.7 * Math.Clamp(standing, 0, 1))
+        double s = 12 + 30 * q.GainChance * chanceScale * (0.3 + 0.7 * Math.Clamp(standing, 0, 1))
                  + (place == 1 ? 8 * q.GainChance : 0)
                  + (q.LastChance ? 6 : 0);
         return Math.Round(s, 1);
@@ -247,25 +247,25 @@ public sealed class InterestScorer
         if (pos <= 0) return 5;
         // Linear through the field: in a field of 21, position 11 gives 0.5, which times 20 is 10.
         double standing = field <= 1 ? 1 : 1 - (pos - 1) / (double)(field - 1);
-        return (RecentEventSeconds * Math.Clamp(standing, 0, 1) + (pos == 1 ? 5 : 0)) * Isolation(carIdx);
+        return (20 * Math.Clamp(standing, 0, 1) + (pos == 1 ? 5 : 0)) * Isolation(carIdx);
     }
 
     // 1 with a same-lap neighbour within three seconds, falling to a quarter at fifteen seconds or
     // with none; 1 outside racing or when the interval is unknown.
     public double Isolation(int carIdx)
     {
-        if (!_state.IsRaceSession || _state.Phase != RacePhase.Racing || _state.Latest is not { } field)
+        if (!_state.IsRaceSession || _state.Phase != RacePhase.Racing || _state.Latest is not { } cur)
             return 1;
-        var ranked = field.Running.ToList();
+        var ranked = cur.Running.ToList();
         int at = ranked.FindIndex(c => c.CarIdx == carIdx);
         if (at < 0 || ranked[at].OnPitRoad) return 1;
         var car = ranked[at];
         double nearest = double.PositiveInfinity;
         foreach (int j in new[] { at - 1, at + 1 })
         {
-            if (j >= 0 && j < ranked.Count && ranked[j] is var run
-                && run is { OnPitRoad: false } && run.Lap == car.Lap)
-                nearest = Math.Min(nearest, Math.Abs(j < at ? _state.Interval(run, car) : _state.Interval(car, run)));
+            if (j >= 0 && j < ranked.Count && ranked[j] is var neighbour
+                && neighbour is { OnPitRoad: false } && neighbour.Lap == car.Lap)
+                nearest = Math.Min(nearest, Math.Abs(j < at ? _state.Interval(neighbour, car) : _state.Interval(car, neighbour)));
         }
         if (double.IsNaN(nearest)) return 1;
         // With no same-lap neighbour nearest stays infinite and closeness clamps to 1, giving the

@@ -25,7 +25,7 @@ namespace evneRix.Events;
 /// chequered flag came out.
 /// </summary>
 internal sealed class QualifyingTracker(RaceState state) {
-    private RaceState pq = state;
+    private RaceState _state = state;
 
     private sealed class Run {
         /// <summary>The car went off track on this lap.</summary>
@@ -62,8 +62,8 @@ internal sealed class QualifyingTracker(RaceState state) {
         _flagAt = double.NaN;
         _resultCalled = false;
         _lastLastChanceAt = double.NegativeInfinity;
-        pq.Quali.Clear();
-        pq.QualiSession = null;
+        _state.Quali.Clear();
+        _state.QualiSession = null;
     }
 
     public bool WasPushing(int carIdx, double at) =>
@@ -95,8 +95,8 @@ internal sealed class QualifyingTracker(RaceState state) {
     public List<RaceEvent> Update(RaceSnapshot cur, Dictionary<int, CarState> prevById) {
         var events = new List<RaceEvent>();
         var t = cur.SessionTime;
-        var session = pq.SessionOf(cur);
-        var rules = DescribeRules(session, pq.QualifyScoring);
+        var session = _state.SessionOf(cur);
+        var rules = DescribeRules(session, _state.QualifyScoring);
 
         // Whether running to a clock. Open qualifying advertises a remaining
         // time of millions of seconds, which is not a clock anyone is racing.
@@ -105,7 +105,7 @@ internal sealed class QualifyingTracker(RaceState state) {
         // The flag is out once the session state reaches Checkered, the
         // chequered bit is set in the session flags, or a running clock has
         // reached zero.
-        var flagOut = racing && (cur.SessionState >= SessionStateCheckered || (cur.SessionFlags & 1u) != 0 || (timed && cur.SessionTimeRemaining <= 0));
+        var flagOut = racing && (cur.SessionState >= SessionStateCheckered || (cur.SessionFlags & FlagBits.Checkered) != 0 || (timed && cur.SessionTimeRemaining <= 0));
         var flagJustOut = flagOut && double.IsNaN(_flagAt);
         if (flagJustOut)
             _flagAt = t;
@@ -117,7 +117,7 @@ internal sealed class QualifyingTracker(RaceState state) {
         var rank = timedCars.Select((c, n) => (c.CarIdx, n + 1)).ToDictionary(x => x.CarIdx, x => x.Item2);
 
         var lastChance = new List<(CarState c, QualiCarStatus st)>();
-        double? poleTime = null;
+        double? finishCountdown = null;
 
         foreach (var c in cur.Cars) {
             if (!_runs.TryGetValue(c.CarIdx, out var run))
@@ -169,15 +169,15 @@ internal sealed class QualifyingTracker(RaceState state) {
             var st = Status(c, run, session, timed, flagOut, cur.SessionTimeRemaining, t,
                             rank.GetValueOrDefault(c.CarIdx), timedPole == null || c.BestLapTime <= 0 ? 0 : c.BestLapTime - timedPole.BestLapTime);
             st = WithProjection(st, c, run, t, timedCars);
-            pq.Quali[c.CarIdx] = st;
+            _state.Quali[c.CarIdx] = st;
 
             // After the flag, how long until the last car still able to improve
             // reaches the line.
-            if (flagOut && st.CanImprove && c.LapDistPct >= 0 && pq.Speeds.GetValueOrDefault(c.CarIdx) >= 5) {
+            if (flagOut && st.CanImprove && c.LapDistPct >= 0 && _state.Speeds.GetValueOrDefault(c.CarIdx) >= 5) {
                 var finishIn = TimeToLine(c);
                 // Keeps the longest time to the line among cars still able to improve, which is
                 // how long until the session truly finishes.
-                if (finishIn > 0) poleTime = Math.Max(poleTime ?? 0, finishIn);
+                if (finishIn > 0) finishCountdown = Math.Max(finishCountdown ?? 0, finishIn);
             }
 
             if (st.Kind == QualiRunKind.Flying && st.CanImprove && !st.OffThisLap)
@@ -193,10 +193,10 @@ internal sealed class QualifyingTracker(RaceState state) {
 
         // A car can leave the session between calls; its row leaves the grid
         // with it.
-        foreach (var gone in pq.Quali.Keys.Where(k => cur.Cars.All(c => c.CarIdx != k)).ToList())
-            pq.Quali.TryRemove(gone, out _);
+        foreach (var gone in _state.Quali.Keys.Where(k => cur.Cars.All(c => c.CarIdx != k)).ToList())
+            _state.Quali.TryRemove(gone, out _);
 
-        var board = pq.Quali.Values.ToList();
+        var board = _state.Quali.Values.ToList();
 
         // Note when the clock was last seen counting down after the flag.
         if (flagOut && cur.SessionTimeRemaining > 0 && cur.SessionTimeRemaining < 86400
@@ -205,11 +205,11 @@ internal sealed class QualifyingTracker(RaceState state) {
         _prevRemain = cur.SessionTimeRemaining;
         // While the clock is still ticking, the time left on it is the figure
         // to report instead.
-        if (flagOut && poleTime.HasValue && cur.SessionTimeRemaining > 0 && cur.SessionTimeRemaining < 86400
+        if (flagOut && finishCountdown.HasValue && cur.SessionTimeRemaining > 0 && cur.SessionTimeRemaining < 86400
             && t - _clockTickingAt < 2)
-            poleTime = cur.SessionTimeRemaining;
+            finishCountdown = cur.SessionTimeRemaining;
 
-        pq.QualiSession = new QualiSessionStatus(
+        _state.QualiSession = new QualiSessionStatus(
             Rules: rules,
             TimeLeft: timed && racing && !flagOut ? Math.Max(0, cur.SessionTimeRemaining) : null,
             FlagOut: flagOut,
@@ -217,7 +217,7 @@ internal sealed class QualifyingTracker(RaceState state) {
             PoleTime: timedPole?.BestLapTime ?? 0,
             CanImprove: board.Count(s => s.CanImprove),
             NoTimeYet: board.Count(s => s.ProvisionalPos == 0),
-            FinishCountdown: racing ? poleTime : null);
+            FinishCountdown: racing ? finishCountdown : null);
 
         // Everything below only means something once cars are actually out
         // there.
@@ -231,7 +231,7 @@ internal sealed class QualifyingTracker(RaceState state) {
             // last-chance call, and sorting by position gives the front cars first pick.
             if (!(callPos is > 0 and <= 5) && t - _lastLastChanceAt < 15) continue;
             _lastLastChanceAt = t;
-            var who = pq.DriverName(c.CarIdx);
+            var who = _state.DriverName(c.CarIdx);
             var lap = session?.IsLoneQualifying == true || (session?.Laps != null && !timed) ? "starts their final timed lap" : "starts their final flying lap before the clock runs out";
             var where = st.ProvisionalPos > 0 ? $"last chance to improve on provisional P{st.ProvisionalPos} ({LapTime.Format(c.BestLapTime, 3)})" : "last chance to set a time at all";
             events.Add(new(RaceEventType.QualifyingLastChance, st.ProvisionalPos > 0 && st.ProvisionalPos <= 3 ? 8 : 7, $"{who} {lap} - {where}", CarIdx: c.CarIdx, SessionTime: t, AllowOffScreen: false, MaxAgeSeconds: 20));
@@ -257,7 +257,7 @@ internal sealed class QualifyingTracker(RaceState state) {
             var msg = "The chequered flag is out - qualifying time is up! "
                     + (on.Count > 0
                         ? "Still on a final flying lap and able to improve: " + Names(on.Take(6)) + (on.Count > 6 ? $" and {on.Count - 6} more" : "") + ". Everyone else's time stands."
-                        : "Nobody is on a flying lap, so the provisional grid is the final grid" + (timedPole == null ? "." : $": pole for {pq.DriverName(timedPole.CarIdx)} with a {LapTime.Format(timedPole.BestLapTime, 3)}."));
+                        : "Nobody is on a flying lap, so the provisional grid is the final grid" + (timedPole == null ? "." : $": pole for {_state.DriverName(timedPole.CarIdx)} with a {LapTime.Format(timedPole.BestLapTime, 3)}."));
             events.Add(new(RaceEventType.QualifyingClock, 9, msg, SessionTime: t, AllowOffScreen: true, MaxAgeSeconds: 30));
         }
 
@@ -276,10 +276,10 @@ internal sealed class QualifyingTracker(RaceState state) {
     }
 
     // ---- one car's run ------------------------------------------------------
-    private const int SessionStateRacing = 4;
-    private const int SessionStateCheckered = 5;
-    private const int SurfaceOffTrack = 0;
-    private const int SurfaceOnTrack = 3;
+    private const int SessionStateRacing = SessionState.Racing;
+    private const int SessionStateCheckered = SessionState.Checkered;
+    private const int SurfaceOffTrack = TrackSurface.OffTrack;
+    private const int SurfaceOnTrack = TrackSurface.OnTrack;
 
     private QualiCarStatus Status(CarState c, Run run, SessionDef? session, bool timed, bool flagOut, double remain, double t, int provisional, float gap) {
         var push = PushLap(c);
@@ -326,7 +326,7 @@ internal sealed class QualifyingTracker(RaceState state) {
     /// The driver's own pace: their session best, else the per-lap estimate
     /// they brought into the session, else whatever they just did.
     private double PushLap(CarState c) {
-        var d = pq.Drivers.GetValueOrDefault(c.CarIdx);
+        var d = _state.Drivers.GetValueOrDefault(c.CarIdx);
         // The 1% and 3% margins make pace slightly pessimistic, so laps-left and time-to-line
         // estimates do not overpromise.
         if (c.BestLapTime > 0) return c.BestLapTime * 1.01;
@@ -370,9 +370,9 @@ internal sealed class QualifyingTracker(RaceState state) {
     /// time, the chance of improving on the next car up, and the position it
     /// is heading for.
     private QualiCarStatus WithProjection(QualiCarStatus s, CarState c, Run run, double t, List<CarState> timedCars) {
-        var cls = pq.Drivers.GetValueOrDefault(c.CarIdx)?.CarClass;
+        var cls = _state.Drivers.GetValueOrDefault(c.CarIdx)?.CarClass;
         bool InField(int idx) {
-            var d = pq.Drivers.GetValueOrDefault(idx);
+            var d = _state.Drivers.GetValueOrDefault(idx);
             // A car with no driver entry is counted in; pace cars, spectators and other classes
             // are left out when a class is known.
             return d is null || !(d.IsPaceCar || d.IsSpectator || cls is not null && d.CarClass != cls);
@@ -380,10 +380,10 @@ internal sealed class QualifyingTracker(RaceState state) {
         // Every car seen this session in the same class counts, timed or not, and at least this
         // car plus the timed rivals.
         var classField = _runs.Keys.Count(InField);
-        var set = timedCars.Where(o => o.CarIdx != c.CarIdx && InField(o.CarIdx))
+        var rivalTimes = timedCars.Where(o => o.CarIdx != c.CarIdx && InField(o.CarIdx))
             .Select(o => (double)o.BestLapTime)
             .ToList();
-        var field = Math.Max(classField, set.Count + 1);
+        var field = Math.Max(classField, rivalTimes.Count + 1);
         s = s with { ClassField = field };
         if (s.Kind != QualiRunKind.Flying || !s.CanImprove || s.OffThisLap) return s;
 
@@ -394,7 +394,7 @@ internal sealed class QualifyingTracker(RaceState state) {
         var varStrength = 0.02;
 
         if (!double.IsNaN(elapsed) && elapsed > 0 && frac is >= 0.05f and <= 1) {
-            var est = pq.Drivers.GetValueOrDefault(c.CarIdx)?.EstLapTime ?? 0f;
+            var est = _state.Drivers.GetValueOrDefault(c.CarIdx)?.EstLapTime ?? 0f;
             if (run.Ref is { } line && TimeAt(line, frac) is var tRef and > 0) {
                 // Back-projection onto the reference lap: with a 90.0s reference that reached this
                 // point at 45.0s, and 44.6s elapsed now, the projection is 90.0 + 44.6 - 45.0 =
@@ -428,23 +428,23 @@ internal sealed class QualifyingTracker(RaceState state) {
         var sigma = push > 0 ? 0.15 + varStrength * push * (1 - Math.Clamp(frac, 0, 1)) : 1.0;
         int target;
 
-        var timedRank = c.BestLapTime > 0 ? 1 + set.Count(x => x < (double)c.BestLapTime) : 0;
+        var timedRank = c.BestLapTime > 0 ? 1 + rivalTimes.Count(x => x < c.BestLapTime) : 0;
         double gainChance;
         if (timedRank == 0) {
             // No time yet: any completed lap is a gain.
             gainChance = 0.8;
-            target = 1 + set.Count(x => x < projected);
+            target = 1 + rivalTimes.Count(x => x < projected);
         }
         else {
-            // The target is the next car up; set excludes this car, so position N's car ahead sits
+            // The target is the next car up; rivalTimes excludes this car, so position N's car ahead sits
             // at index N - 2. For pole the target is its own best.
-            var against = timedRank == 1 ? (double)c.BestLapTime : set[timedRank - 2];
+            var against = timedRank == 1 ? c.BestLapTime : rivalTimes[timedRank - 2];
             // Logistic on the margin in units of sigma. Projecting exactly the target time gives
             // 0.5, and one sigma faster gives about 0.85.
             gainChance = 1 / (1 + Math.Exp(-1.7 * (against - projected) / sigma));
             // Limited to one place up at worst, so a slow projection never reads as losing
             // positions; pole stays at 1.
-            target = timedRank == 1 ? 1 : Math.Min(timedRank - 1, 1 + set.Count(x => x < projected));
+            target = timedRank == 1 ? 1 : Math.Min(timedRank - 1, 1 + rivalTimes.Count(x => x < projected));
         }
 
         return s with { ProjectedLap = crossedLine ? (float)projected : 0, GainChance = Math.Round(gainChance, 3), TargetPos = target };
@@ -455,16 +455,16 @@ internal sealed class QualifyingTracker(RaceState state) {
     private static int Order(QualiCarStatus s) => s.ProvisionalPos > 0 ? s.ProvisionalPos : int.MaxValue;
 
     private string Names(IEnumerable<QualiCarStatus> cars) =>
-        string.Join(", ", cars.Select(s => pq.DriverName(s.CarIdx) + " (" + (s.ProvisionalPos > 0 ? $"provisionally P{s.ProvisionalPos}" : "no time yet") + ")"));
+        string.Join(", ", cars.Select(s => _state.DriverName(s.CarIdx) + " (" + (s.ProvisionalPos > 0 ? $"provisionally P{s.ProvisionalPos}" : "no time yet") + ")"));
 
     // ---- the status calls ---------------------------------------------------
     private string ClockCall(string lead, RaceSnapshot cur, List<QualiCarStatus> statuses, CarState? pole) {
         var parts = new List<string> { lead };
-        parts.Add(pole == null ? "Nobody has set a time yet." : $"Provisional pole: {pq.DriverName(pole.CarIdx)} with a {LapTime.Format(pole.BestLapTime, 3)}.");
+        parts.Add(pole == null ? "Nobody has set a time yet." : $"Provisional pole: {_state.DriverName(pole.CarIdx)} with a {LapTime.Format(pole.BestLapTime, 3)}.");
         var running = statuses.Where(s => s.CanImprove && s.Kind != QualiRunKind.InPits).OrderBy(Order).ToList();
         if (running.Count > 0)
             parts.Add("On track and able to improve: "
-                      + string.Join(", ", running.Take(6).Select(s => $"{pq.DriverName(s.CarIdx)} ({(s.ProvisionalPos > 0 ? $"P{s.ProvisionalPos}" : "no time yet")}, {DescribeRun(s)})"))
+                      + string.Join(", ", running.Take(6).Select(s => $"{_state.DriverName(s.CarIdx)} ({(s.ProvisionalPos > 0 ? $"P{s.ProvisionalPos}" : "no time yet")}, {DescribeRun(s)})"))
                       + (running.Count > 6 ? $" and {running.Count - 6} more" : "") + ".");
         var pitted = statuses.Where(s => s.CanImprove && s.Kind == QualiRunKind.InPits).OrderBy(Order).ToList();
         if (pitted.Count > 0)
@@ -475,30 +475,30 @@ internal sealed class QualifyingTracker(RaceState state) {
         var untimed = statuses.Count(s => s.ProvisionalPos == 0 && s.CanImprove);
         if (untimed > 0)
             parts.Add($"{untimed} still to set a time.");
-        if (cur.Weather != null && pq.WeatherTrend.Length > 0)
-            parts.Add("Conditions: " + pq.WeatherTrend + ".");
+        if (cur.Weather != null && _state.WeatherTrend.Length > 0)
+            parts.Add("Conditions: " + _state.WeatherTrend + ".");
         return string.Join(" ", parts);
     }
 
     private string ResultCall(List<CarState> timedCars, RaceSnapshot cur) {
         var pole = timedCars[0];
-        var parts = new List<string> { $"Qualifying is over. Pole position: {pq.DriverName(pole.CarIdx)} with a {LapTime.Format(pole.BestLapTime, 3)}." };
+        var parts = new List<string> { $"Qualifying is over. Pole position: {_state.DriverName(pole.CarIdx)} with a {LapTime.Format(pole.BestLapTime, 3)}." };
         if (timedCars.Count > 1) {
             var margin = timedCars[1].BestLapTime - pole.BestLapTime;
             // The limit sits just above 0.1 so a gap shown as 0.100 after float rounding still
             // counts as under a tenth.
-            parts.Add($"Pole margin: {margin:0.000}s{(margin <= 0.1005f ? " - less than a tenth, a really close fight for pole" : "")}.");
+            parts.Add($"Pole margin: {margin:0.000}s{(margin <= RaceEventDetector.CloseQualiGap ? " - less than a tenth, a really close fight for pole" : "")}.");
         }
         // Starts from P2 versus P3, because the pole pair is already covered by the pole margin.
         var close = Enumerable.Range(1, Math.Max(0, timedCars.Count - 2))
             .Select(i => (pos: i + 1, ahead: timedCars[i], behind: timedCars[i + 1], gap: timedCars[i + 1].BestLapTime - timedCars[i].BestLapTime))
-            .Where(x => x.gap <= 0.1005f)
+            .Where(x => x.gap <= RaceEventDetector.CloseQualiGap)
             .OrderBy(x => x.pos)
             .Take(3)
             .ToList();
         if (close.Count > 0)
             parts.Add("Separated by less than a tenth: "
-                      + string.Join("; ", close.Select(x => $"{pq.DriverName(x.ahead.CarIdx)} (P{x.pos}) and {pq.DriverName(x.behind.CarIdx)} (P{x.pos + 1}), {x.gap:0.000}s"))
+                      + string.Join("; ", close.Select(x => $"{_state.DriverName(x.ahead.CarIdx)} (P{x.pos}) and {_state.DriverName(x.behind.CarIdx)} (P{x.pos + 1}), {x.gap:0.000}s"))
                       + ".");
         var untimed = cur.Cars.Count - timedCars.Count;
         if (untimed > 0)

@@ -47,7 +47,7 @@ public sealed class StorylineTracker
 
     // The caution flags, held and waving: the field bunches up behind the pace
     // car, which is no battle.
-    private const uint CautionFlags = 0x4000 | 0x8000;
+    private const uint CautionFlags = FlagBits.Caution | FlagBits.CautionWaving;
 
     // ---------------------------------------------------------------------
     // What has happened so far
@@ -498,20 +498,20 @@ public sealed class StorylineTracker
             {
                 // A train has lasted only as long as its shortest link. With links of 3.2 and 1.8
                 // laps, for example, it is "about 2 laps".
-                var long_ = chain.Min(i => laps[i]);
+                var trainLaps = chain.Min(i => laps[i]);
                 inTrain.UnionWith(chain);
                 var s = $"A train: {_state.DriverName(back.CarIdx)} in {Ord(Pos(back, multiClass))} is holding up {Names(chain)}, " +
-                        $"all within a second of each other for {LapsWords(long_)} now.";
+                        $"all within a second of each other for {LapsWords(trainLaps)} now.";
                 stories.Add(new Storyline("train", $"train:{back.CarIdx}", new[] { back.CarIdx }.Concat(chain).ToArray(),
-                    40 + 10 * chain.Count + 5 * Math.Min(long_, 6) + (Pos(back, multiClass) <= 3 ? 10 : 0), (int)long_, s));
+                    40 + 10 * chain.Count + 5 * Math.Min(trainLaps, 6) + (Pos(back, multiClass) <= 3 ? 10 : 0), (int)trainLaps, s));
             }
         }
 
         // Cars already told as part of a train are skipped here so the same cars are not told
         // twice.
-        foreach (var (stuckIdx, long_) in laps)
+        foreach (var (stuckIdx, stuckLaps) in laps)
         {
-            if (long_ < StuckMinLaps || inTrain.Contains(stuckIdx))
+            if (stuckLaps < StuckMinLaps || inTrain.Contains(stuckIdx))
             {
                 continue;
             }
@@ -531,9 +531,9 @@ public sealed class StorylineTracker
                         : "";
             }
             var pos = Pos(ahead, multiClass);
-            var s = $"Stuck: {who} has been within a second of {aheadName} for {LapsWords(long_)} now without finding a way past, in the fight for {Ord(pos)}{pace}.";
+            var s = $"Stuck: {who} has been within a second of {aheadName} for {LapsWords(stuckLaps)} now without finding a way past, in the fight for {Ord(pos)}{pace}.";
             stories.Add(new Storyline("stuck", $"stuck:{c.CarIdx}:{ahead.CarIdx}", new[] { c.CarIdx, ahead.CarIdx },
-                30 + 10 * Math.Min(long_, 6) + (pos <= 3 ? 12 : 0), (int)long_, s));
+                30 + 10 * Math.Min(stuckLaps, 6) + (pos <= 3 ? 12 : 0), (int)stuckLaps, s));
         }
     }
 
@@ -549,9 +549,8 @@ public sealed class StorylineTracker
         {
             // A chase is told only if the gap has been tracked over two laps or more and has
             // closed on at least two in a row at 0.15s a lap or faster. The gap must also be more
-            // than 1.5s, which is the StuckMinLaps value used here as seconds, and no more than
-            // 15s.
-            if (g.Laps < 2 || g.Streak < 2 || g.PerLap < 0.15 || g.Gap <= StuckMinLaps || g.Gap > 15)
+            // than 1.5s and no more than 15s.
+            if (g.Laps < 2 || g.Streak < 2 || g.PerLap < 0.15 || g.Gap <= 1.5 || g.Gap > 15)
             {
                 continue;
             }
@@ -633,8 +632,8 @@ public sealed class StorylineTracker
                 score += gap > 3 ? 5 : 0;
             }
         }
-        // StuckMinLaps is used here as 1.5 seconds. A lead of less than that scores higher.
-        if (gap < StuckMinLaps)
+        // A lead of less than 1.5 seconds scores higher.
+        if (gap < 1.5)
         {
             score += 8;
         }
@@ -675,7 +674,7 @@ public sealed class StorylineTracker
                     $"has been about {edge:0.0}s a lap faster than leader {who} " +
                     $"over the last {PaceLaps} laps.";
             stories.Add(new Storyline("pace", $"pace:{fastest.CarIdx}", new[] { fastest.CarIdx, cars[0].CarIdx },
-                SameMomentSeconds + Math.Min(SameMomentSeconds, edge * 40) + (Pos(fastest, multiClass) <= 5 ? 5 : 0), (int)(edge * 10), s));
+                20 + Math.Min(20, edge * 40) + (Pos(fastest, multiClass) <= 5 ? 5 : 0), (int)(edge * 10), s));
             return;
         }
 
@@ -693,7 +692,7 @@ public sealed class StorylineTracker
                     "pace",
                     $"pace:{fastest.CarIdx}",
                     new[] { fastest.CarIdx },
-                    SameMomentSeconds,
+                    20,
                     (int)((rest - pace) * 10),
                     $"Quickest on track right now: the leader, {who}, " +
                     $"has been about {rest - pace:0.0}s a lap faster than anyone else " +
@@ -771,27 +770,27 @@ public sealed class StorylineTracker
     {
         // Mishaps at nearly the same moment are one story: keep the worst
         // reading of each such cluster (stopping over a spin over contact).
-        var clusters = new List<(double At, int Lap, int Place, string What)>();
+        var clusters = new List<(double At, int Lap, int Severity, string What)>();
         foreach (var (idx, lap, e) in _setbacks)
         {
             if (idx != carIdx || !Costly(e))
             {
                 continue;
             }
-            var (place, what) = Kind(e);
+            var (severity, what) = Kind(e);
             // Each mishap joins the first cluster whose start time is within SameMomentSeconds.
             // Clusters are compared by their first time, so a cluster can never stretch past 20s
             // from its start.
             var i = clusters.FindIndex(m => Math.Abs(m.At - e.SessionTime) <= SameMomentSeconds);
             if (i < 0)
             {
-                clusters.Add((e.SessionTime, lap, place, what));
+                clusters.Add((e.SessionTime, lap, severity, what));
             }
-            else if (place > clusters[i].Place)
+            else if (severity > clusters[i].Severity)
             {
                 // The more serious kind replaces the wording, but the cluster keeps the lap and
                 // time of its first mishap.
-                clusters[i] = clusters[i] with { Place = place, What = what };
+                clusters[i] = clusters[i] with { Severity = severity, What = what };
             }
         }
         return clusters.OrderBy(m => m.At).Select(m => (m.At, m.Lap, m.What)).ToList();
@@ -803,10 +802,10 @@ public sealed class StorylineTracker
         || e.PlacesLost > 0 || e.TimeLost is >= 2.0;
 
     /// <summary>
-    /// Place ranks how bad a mishap is, and a higher number wins inside a cluster. Stopping on
+    /// Severity ranks how bad a mishap is, and a higher number wins inside a cluster. Stopping on
     /// track ranks above a spin, which ranks above contact.
     /// </summary>
-    private static (int Place, string What) Kind(RaceEvent e) => e.Type switch
+    private static (int Severity, string What) Kind(RaceEvent e) => e.Type switch
     {
         RaceEventType.Stopped => (4, "stopping on track"),
         RaceEventType.Crash => (3, "a spin"),

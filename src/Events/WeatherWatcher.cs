@@ -135,14 +135,13 @@ internal sealed class WeatherWatcher(RaceState state)
             weather.TrackWetness != _calledWetness &&
             t - _lastWetnessCallT >= WetnessCallGapSeconds)
         {
-            // Higher wetness values are wetter here, so "drying" is true when the track gets
-            // wetter and picks the "getting wetter" wording.
-            bool drying = weather.TrackWetness > _calledWetness;
+            // Higher wetness values are wetter here.
+            bool wetter = weather.TrackWetness > _calledWetness;
             // Crossing the wet/dry line is the call that opens or closes rain tyres, so it carries a
             // higher priority than the in-between wetness steps.
             bool decisive = (_calledWetness <= 1) != (weather.TrackWetness <= 1);
-            Add(decisive ? 7 : 5, "The track is " + (drying ? "getting wetter" : "drying out") + ": it's now " + weather.Wetness +
-                (qualifying ? (drying ? " - it's getting harder to improve on the times already set." : " - times should keep coming down.") : "."));
+            Add(decisive ? 7 : 5, "The track is " + (wetter ? "getting wetter" : "drying out") + ": it's now " + weather.Wetness +
+                (qualifying ? (wetter ? " - it's getting harder to improve on the times already set." : " - times should keep coming down.") : "."));
             _calledWetness = weather.TrackWetness;
             _lastWetnessCallT = t;
         }
@@ -161,8 +160,8 @@ internal sealed class WeatherWatcher(RaceState state)
             bool cooler = weather.TrackTemp < _calledTrackTemp;
             // The start comparison is added only after two minutes of session and with at least 1
             // degree of difference, e.g. 31°C now against 27°C gives ", 4 degrees hotter".
-            string vsStart = t - _startT >= 120 && _start is { } start0 && MathF.Abs(weather.TrackTemp - start0.TrackTemp) >= 1f
-                ? $", {MathF.Abs(weather.TrackTemp - start0.TrackTemp):0} degrees {(weather.TrackTemp < start0.TrackTemp ? "cooler" : "hotter")} than at the start of the session"
+            string vsStart = t - _startT >= 120 && _start is { } start && MathF.Abs(weather.TrackTemp - start.TrackTemp) >= 1f
+                ? $", {MathF.Abs(weather.TrackTemp - start.TrackTemp):0} degrees {(weather.TrackTemp < start.TrackTemp ? "cooler" : "hotter")} than at the start of the session"
                 : "";
             // Temperature rarely beats a dry/wet call, so it stays at the routine weather level;
             // it weighs a little more in qualifying.
@@ -222,7 +221,7 @@ internal sealed class WeatherWatcher(RaceState state)
     /// Below 90 seconds it reads "about a minute"; above, minutes are rounded, e.g. 150 seconds
     /// gives "2 minutes".
     /// </summary>
-    private static string Minutes(double seconds) => seconds < WetnessCallGapSeconds
+    private static string Minutes(double seconds) => seconds < 90
         ? "about a minute"
         : $"{Math.Round(seconds / 60):0} minutes";
 }
